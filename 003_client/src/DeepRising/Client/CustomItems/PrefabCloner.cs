@@ -65,6 +65,42 @@ internal static class PrefabCloner
     }
 
     /// <summary>
+    /// Checks every clone made in this world and returns what has not been
+    /// reported before: a clone whose entity is gone, and one whose NetSnapshot
+    /// still named another prefab (it is renamed to its own guid).
+    /// </summary>
+    public static IEnumerable<string> Audit(World world)
+    {
+        var findings = new List<string>();
+        if (!Made.TryGetValue(world.SequenceNumber, out var perWorld))
+        {
+            return findings;
+        }
+
+        if (!Reported.TryGetValue(world.SequenceNumber, out var reported))
+        {
+            Reported[world.SequenceNumber] = reported = new();
+        }
+
+        var entityManager = world.EntityManager;
+        var lookup = world.GetExistingSystemManaged<ProjectM.PrefabCollectionSystem>()._PrefabLookupMap;
+        foreach (var (hash, prefab) in perWorld)
+        {
+            var guid = new PrefabGUID(hash);
+            if (!entityManager.Exists(prefab))
+            {
+                Report(lookup, reported, findings, guid, "its entity is gone");
+            }
+            else if (NameInSnapshot(entityManager, prefab, guid, out var named))
+            {
+                Report(lookup, reported, findings, guid, $"its network snapshot named {named}; now named by its own guid");
+            }
+        }
+
+        return findings;
+    }
+
+    /// <summary>
     /// Writes the guid into the first element of the prefab's NetSnapshot
     /// buffer, handing back the value found there in named. Returns false when
     /// the prefab has no such buffer, the buffer is shorter than four elements,
@@ -94,5 +130,20 @@ internal static class PrefabCloner
 
         guids[0] = guid.GuidHash;
         return true;
+    }
+
+    /// <summary>
+    /// Adds a finding about the guid once, by the prefab's name where it has
+    /// one.
+    /// </summary>
+    private static void Report(ProjectM.PrefabLookupMap lookup, HashSet<string> reported, List<string> findings,
+        PrefabGUID guid, string what)
+    {
+        lookup.TryGetName(guid, out string name);
+        var finding = (name ?? guid.GuidHash.ToString()) + ": " + what;
+        if (reported.Add(finding))
+        {
+            findings.Add(finding);
+        }
     }
 }
