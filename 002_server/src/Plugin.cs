@@ -308,7 +308,7 @@ namespace DeepRising.Server
         }
 
         public static string GradeName(CatchGrade grade, string language) => IsPolish(language)
-            ? grade switch { CatchGrade.Weak => "Słaby", CatchGrade.Good => "Dobry", CatchGrade.Great => "Świetny", _ => "Perfekcyjny" }
+            ? grade switch { CatchGrade.Weak => "Słaby", CatchGrade.Good => "Dobry", CatchGrade.Excellent => "Świetny", _ => "Perfekcyjny" }
             : grade.ToString();
 
         /// <summary>The line also carries the angler experience the catch was worth, when any.</summary>

@@ -16,7 +16,7 @@ internal static class Codex
     public static void OnLanded(FishingSession session)
     {
         var result = session.Result;
-        if (result.Outcome != CatchOutcome.Caught)
+        if (result.Outcome != CatchOutcome.Fish)
         {
             return;
         }

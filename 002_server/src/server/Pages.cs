@@ -56,7 +56,7 @@ internal static class Pages
         rows.Add(new PageRow
         {
             Page = page,
-            Style = PageRowStyle.Progress,
+            Style = PageRowStyle.Level,
             Icon = level.ToString(culture),
             First = polish ? "Poziom wędkarza" : "Angler level",
             Second = ShareOf(toNext == 0 ? maxLevel : level + share, maxLevel).ToString("0.####", culture),
@@ -70,7 +70,7 @@ internal static class Pages
             rows.Add(new PageRow
             {
                 Page = page,
-                Style = level < reward.Level ? PageRowStyle.LevelTarget : PageRowStyle.LevelGranted,
+                Style = level < reward.Level ? PageRowStyle.Milestone : PageRowStyle.Crown,
                 First = reward.Level.ToString(culture),
                 Second = reward.TextIn(language),
                 Third = ShareOf(reward.Level, maxLevel).ToString("0.####", culture),
@@ -330,7 +330,7 @@ internal static class Pages
         return null;
     }
 
-    private static void Heading(List<PageRow> rows, string page, string text) => rows.Add(new PageRow { Page = page, Style = PageRowStyle.Heading, First = text });
+    private static void Heading(List<PageRow> rows, string page, string text) => rows.Add(new PageRow { Page = page, Style = PageRowStyle.Section, First = text });
 
     private static void Bar(List<PageRow> rows, string page, string label, float share, string text) => rows.Add(new PageRow { Page = page, Style = PageRowStyle.Bar, First = label, Second = Math.Clamp(share, 0f, 1f).ToString("0.###", CultureInfo.InvariantCulture), Third = text });
 

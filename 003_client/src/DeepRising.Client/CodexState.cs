@@ -72,7 +72,7 @@ internal static class CodexState
             fish.AddRange(lines);
             return true;
         }
-        if (!text.StartsWith(Protocol.CodexEndTag, System.StringComparison.Ordinal)) return false;
+        if (!text.StartsWith(Protocol.CodexEnd, System.StringComparison.Ordinal)) return false;
 
         // The version moves on only when the table differs from the last one.
         var signature = SignatureOf(IncomingRegions, IncomingFish);

@@ -182,7 +182,7 @@ internal static class FishingSessions
         if (session.Site is { Sure: true } sure && LegendarySites.CanHookLegend(session.Site))
             result = new CatchResult
             {
-                Outcome = CatchOutcome.Legendary,
+                Outcome = CatchOutcome.Fish,
                 Quality = quality,
                 Grade = result.Grade,
                 Entry = sure.Legend,
@@ -227,7 +227,7 @@ internal static class FishingSessions
         if (LegendarySites.IsActive(session.Site))
         {
             CatchResult result = session.Result;
-            bool legendLanded = result.Outcome == CatchOutcome.Legendary
+            bool legendLanded = result.Outcome == CatchOutcome.Fish
                 && ReferenceEquals(result.Entry, session.Site!.Legend)
                 && !session.Site.Busy;
             LegendarySites.OnCatch(session.Site, session.UserEntity.Read<global::ProjectM.Network.User>().CharacterName.ToString(), legendLanded, now);
@@ -287,7 +287,7 @@ internal static class FishingSessions
                     if (now > session.HookTime + GameResponseTimeoutSeconds)
                     {
                         // A fish on the line that never arrived has slipped off.
-                        if (session.Result.Outcome != CatchOutcome.None)
+                        if (session.Result.Outcome != CatchOutcome.Escaped)
                         {
                             Debug(session, "hooked, but the game never pulled the fish in");
                             Escape(session, EscapeReason.LineSlipped);
@@ -351,7 +351,7 @@ internal static class FishingSessions
     {
         bool known = LastWater.TryGetValue(session.PlatformId, out WaterType before);
         LastWater[session.PlatformId] = session.Water;
-        if (known ? before == session.Water : session.Water == WaterType.Calm) return;
+        if (known ? before == session.Water : session.Water == WaterType.Shallow) return;
 
         Notify(session, Messages.WaterCast(session.Water,
             PlayerLanguages.Of(session.PlatformId)));
@@ -378,7 +378,7 @@ internal static class FishingSessions
 
     private static void Complete(FishingSession session, double now)
     {
-        if (session.Result.Outcome == CatchOutcome.None) return;
+        if (session.Result.Outcome == CatchOutcome.Escaped) return;
 
         if (LegendarySites.TryStartFight(session, now)) return;
         if (Hauls.TryStartForLegend(session, now)) return;

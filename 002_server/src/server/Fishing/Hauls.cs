@@ -61,7 +61,7 @@ internal static class Hauls
 	public static bool TryStart(FishingSession session, double now)
 	{
 		var result = session.Result;
-		if (result.Outcome != CatchOutcome.AimedHit || result.Entry == null)
+		if (result.Outcome != CatchOutcome.Fish || result.Entry == null)
 			return false;
 
 		// A Legendary fish does not start a haul here.
@@ -88,7 +88,7 @@ internal static class Hauls
 
 		// An equipped accessory with the reel effect changes the game's
 		// gear factor.
-		var gearFactor = session.Accessory != null && session.Accessory.Effect == AccessoryEffect.ReelHaulFactor
+		var gearFactor = session.Accessory != null && session.Accessory.Effect == AccessoryEffect.FasterBites
 			? AccessoryRules.ReelHaulFactor : 1f;
 
 		// The seed covers the whole unsigned 32-bit range.
@@ -169,8 +169,8 @@ internal static class Hauls
 		}
 
 		var state = HaulRules.StateOf(haul.Haul, ratio, distance);
-		if (state == HaulState.Breaking) { Lose(haul, HaulLoss.TooWeak); return; }
-		if (state == HaulState.Far) { Lose(haul, HaulLoss.TooFar); return; }
+		if (state == HaulState.TooWeak) { Lose(haul, HaulLoss.TooWeak); return; }
+		if (state == HaulState.TooFar) { Lose(haul, HaulLoss.TooFar); return; }
 
 		if (now >= haul.Deadline)
 			Lose(haul, HaulLoss.OutOfTime);

@@ -141,7 +141,7 @@ internal static class ServantFish
         {
             entries.Add(new DropEntry
             {
-                Prefab = Core.PrefabName(element.DropItemPrefab), Quantity = element.Quantity, Weight = element.Weight, Kind = element.Type == DropItemType.DropTable ? DropKind.DropTable : element.Type == DropItemType.Trash ? DropKind.Trash : DropKind.Item
+                Prefab = Core.PrefabName(element.DropItemPrefab), Quantity = element.Quantity, Weight = element.Weight, Kind = element.Type == DropItemType.DropTable ? DropKind.Group : element.Type == DropItemType.Trash ? DropKind.Trash : DropKind.Item
             });
         }
 
@@ -157,7 +157,7 @@ internal static class ServantFish
             {
                 buffer.Add(new ItemDataDropGroupBuffer
                 {
-                    Entity = group, DropItemPrefab = prefab, Quantity = entry.Quantity, Weight = entry.Weight, Type = entry.Kind == DropKind.DropTable ? DropItemType.DropTable : entry.Kind == DropKind.Trash ? DropItemType.Trash : DropItemType.Item
+                    Entity = group, DropItemPrefab = prefab, Quantity = entry.Quantity, Weight = entry.Weight, Type = entry.Kind == DropKind.Group ? DropItemType.DropTable : entry.Kind == DropKind.Trash ? DropItemType.Trash : DropItemType.Item
                 });
             }
         }

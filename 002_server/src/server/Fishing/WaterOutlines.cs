@@ -48,7 +48,7 @@ internal static class WaterOutlines
     public static void TellNear(User user, float3 position, double now)
     {
         var water = Progression.SensesWater(PlayerProgressStore.LevelOf(user.PlatformId)) ? FishingWaters.Near(position, NearReach, now) : null;
-        var near = water is not null && water.Type != WaterType.Normal ? (WaterType?)water.Type : null;
+        var near = water is not null && water.Type != WaterType.Shallow ? (WaterType?)water.Type : null;
         if (ToldNear.TryGetValue(user.PlatformId, out var told) && told == near)
         {
             return;
@@ -127,7 +127,7 @@ internal static class WaterOutlines
         foreach (var water in waters)
         {
             var slot = SlotOf(water.Table);
-            if (slot < 0 || water.Type == WaterType.Normal)
+            if (slot < 0 || water.Type == WaterType.Shallow)
             {
                 continue;
             }
@@ -150,7 +150,7 @@ internal static class WaterOutlines
             var beyondZ = new List<float>();
             foreach (var other in waters)
             {
-                if (other.Type != WaterType.Normal || math.distance(other.Centre.xz, water.Centre.xz) > other.Radius + water.Radius + OthersReach)
+                if (other.Type != WaterType.Shallow || math.distance(other.Centre.xz, water.Centre.xz) > other.Radius + water.Radius + OthersReach)
                 {
                     continue;
                 }
@@ -189,7 +189,7 @@ internal static class WaterOutlines
             var catchable = new List<string>();
             foreach (var fish in LootTables.Current.Biomes[place.Item1].Fish)
             {
-                if (fish.Rarity != FishRarity.Servant && fish.Water != WaterNeed.Any && WaterRules.Satisfies(place.Item2, fish.Water))
+                if (fish.Rarity != FishRarity.Legendary && fish.Water != WaterNeed.Any && WaterRules.Satisfies(place.Item2, fish.Water))
                 {
                     catchable.Add(fish.Item);
                 }

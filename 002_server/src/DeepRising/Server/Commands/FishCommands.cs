@@ -675,7 +675,7 @@ public static class FishCommands
         {
             ctx.Reply(CommandMessages.NoCatchYet(language));
         }
-        else if (last.Result.Outcome == CatchOutcome.ReelFailed)
+        else if (last.Result.Outcome == CatchOutcome.Escaped)
         {
             ctx.Reply(CommandMessages.LastAttemptEscaped(language));
         }

@@ -519,7 +519,7 @@ internal static class BaitSlot
         _shownWater = water.Value;
         var name = WaterRules.NameOf(water.Value, BaitState.IsPolish ? "pl" : "en");
         _water.text = char.ToUpperInvariant(name[0]) + name.Substring(1);
-        _water.color = water.Value == WaterType.SilverLake
+        _water.color = water.Value == WaterType.Silver
             ? SilverNoteColor : DeepNoteColor;
         _water.gameObject.SetActive(true);
     }
