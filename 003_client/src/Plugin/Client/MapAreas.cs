@@ -67,19 +67,15 @@ internal static class MapAreas
             Forget();
             if (Areas.Count == 0)
                 return;
-            var world = BaitState.World;
-            var mapper = world is null || !world.IsCreated ? null : world.GetExistingSystemManaged<MapMenuMapper>();
-            var menu = mapper?._MapMenu;
-            bool available = menu != null && menu.gameObject.activeInHierarchy
-                && mapper.HasSetProjectionMatrix && menu.PlayerMarker != null;
+            var mapper = OpenMap();
 
             foreach (var area in Areas.Values)
-                if (!available)
+                if (mapper == null)
                 {
                     if (area.Circle != null && area.Circle.activeSelf)
                         area.Circle.SetActive(false);
                 }
-                else Place(area, mapper, menu);
+                else Place(area, mapper, mapper._MapMenu);
         }
         catch (System.Exception error)
         {
@@ -87,6 +83,18 @@ internal static class MapAreas
             Clear();
             Plugin.Logger.LogError($"Map areas failed: {error}");
         }
+    }
+
+    /// <summary>The world map's mapper while the map is open and drawn with the player's marker,
+    /// else null.</summary>
+    internal static MapMenuMapper OpenMap()
+    {
+        var world = BaitState.World;
+        var mapper = world is null || !world.IsCreated ? null : world.GetExistingSystemManaged<MapMenuMapper>();
+        var menu = mapper?._MapMenu;
+        bool available = menu != null && menu.gameObject.activeInHierarchy
+            && mapper.HasSetProjectionMatrix && menu.PlayerMarker != null;
+        return available ? mapper : null;
     }
 
     static void Forget()
@@ -185,26 +193,34 @@ internal static class MapAreas
         area.Icon.raycastTarget = false;
         PutOverTop(icon.GetComponent<RectTransform>(), 22f, IconSize, IconSize);
 
-        var caption = Object.Instantiate(BaitSlot.Template.transform.Find(CountPath).gameObject, area.Circle.transform);
+        area.Caption = AddCaption(area.Circle.transform, RingColor);
+    }
+
+    /// <summary>A caption over the top centre of a map mark, a copy of the bait slot's counter
+    /// set to neither stretch nor wrap and to take no taps. Needs BaitSlot.Template.</summary>
+    internal static TextMeshProUGUI AddCaption(Transform mark, Color color)
+    {
+        var caption = Object.Instantiate(BaitSlot.Template.transform.Find(CountPath).gameObject, mark);
         caption.name = "Caption";
         caption.SetActive(true);
         foreach (var component in caption.GetComponents<MonoBehaviour>())
             if (component != null && component.GetIl2CppType().Name == ScalerComponent)
                 Object.Destroy(component);
 
-        area.Caption = caption.GetComponent<TextMeshProUGUI>();
-        area.Caption.enableAutoSizing = false;
-        area.Caption.fontSize = CaptionFontSize;
-        area.Caption.color = RingColor;
-        area.Caption.alignment = TextAlignmentOptions.Center;
-        area.Caption.enableWordWrapping = false;
-        area.Caption.overflowMode = TextOverflowModes.Overflow;
-        area.Caption.raycastTarget = false;
-        PutOverTop(area.Caption.rectTransform, LabelGap, CaptionWidth, CaptionHeight);
+        var text = caption.GetComponent<TextMeshProUGUI>();
+        text.enableAutoSizing = false;
+        text.fontSize = CaptionFontSize;
+        text.color = color;
+        text.alignment = TextAlignmentOptions.Center;
+        text.enableWordWrapping = false;
+        text.overflowMode = TextOverflowModes.Overflow;
+        text.raycastTarget = false;
+        PutOverTop(text.rectTransform, LabelGap, CaptionWidth, CaptionHeight);
+        return text;
     }
 
     /// <summary>Anchors a rectangle over the top centre of another (the circle).</summary>
-    static void PutOverTop(RectTransform rect, float above, float width, float height)
+    internal static void PutOverTop(RectTransform rect, float above, float width, float height)
     {
         rect.anchorMin = TopCentre;
         rect.anchorMax = TopCentre;

@@ -40,8 +40,8 @@ internal static class BaitSlot
         "LocalizedText", // the count is a number; the key, the panel's string
     };
     private static readonly Color CountColor = Color.white; // as the game's own counts on its slots
-    private static readonly Color DeepNoteColor = new Color(0.55f, 0.76f, 1f);
-    private static readonly Color SilverNoteColor = new Color(0.9f, 0.94f, 1f);
+    internal static readonly Color DeepNoteColor = new Color(0.55f, 0.76f, 1f);
+    internal static readonly Color SilverNoteColor = new Color(0.9f, 0.94f, 1f);
     public const string WaterNoteName = "DeepRisingWaterNote";
     private const float SearchIntervalSeconds = 1f;
 
