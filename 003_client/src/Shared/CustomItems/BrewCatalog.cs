@@ -222,7 +222,7 @@ internal static class BrewCatalog
     /// bucket's damage is consumed outright and never falls to reduction.
     /// </summary>
     private static BrewStat Resistance(UnitStatType stat, float points) =>
-        new(stat, points, points >= GarlicImmunity ? BrewStatUnit.Immunity : BrewStatUnit.Bucket);
+        new(stat, points, points >= GarlicImmunity ? BrewStatUnit.Immunity : BrewStatUnit.Points);
 
     private static void Fill(BrewDefinition brew, System.Func<int, BrewStat[]> statsOfTier)
     {
