@@ -66,6 +66,40 @@ internal static class PrefabCloner
         return prefab;
     }
 
+    // What changed in the world's clones since the last look: an entity gone, or a network snapshot
+    // naming another prefab (named by the clone's own guid again). Each finding is given once.
+    public static IEnumerable<string> Audit(World world)
+    {
+        var findings = new List<string>();
+        if (!Made.TryGetValue(world.SequenceNumber, out Dictionary<int, Entity> made))
+        {
+            return findings;
+        }
+
+        if (!Reported.TryGetValue(world.SequenceNumber, out HashSet<string> reported))
+        {
+            reported = new HashSet<string>();
+            Reported[world.SequenceNumber] = reported;
+        }
+
+        EntityManager entityManager = world.EntityManager;
+        PrefabLookupMap lookup = world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
+        foreach (KeyValuePair<int, Entity> clone in made)
+        {
+            var guid = new PrefabGUID(clone.Key);
+            if (!entityManager.Exists(clone.Value))
+            {
+                Report(lookup, reported, findings, guid, "its entity is gone");
+            }
+            else if (NameInSnapshot(entityManager, clone.Value, guid, out int named))
+            {
+                Report(lookup, reported, findings, guid, $"its network snapshot named {named}; now named by its own guid");
+            }
+        }
+
+        return findings;
+    }
+
     // Rewrites the first word of the clone's NetSnapshot buffer to the new guid.
     // Returns whether it was changed; `named` is the word it held before.
     private static unsafe bool NameInSnapshot(EntityManager entityManager, Entity prefab, PrefabGUID guid, out int named)
