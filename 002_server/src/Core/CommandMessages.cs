@@ -131,7 +131,7 @@ internal static class CommandMessages
         var parts = new List<string>();
         foreach (var seal in owned)
         {
-            parts.Add(SealCatalog.NameOf(seal, polish) + " (" + SealCatalog.EffectsOf(seal, polish) + ")");
+            parts.Add(SealCatalog.NameOf(seal, polish) + " (" + SealCatalog.EffectsOf(seal, polish, false) + ")");
         }
         var set = owned.Count == total && SealCatalog.HasSetBonus
             ? (polish ? " Komplet: " : " The set: ") + SealCatalog.SetName(polish) + ", " + SealCatalog.SetMultiplierText(polish) + "."

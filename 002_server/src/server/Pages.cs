@@ -174,14 +174,14 @@ internal static class Pages
                 bool owned = have.Contains(seal);
                 Row(rows, page, SealCatalog.NameOf(seal, polish),
                     owned
-                        ? SealCatalog.EffectsOf(seal, polish, targeted: false)
+                        ? SealCatalog.EffectsOf(seal, polish, highlighted: false)
                         : (polish ? "nie zdobyta" : "not gained yet"),
                     polish ? "za pierwszy połów legendarnej ryby rodziny" : "for the first catch of the family's Legendary fish",
                     owned ? seal.FishItemName : null);
             }
             if (Seals.HasSet(platformId))
             {
-                Row(rows, page, SealCatalog.SetName(polish), SealCatalog.SetDescription(polish, targeted: false), icon: "icon:SealOfTheDeep");
+                Row(rows, page, SealCatalog.SetName(polish), SealCatalog.SetDescription(polish, highlighted: false), icon: "icon:SealOfTheDeep");
             }
         }
 

@@ -252,7 +252,7 @@ public static class FishCommands
     [Command("haul", usage: "<more|done> <steps>", description: "For the client module's haul of a fish: sends how the line was pulled, part by part, from which the server plays the haul over.")]
     public static void Haul(ChatCommandContext ctx, string part = "done", string steps = "-")
     {
-        Hauls.OnAnswer(ctx.Event.User.PlatformId, steps, isLast: !string.Equals(part, "more", StringComparison.Ordinal),
+        Hauls.OnAnswer(ctx.Event.User.PlatformId, steps, last: !string.Equals(part, "more", StringComparison.Ordinal),
             UnityEngine.Time.timeAsDouble);
     }
 
