@@ -716,7 +716,7 @@ internal static class LegendarySites
             .AddAll(new ComponentType(Il2CppType.Of<RadialZone_Environment_Data>(), ComponentType.AccessMode.ReadOnly))
             .AddNone(new ComponentType(Il2CppType.Of<global::ProjectM.Tiles.TileModel>(), ComponentType.AccessMode.ReadOnly))
             .AddNone(new ComponentType(Il2CppType.Of<PrefabGUID>(), ComponentType.AccessMode.ReadOnly))
-            .WithOptions(EntityQueryOptions.IncludeDisabled);
+            .WithOptions(EntityQueryOptions.IncludeDisabledEntities);
         var query = Core.EntityManager.CreateEntityQuery(ref builder);
         var entities = query.ToEntityArray(Allocator.Temp);
         try
