@@ -102,6 +102,11 @@ public class Object : Il2CppSystem.Object
     internal static List<Object> AllOf(System.Type type) => Live.Where(type.IsInstanceOfType).ToList();
 }
 
+// An asset made in code or shipped with the game (no game object).
+public class ScriptableObject : Object
+{
+}
+
 public class Component : Object
 {
     public Component() { }
