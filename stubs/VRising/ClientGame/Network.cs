@@ -1,4 +1,4 @@
-// Stand-in for V Rising's client networking (ProjectM.Network chat events, the local user and character, the
+// Stand-in for V Rising's client networking (ProjectM.Network server chat events, network event tags, the local user and character, the
 // client's connection to a server; Stunlock.Network.ConnectAddress), game code that cannot be had here. The
 // connection is a TCP stream of UTF-8 lines: each line the client sends is the player's chat, each line it receives
 // is a system message from the server.
@@ -25,8 +25,6 @@ namespace Stunlock.Network
 
 namespace ProjectM.Network
 {
-    public enum ChatMessageType { System }
-
     public enum ServerChatMessageType { System }
 
     public static class NetworkEvents
@@ -49,23 +47,6 @@ namespace ProjectM.Network
     public struct LocalUser : IComponentData { }
 
     public struct LocalCharacter : IComponentData { }
-
-    [StructLayout(LayoutKind.Sequential)]
-    public struct ChatMessageEvent : IComponentData
-    {
-        public ChatMessageType MessageType;
-        public FixedString512Bytes MessageText;
-        public NetworkId ReceiverEntity;
-
-        // The event the game makes when the player sends chat.
-        internal static void Send(EntityManager entityManager, string text)
-        {
-            Entity entity = entityManager.CreateEntity();
-            entityManager.AddComponentData(entity, new NetworkEventType { EventId = NetworkEvents.EventId_ChatMessageEvent });
-            entityManager.AddComponentData(entity, new ChatMessageEvent { MessageType = ChatMessageType.System, MessageText = new FixedString512Bytes(text) });
-            entityManager.AddComponentData(entity, new SendNetworkEventTag());
-        }
-    }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct ChatMessageServerEvent : IComponentData

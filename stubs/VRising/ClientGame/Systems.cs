@@ -79,8 +79,14 @@ namespace ProjectM.UI
             entities.Dispose();
         }
 
-        // What the player types into the chat box and sends.
-        public void Say(string text) => ChatMessageEvent.Send(EntityManager, text);
+        // What the player types into the chat box and sends: a chat network event for the client to send.
+        public void Say(string text)
+        {
+            Entity entity = EntityManager.CreateEntity();
+            EntityManager.AddComponentData(entity, new NetworkEventType { EventId = NetworkEvents.EventId_ChatMessageEvent });
+            EntityManager.AddComponentData(entity, new ChatMessageEvent { MessageType = ChatMessageType.System, MessageText = new FixedString512Bytes(text) });
+            EntityManager.AddComponentData(entity, new SendNetworkEventTag());
+        }
     }
 
     public class UIDataSystem : SystemBase
