@@ -11,6 +11,7 @@ public enum RenderMode
     WorldSpace = 2,
 }
 
+[RequireComponent(typeof(RectTransform))]
 public sealed class Canvas : Behaviour
 {
     // IL2CPP's proxy of the delegate type: made from a managed Action, combined with + and -.

@@ -102,6 +102,15 @@ public class Object : Il2CppSystem.Object
     internal static List<Object> AllOf(System.Type type) => Live.Where(type.IsInstanceOfType).ToList();
 }
 
+// Adding a component adds the components it requires first (a RectTransform replaces the Transform).
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+public sealed class RequireComponent : Attribute
+{
+    public RequireComponent(System.Type type) { Type = type; }
+
+    public System.Type Type { get; }
+}
+
 // An asset made in code or shipped with the game (no game object).
 public class ScriptableObject : Object
 {
@@ -226,6 +235,8 @@ public sealed class GameObject : Object
             transform = rect;
             return rect;
         }
+        foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
+            if (Components.All(c => !required.Type.IsInstanceOfType(c))) AddComponent(required.Type);
         var component = Create(type);
         Attach(component);
         return component;

@@ -23,6 +23,7 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform)), RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
         private Material _material;
@@ -31,10 +32,9 @@ namespace UnityEngine.UI
 
         public bool raycastTarget { get; set; } = true;
 
-        public RectTransform rectTransform => gameObject.GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
+        public RectTransform rectTransform => gameObject.GetComponent<RectTransform>();
 
-        // Added beside the graphic, as Unity requires one.
-        public CanvasRenderer canvasRenderer => gameObject.GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
+        public CanvasRenderer canvasRenderer => gameObject.GetComponent<CanvasRenderer>();
 
         public virtual Material material
         {
@@ -141,10 +141,12 @@ namespace UnityEngine.UI
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
@@ -158,6 +160,7 @@ namespace UnityEngine.UI
         public int bottom { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new();
@@ -179,6 +182,7 @@ namespace UnityEngine.UI
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
     }
