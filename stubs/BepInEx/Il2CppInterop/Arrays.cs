@@ -11,6 +11,8 @@ public abstract class Il2CppArrayBase<T> : Il2CppObjectBase, IEnumerable<T>
 
     public int Length => Items.Length;
 
+    public int Count => Items.Length;
+
     public T this[int index]
     {
         get => Items[index];

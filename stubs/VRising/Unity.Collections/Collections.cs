@@ -1,4 +1,4 @@
-// Stand-in for Unity.Collections (Allocator, NativeArray, NativeParallelHashMap, fixed strings), the engine's native
+// Stand-in for Unity.Collections (Allocator, NativeArray, NativeList, NativeParallelHashMap, fixed strings), the engine's native
 // containers, which cannot be had here. The arrays and maps are kept as managed storage shared by every copy of the
 // struct, as the native ones share their memory.
 using System.Collections;
@@ -77,6 +77,76 @@ public struct NativeParallelHashMap<TKey, TValue> : IEnumerable<KeyValuePair<TKe
     public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => _items.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+}
+
+public struct NativeList<T> : IDisposable, IEnumerable<T> where T : struct
+{
+    private List<T> _items;
+
+    public NativeList(Allocator allocator) { _items = new List<T>(); }
+
+    public NativeList(int capacity, Allocator allocator) { _items = new List<T>(capacity); }
+
+    public bool IsCreated => _items != null;
+
+    public int Length => _items.Count;
+
+    public T this[int index]
+    {
+        get => _items[index];
+        set => _items[index] = value;
+    }
+
+    public void Add(T item) => _items.Add(item);
+
+    public void RemoveAt(int index) => _items.RemoveAt(index);
+
+    public void Clear() => _items.Clear();
+
+    public NativeArray<T> ToArray(Allocator allocator) => new(_items.ToArray(), allocator);
+
+    public void Dispose() => _items = null;
+
+    public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+}
+
+// UTF-8 text of at most 61 bytes, stored inline: a ushort length and the bytes.
+[StructLayout(LayoutKind.Sequential, Size = 64)]
+public unsafe struct FixedString64Bytes : IEquatable<FixedString64Bytes>
+{
+    private const int Capacity = 61;
+    private ushort _length;
+    private fixed byte _bytes[Capacity + 1];
+
+    public FixedString64Bytes(string text)
+    {
+        byte[] utf8 = Encoding.UTF8.GetBytes(text ?? string.Empty);
+        _length = (ushort)Math.Min(utf8.Length, Capacity);
+        for (int i = 0; i < _length; i++)
+            _bytes[i] = utf8[i];
+    }
+
+    public int Length => _length;
+
+    public bool IsEmpty => _length == 0;
+
+    public string Value => ToString();
+
+    public override string ToString()
+    {
+        fixed (byte* bytes = _bytes)
+            return Encoding.UTF8.GetString(bytes, _length);
+    }
+
+    public static implicit operator FixedString64Bytes(string text) => new(text);
+
+    public bool Equals(FixedString64Bytes other) => ToString() == other.ToString();
+
+    public override bool Equals(object obj) => obj is FixedString64Bytes other && Equals(other);
+
+    public override int GetHashCode() => ToString().GetHashCode();
 }
 
 // UTF-8 text of at most 125 bytes, stored inline: a ushort length and the bytes.

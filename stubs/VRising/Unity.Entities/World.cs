@@ -75,7 +75,7 @@ public class World : IDisposable
     }
 }
 
-public abstract class ComponentSystemBase
+public abstract class ComponentSystemBase : Il2CppSystem.Object
 {
     public World World { get; internal set; }
 
