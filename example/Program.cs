@@ -31,11 +31,16 @@ frames.Start();
 NetConnectionId admin = host.Do(() => host.Join("Admin", true, text => Console.WriteLine("[to Admin] " + text)));
 Entity character = host.Do(() => host.Bootstrap.CharacterOf(admin));
 var bites = new SemaphoreSlim(0);
-PlayerActions.Bitten += bitten =>
+string stage = null;
+host.Framed += () =>
 {
-    if (bitten != character) return;
-    Console.WriteLine("[Admin sees] the float dips: a fish bites!");
-    bites.Release();
+    string was = stage;
+    stage = PlayerActions.FishingStage(host.World, character);
+    if (stage == "bite" && was != "bite")
+    {
+        Console.WriteLine("[Admin sees] the float dips: a fish bites!");
+        bites.Release();
+    }
 };
 Console.WriteLine($"Players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) or: move X Z, cast X Z, hook, wait SECONDS, wait bite, quit.");
 
@@ -49,7 +54,9 @@ for (string line; (line = Console.ReadLine()?.Trim()) != null && line != "quit";
         case "move" when words.Length == 3: host.Do(() => PlayerActions.Move(host.World, character, At())); break;
         case "cast" when words.Length == 3:
             while (bites.Wait(0)) { }
-            host.Do(() => { PlayerActions.Aim(host.World, character, At()); PlayerActions.CastFishingPole(host.World, character); });
+            host.Do(() => PlayerActions.Aim(host.World, character, At()));
+            if (!host.Do(() => PlayerActions.CastFishingPole(host.World, character)))
+                Console.WriteLine("[Admin sees] no cast: no fishing pole in hand (.fish pole, .fish rod) or no fishing spot there.");
             break;
         case "hook": host.Do(() => PlayerActions.Hook(host.World, character)); break;
         case "wait" when words.Length == 2 && words[1] == "bite": bites.Wait(); break;

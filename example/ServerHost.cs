@@ -45,11 +45,15 @@ public sealed class ServerHost
         ServerWorld.RunUntilLoaded(World, FrameSeconds, 10000);
     }
 
+    // Runs after each frame, on the frame thread.
+    public event Action Framed;
+
     // One frame: what other threads asked for, then the MonoBehaviours, the systems and the clock.
     public void Frame()
     {
         while (_work.TryDequeue(out Action action)) action();
         ServerWorld.Frame(World, FrameSeconds);
+        Framed?.Invoke();
     }
 
     // Frames in real time until stopped.
