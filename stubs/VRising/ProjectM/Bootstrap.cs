@@ -323,7 +323,7 @@ namespace ProjectM
             world.GetOrCreateSystemManaged<BuffSystem_Spawn_Server>();
             world.GetOrCreateSystemManaged<BuffSystem_Lifetime_Server>();
             world.GetOrCreateSystemManaged<UpdatePrisonSystem>();
-            world.GetOrCreateSystemManaged<StatChangeSystem>();
+            world.GetOrCreateSystemManaged<Gameplay.Systems.StatChangeSystem>();
             return world;
         }
 

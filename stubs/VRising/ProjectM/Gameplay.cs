@@ -422,6 +422,32 @@ namespace ProjectM
         private static float Between(float min, float max) => min + (float)Fishing.Random.NextDouble() * (max - min);
     }
 
+    public class DayNightCycleSystem : SystemBase
+    {
+        public const float DayDurationInSeconds = 1200f;
+        public const int BloodMoonFrequency = 7;
+
+        // The clock moves with the world's time; the last third of a day is night; a passed Blood Moon day moves on.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnUpdate()
+        {
+            var builder = new EntityQueryBuilder(Allocator.Temp).AddAll(ComponentType.ReadWrite<DayNightCycle>()).WithOptions(EntityQueryOptions.IncludeSystems);
+            foreach (Entity holder in EntityManager.CreateEntityQuery(ref builder).ToEntityArray(Allocator.Temp))
+            {
+                DayNightCycle clock = EntityManager.GetComponentData<DayNightCycle>(holder);
+                clock.TimeSinceStart += World.Time.DeltaTime;
+                double dayPart = clock.TimeSinceStart % clock.DayDurationInSeconds / clock.DayDurationInSeconds;
+                clock.TimeOfDay = dayPart >= 2.0 / 3 ? TimeOfDay.Night : TimeOfDay.Day;
+                if (clock.TotalDays() > clock.NextBloodMoonDay)
+                    clock.NextBloodMoonDay += clock.BloodMoonFrequency;
+                EntityManager.SetComponentData(holder, clock);
+            }
+        }
+    }
+}
+
+namespace ProjectM.Gameplay.Systems
+{
     public class StatChangeSystem : SystemBase
     {
         public EntityQuery _Query;
@@ -443,29 +469,6 @@ namespace ProjectM
                     EntityManager.SetComponentData(evt.Entity, health);
                 }
                 EntityManager.DestroyEntity(change);
-            }
-        }
-    }
-
-    public class DayNightCycleSystem : SystemBase
-    {
-        public const float DayDurationInSeconds = 1200f;
-        public const int BloodMoonFrequency = 7;
-
-        // The clock moves with the world's time; the last third of a day is night; a passed Blood Moon day moves on.
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void OnUpdate()
-        {
-            var builder = new EntityQueryBuilder(Allocator.Temp).AddAll(ComponentType.ReadWrite<DayNightCycle>()).WithOptions(EntityQueryOptions.IncludeSystems);
-            foreach (Entity holder in EntityManager.CreateEntityQuery(ref builder).ToEntityArray(Allocator.Temp))
-            {
-                DayNightCycle clock = EntityManager.GetComponentData<DayNightCycle>(holder);
-                clock.TimeSinceStart += World.Time.DeltaTime;
-                double dayPart = clock.TimeSinceStart % clock.DayDurationInSeconds / clock.DayDurationInSeconds;
-                clock.TimeOfDay = dayPart >= 2.0 / 3 ? TimeOfDay.Night : TimeOfDay.Day;
-                if (clock.TotalDays() > clock.NextBloodMoonDay)
-                    clock.NextBloodMoonDay += clock.BloodMoonFrequency;
-                EntityManager.SetComponentData(holder, clock);
             }
         }
     }
