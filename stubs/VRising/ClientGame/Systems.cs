@@ -93,6 +93,21 @@ namespace ProjectM.UI
     {
         public BottomBar _BottomBar_Keyboard;
         public BottomBar _BottomBar_Gamepad;
+
+        // The HUD shows the action bar of the device used last: a pad button shows the pad's, a key or click the keyboard's.
+        public override void OnUpdate()
+        {
+            if (_BottomBar_Keyboard == null || _BottomBar_Gamepad == null) return;
+            Gamepad pad = Gamepad.current;
+            bool padUsed = pad != null && new[] { pad.buttonSouth, pad.buttonEast, pad.buttonWest, pad.buttonNorth, pad.leftShoulder,
+                pad.rightShoulder, pad.leftTrigger, pad.rightTrigger, pad.leftStickButton, pad.rightStickButton, pad.startButton,
+                pad.selectButton, pad.dpad.up, pad.dpad.down, pad.dpad.left, pad.dpad.right }.Any(b => b.wasPressedThisFrame);
+            bool keysUsed = Keyboard.current?.anyKey.wasPressedThisFrame == true || Mouse.current?.leftButton.wasPressedThisFrame == true
+                || Mouse.current?.rightButton.wasPressedThisFrame == true;
+            if (!padUsed && !keysUsed) return;
+            _BottomBar_Gamepad.gameObject.SetActive(padUsed);
+            _BottomBar_Keyboard.gameObject.SetActive(!padUsed);
+        }
     }
 
     public class FullscreenMenuMapper : SystemBase
@@ -100,12 +115,34 @@ namespace ProjectM.UI
         public FullscreenMenu _Menu;
         public int _SelectedOuterTab;
 
-        // The shoulder buttons step between the outer tabs while the menu is open.
+        // M opens the menu on the map and closes it again, Escape closes it; the shoulder buttons step between its tabs.
         public override void OnUpdate()
         {
-            if (_Menu == null || !_Menu.gameObject.activeInHierarchy || Gamepad.current == null) return;
+            if (_Menu == null) return;
+            if (UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.M))
+            {
+                if (_Menu.gameObject.activeSelf) Close();
+                else Open(Array.IndexOf(ClientHud.TabNames, "Map"));
+            }
+            else if (UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Escape) && _Menu.gameObject.activeSelf) Close();
+            if (!_Menu.gameObject.activeInHierarchy || Gamepad.current == null) return;
             if (Gamepad.current.leftShoulder.wasPressedThisFrame) GamepadTabOuterNavigationOffset(-1);
             if (Gamepad.current.rightShoulder.wasPressedThisFrame) GamepadTabOuterNavigationOffset(1);
+        }
+
+        public void Open(int tab)
+        {
+            _Menu.gameObject.SetActive(true);
+            ShowTab(tab);
+        }
+
+        public void Close() => _Menu.gameObject.SetActive(false);
+
+        // What a click on one of the game's tabs does.
+        public void ShowTab(int tab)
+        {
+            _SelectedOuterTab = tab;
+            _Menu.Show(tab);
         }
 
         // Steps the chosen tab by offset (kept within the row) and shows its view.
@@ -113,9 +150,8 @@ namespace ProjectM.UI
         public void GamepadTabOuterNavigationOffset(int offset)
         {
             if (_Menu == null || _Menu.Tabs.Count == 0) return;
-            _SelectedOuterTab = Math.Clamp(_SelectedOuterTab + offset, 0, _Menu.Tabs.Count - 1);
-            _Menu.Show(_SelectedOuterTab);
-            _Menu.Tabs[_SelectedOuterTab].Tab.GetComponent<SimpleStunButton>()?.onClick.Invoke();
+            int to = Math.Clamp(_SelectedOuterTab + offset, 0, _Menu.Tabs.Count - 1);
+            _Menu.Tabs[to].Tab.GetComponent<SimpleStunButton>()?.onClick.Invoke();
         }
     }
 
@@ -126,6 +162,20 @@ namespace ProjectM.UI
         // World x/z to the map's anchored position; set once the map has been drawn.
         public float4x4 _WorldToAnchoredSpace;
         public bool HasSetProjectionMatrix;
+
+        // The world's width (x and z, centred on 0) that the map's content shows.
+        public const float WorldWidth = 4096f;
+
+        public override void OnUpdate()
+        {
+            if (_MapMenu == null || HasSetProjectionMatrix || !_MapMenu.gameObject.activeInHierarchy) return;
+            var content = _MapMenu.PlayerMarker.rectTransform.parent as UnityEngine.RectTransform;
+            float scale = content.rect.width / WorldWidth;
+            _WorldToAnchoredSpace = float4x4.identity;
+            _WorldToAnchoredSpace.c0 = new float4(scale, 0, 0, 0);
+            _WorldToAnchoredSpace.c1 = new float4(0, scale, 0, 0);
+            HasSetProjectionMatrix = true;
+        }
     }
 
     public static class MapUtils
@@ -144,6 +194,9 @@ namespace ProjectM.UI
     public class PrisonSubMenuMapper : SystemBase
     {
         public PrisonSubMenu _Menu;
+
+        // What interacting with a prison cell does: the window's active part opens, and closes again.
+        public void Show(bool open) => _Menu.transform.Find("Parent - Active").gameObject.SetActive(open);
     }
 }
 
@@ -158,9 +211,13 @@ namespace ProjectM.Network
             public Entity Entity;
         }
 
+        // The entities the last packets asked to spawn (the chat-only connection carries none).
+        public NativeList<EntityToSpawn> _EntitiesToSpawn = new(Allocator.Persistent);
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnUpdate()
         {
+            _EntitiesToSpawn.Clear();
             while (ClientConnection.TryReceive(out string line))
                 ChatMessageServerEvent.Receive(EntityManager, line);
         }

@@ -132,7 +132,7 @@ namespace UnityEngine
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
 
         // An 8-bit RGBA PNG of the texture (PNG rows run top down, the texture's bottom up).
-        public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex)
+        public static byte[] EncodeToPNG(Texture2D tex)
         {
             int w = tex.width, h = tex.height;
             var raw = new MemoryStream();
@@ -158,7 +158,7 @@ namespace UnityEngine
             Chunk(png, "IHDR", header);
             Chunk(png, "IDAT", packed.ToArray());
             Chunk(png, "IEND", Array.Empty<byte>());
-            return new Il2CppStructArray<byte>(png.ToArray());
+            return png.ToArray();
         }
 
         // Reads a PNG (8-bit greyscale, RGB or RGBA, with or without alpha, not interlaced) into the texture; false if it cannot.

@@ -1,0 +1,50 @@
+// Stand-in for the V Rising client's start (game code that cannot be had here): the client world with its systems
+// in the game's order, the game's UI, joining a server and the frames. A host calls Create, then Join, then Frame.
+using ProjectM.Network;
+using ProjectM.UI;
+using Stunlock.Network;
+using Unity.Entities;
+using UnityEngine;
+
+namespace ProjectM
+{
+    public static class ClientWorld
+    {
+        // The client world as the game makes it, with its UI built.
+        public static World Create(string name = "Client_0")
+        {
+            var world = new World(name);
+            world.GetOrCreateSystemManaged<ReceivePacketSystem>();
+            world.GetOrCreateSystemManaged<PrefabCollectionSystem>();
+            world.GetOrCreateSystemManaged<GameDataSystem>();
+            world.GetOrCreateSystemManaged<SetupServerSettings>();
+            world.GetOrCreateSystemManaged<InputActionSystem>();
+            world.GetOrCreateSystemManaged<ClientChatSystem>();
+            world.GetOrCreateSystemManaged<UIDataSystem>();
+            world.GetOrCreateSystemManaged<FullscreenMenuMapper>();
+            world.GetOrCreateSystemManaged<MapMenuMapper>();
+            world.GetOrCreateSystemManaged<PrisonSubMenuMapper>();
+            world.GetOrCreateSystemManaged<SendNetworkEventSystem>();
+            ClientHud.Build(world);
+            return world;
+        }
+
+        // Joins the server (as the main menu does) and makes the local user and character it hands the client.
+        public static void Join(World world, string host, ushort port)
+        {
+            ConnectAddress address = ConnectAddress.CreateSteamIPv4(host, port);
+            MainMenuNewView menu = Resources.FindObjectsOfTypeAll<MainMenuNewView>().First();
+            menu.JoinGame(address, address);
+            menu.gameObject.SetActive(false);
+            EntityManager entities = world.EntityManager;
+            Entity user = entities.CreateEntity();
+            entities.AddComponentData(user, new LocalUser());
+            entities.AddComponentData(user, new NetworkId { Normal = 1 });
+            Entity character = entities.CreateEntity();
+            entities.AddComponentData(character, new LocalCharacter());
+        }
+
+        // One frame: the scripts' updates, the world's systems, the late updates and the drawing.
+        public static void Frame(World world, float deltaTime) => FrameLoop.Step(deltaTime, world.Update);
+    }
+}
