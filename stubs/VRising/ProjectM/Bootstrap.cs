@@ -165,8 +165,8 @@ namespace ProjectM
 
             Entity user = em.CreateEntity();
             em.AddComponentData(user, NetworkIds.Next());
-            em.AddComponentData(user, new ProgressionMapper { ProgressionEntity = progression });
-            em.AddBuffer<UserMapZoneElement>(user).Add(new UserMapZoneElement { UserZoneEntity = zone });
+            em.AddComponentData(user, new ProgressionMapper { ProgressionEntity = new NetworkedEntity { _Entity = progression } });
+            em.AddBuffer<UserMapZoneElement>(user).Add(new UserMapZoneElement { UserZoneEntity = new NetworkedEntity { _Entity = zone } });
 
             Entity character = em.CreateEntity();
             em.AddComponentData(character, new PlayerCharacter { UserEntity = user, Name = new FixedString64Bytes(name) });

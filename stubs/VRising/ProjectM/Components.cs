@@ -189,8 +189,8 @@ namespace ProjectM
 
     public struct Refinementstation : IComponentData
     {
-        public Entity InputInventoryEntity;
-        public Entity OutputInventoryEntity;
+        public NetworkedEntity InputInventoryEntity;
+        public NetworkedEntity OutputInventoryEntity;
         public PrefabGUID CurrentRecipeGuid;
     }
 
@@ -228,7 +228,7 @@ namespace ProjectM
 
     public struct ProgressionMapper : IComponentData
     {
-        public Entity ProgressionEntity;
+        public NetworkedEntity ProgressionEntity;
     }
 
     public struct PrisonCell : IComponentData
@@ -309,7 +309,7 @@ namespace ProjectM
         public Entity Entity;
         public PrefabGUID DropItemPrefab;
         public int Quantity;
-        public float Weight;
+        public int Weight;
         public DropItemType Type;
     }
 
@@ -405,7 +405,7 @@ namespace ProjectM
 
     public struct UserMapZoneElement : IBufferElementData
     {
-        public Entity UserZoneEntity;
+        public NetworkedEntity UserZoneEntity;
     }
 
     public struct UserMapZonePackedRevealElement : IBufferElementData

@@ -7,17 +7,8 @@ using Stunlock.Core;
 using Unity.Collections;
 using Unity.Entities;
 
-namespace ProjectM.Scripting
+namespace ProjectM
 {
-    public class ServerScriptMapper : SystemBase
-    {
-        private ServerGameManager _gameManager;
-
-        public override void OnCreate() => _gameManager = new ServerGameManager(World);
-
-        public ServerGameManager GetServerGameManager() => _gameManager;
-    }
-
     public enum AddItemResult
     {
         Success_Complete,
@@ -33,6 +24,18 @@ namespace ProjectM.Scripting
         public AddItemResult Result;
         public int Slot;
         public int RemainingAmount;
+    }
+}
+
+namespace ProjectM.Scripting
+{
+    public class ServerScriptMapper : SystemBase
+    {
+        private ServerGameManager _gameManager;
+
+        public override void OnCreate() => _gameManager = new ServerGameManager(World);
+
+        public ServerGameManager GetServerGameManager() => _gameManager;
     }
 
     public class ServerGameManager
@@ -197,7 +200,7 @@ namespace ProjectM
         {
             if (!EntityManager.HasComponent<ProgressionMapper>(from.User))
                 return;
-            Entity progression = EntityManager.GetComponentData<ProgressionMapper>(from.User).ProgressionEntity;
+            Entity progression = EntityManager.GetComponentData<ProgressionMapper>(from.User).ProgressionEntity.GetEntityOnServer();
             var prefabs = World.GetExistingSystemManaged<PrefabCollectionSystem>();
             foreach (KeyValuePair<PrefabGUID, Entity> prefab in prefabs._PrefabGuidToEntityMap)
             {
