@@ -114,7 +114,7 @@ namespace DeepRising.Client
         {
             if (ItemsByName.TryGetValue(item, out guid)) { return true; }
             if (!_world.GetExistingSystemManaged<PrefabCollectionSystem>()
-                ._PrefabLookupMap.TryGetPrefabGuidWithName(item, out guid))
+                ._PrefabLookupMap.TryGetPrefabGuidWithName(item, ref guid, false))
             {
                 return false;
             }

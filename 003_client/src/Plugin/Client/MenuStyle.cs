@@ -6,6 +6,7 @@ using ProjectM.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
 
 namespace DeepRising.Client;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ProjectM;
 using ProjectM.Network;
 using Stunlock.Core;
 using Unity.Collections;

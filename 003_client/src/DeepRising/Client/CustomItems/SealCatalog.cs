@@ -160,7 +160,7 @@ internal static class SealCatalog
             case BrewFamily.Blood:
                 return new[]
                 {
-                    new BrewStat(global::ProjectM.UnitStatType.ReducedBloodDrain, Values.SealBloodDrainReduction, BrewStatUnit.Percent),
+                    new BrewStat(global::ProjectM.UnitStatType.BloodDrainReductionFactor, Values.SealBloodDrainReduction, BrewStatUnit.Percent),
                 };
             case BrewFamily.Shadow:
                 return new[]
@@ -173,8 +173,8 @@ internal static class SealCatalog
             default:
                 return new[]
                 {
-                    new BrewStat(global::ProjectM.UnitStatType.BonusPhysicalPower, Values.SealPowerBonus, BrewStatUnit.Percent),
-                    new BrewStat(global::ProjectM.UnitStatType.BonusSpellPower, Values.SealPowerBonus, BrewStatUnit.Percent),
+                    new BrewStat(global::ProjectM.UnitStatType.PhysicalPower, Values.SealPowerBonus, BrewStatUnit.Percent),
+                    new BrewStat(global::ProjectM.UnitStatType.SpellPower, Values.SealPowerBonus, BrewStatUnit.Percent),
                 };
         }
     }
