@@ -57,8 +57,13 @@ namespace ProjectM
             return true;
         }
 
-        public AssetConversionState GetConversionState(PrefabGUID guid) =>
-            _ConversionStateLookup.TryGetValue(guid, out AssetConversionState state) ? state : AssetConversionState.NotConverted;
+        // The recorded state; an asset partially modified and in use counts as converted once its prefab entity is there.
+        public AssetConversionState GetConversionState(PrefabGUID guid)
+        {
+            if (!_ConversionStateLookup.TryGetValue(guid, out AssetConversionState state))
+                return AssetConversionState.NotConverted;
+            return state == AssetConversionState.PARTIALLY_MODIFIED_USED && _GuidToEntity.ContainsKey(guid) ? AssetConversionState.Converted : state;
+        }
     }
 
     public class PrefabCollectionSystem : SystemBase
