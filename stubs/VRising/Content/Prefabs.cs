@@ -139,7 +139,7 @@ public static class Content
     public static readonly (string Recipe, string Station, (string Item, int Amount)[] Inputs, (string Item, int Amount)[] Outputs)[] Recipes =
     {
         ("Recipe_Ingredient_Fish_T01_FatGoby_Fishoil", "TM_RefinementStation_BloodPress_Small",
-            new[] { ("Item_Ingredient_Fish_FatGoby_T01", 1) }, new[] { ("Item_Ingredient_Fishoil", 6) }),
+            new[] { ("Item_Ingredient_Fish_FatGoby_T01", 1) }, new[] { ("Item_Ingredient_Fishoil", 6), ("Item_Ingredient_FishBone", 2) }),
         ("Recipe_Misc_FeedPrisoner_Fish_FatGoby", "TM_SpecialStation_PrisonCell",
             new[] { ("Item_Ingredient_Fish_FatGoby_T01", 1) }, new[] { ("FakeItem_FeedPrisoner_FatGoby", 1) }),
         ("Recipe_Consumable_HealingPotion_T01", "TM_CraftingStation_AlchemyLab_Small",
@@ -162,5 +162,35 @@ public static class Content
             ("Item_Ingredient_Fish_GoldenRiverBass_T03", 1, 70, false),
             ("Item_Ingredient_Fish_Corrupted_T03", 1, 30, false),
         }),
+    };
+
+    // Where the regions lie: each a polygon of x/z corners.
+    public static readonly (string Region, (float X, float Z)[] Outline)[] Regions =
+    {
+        ("FarbaneWoods", new (float, float)[] { (-2000, -1000), (-1000, -1000), (-1000, 1000), (-2000, 1000) }),
+        ("DunleyFarmlands", new (float, float)[] { (-1000, -1000), (0, -1000), (0, 1000), (-1000, 1000) }),
+        ("SilverlightHills", new (float, float)[] { (0, -1000), (1000, -1000), (1000, 1000), (0, 1000) }),
+        ("Gloomrot_South", new (float, float)[] { (1000, -1000), (2000, -1000), (2000, 0), (1000, 0) }),
+        ("Gloomrot_North", new (float, float)[] { (1000, 0), (2000, 0), (2000, 1000), (1000, 1000) }),
+    };
+
+    // The game's own fishing spots (Char_Fish_General). Spots less than 25 m apart are one water; a water of
+    // 13 spots or more is deep.
+    public static readonly (float X, float Y, float Z)[] FishingSpots =
+    {
+        // FarbaneWoods: a lake and a pond.
+        (-1600, 0, 0), (-1585, 0, 10), (-1570, 0, 0), (-1585, 0, -12), (-1615, 0, -10),
+        (-1200, 0, -500), (-1188, 0, -490), (-1212, 0, -488),
+        // DunleyFarmlands: a stretch of river.
+        (-640, 0, 200), (-625, 0, 200), (-610, 0, 200), (-595, 0, 200), (-580, 0, 200), (-565, 0, 200),
+        // SilverlightHills: a large lake, deep (and so silver) water, and a pool.
+        (640, 0, -200), (636, 0, -183), (625, 0, -169), (609, 0, -161), (591, 0, -161), (575, 0, -169), (564, 0, -183),
+        (560, 0, -200), (564, 0, -217), (575, 0, -231), (591, 0, -239), (609, 0, -239), (625, 0, -231), (636, 0, -217),
+        (300, 0, 500), (312, 0, 510), (290, 0, 512),
+        // Gloomrot_South: a long flooded trench, deep water.
+        (1400, 0, -500), (1415, 0, -500), (1430, 0, -500), (1445, 0, -500), (1460, 0, -500), (1475, 0, -500), (1490, 0, -500),
+        (1505, 0, -500), (1520, 0, -500), (1535, 0, -500), (1550, 0, -500), (1565, 0, -500), (1580, 0, -500), (1595, 0, -500),
+        // Gloomrot_North: a pool.
+        (1500, 0, 500), (1512, 0, 508), (1490, 0, 512),
     };
 }
