@@ -28,6 +28,7 @@ namespace ProjectM
         internal void Initialize(PrefabCollectionSystem prefabs)
         {
             var items = new List<PrefabGUID>();
+            ItemIcons icons = new(prefabs._PrefabGuidToEntityMap.Count());
             foreach (KeyValuePair<PrefabGUID, Entity> entry in prefabs._PrefabGuidToEntityMap)
             {
                 prefabs._PrefabLookupMap.TryGetName(entry.Key, out string name);
@@ -39,6 +40,7 @@ namespace ProjectM
                     Localization.LocalizedStrings[key] = DisplayName(name);
                     ManagedDataRegistry.Register(entry.Key, new ManagedItemData
                     {
+                        Icon = icons.Next(entry.Key, name),
                         Name = new LocalizationKey(key),
                         Description = new UI.LocalizedStringBuilderBase { Key = new LocalizationKey(new AssetGuid(entry.Key.GuidHash, 2, 0, 0)) },
                     });
@@ -58,6 +60,7 @@ namespace ProjectM
                 }
             }
 
+            icons.Apply();
             Entity holder = EntityManager.CreateEntity(ComponentType.ReadWrite<SystemInstance>());
             EntityManager.AddComponentData(holder, ItemTable.Create(items));
         }
@@ -65,6 +68,42 @@ namespace ProjectM
         // "Item_Ingredient_Fish_FatGoby_T01" -> "Fish FatGoby".
         private static string DisplayName(string prefabName) =>
             string.Join(' ', prefabName.Split('_').Skip(1).Where(part => !(part.Length <= 3 && part.StartsWith('T') && part.Skip(1).All(char.IsDigit))).Skip(1));
+    }
+
+    // The items' icons: one cell each of an atlas texture, coloured by the item's GUID.
+    internal sealed class ItemIcons
+    {
+        private const int Cell = 8;
+        private readonly UnityEngine.Texture2D _atlas;
+        private readonly UnityEngine.Color32[] _pixels;
+        private readonly int _columns;
+        private int _used;
+
+        public ItemIcons(int count)
+        {
+            _columns = (int)Math.Ceiling(Math.Sqrt(Math.Max(count, 1)));
+            _atlas = new UnityEngine.Texture2D(_columns * Cell, _columns * Cell, UnityEngine.TextureFormat.RGBA32, false) { name = "ItemIconAtlas" };
+            _pixels = new UnityEngine.Color32[_columns * Cell * _columns * Cell];
+        }
+
+        public UnityEngine.Sprite Next(PrefabGUID item, string name)
+        {
+            int x = _used % _columns * Cell, y = _used / _columns * Cell;
+            _used++;
+            var colour = new UnityEngine.Color32((byte)item.GuidHash, (byte)(item.GuidHash >> 8), (byte)(item.GuidHash >> 16), 255);
+            for (int row = 0; row < Cell; row++)
+                Array.Fill(_pixels, colour, (y + row) * _columns * Cell + x, Cell);
+            UnityEngine.Sprite sprite = UnityEngine.Sprite.Create(_atlas, new UnityEngine.Rect(x, y, Cell, Cell), new UnityEngine.Vector2(0.5f, 0.5f));
+            sprite.name = "Icon_" + name;
+            return sprite;
+        }
+
+        // Puts the cells' colours on the texture, once every icon is made.
+        public void Apply()
+        {
+            _atlas.SetPixels32(_pixels);
+            _atlas.Apply();
+        }
     }
 
     // The game's native item table (what ItemKeyLookup points at).

@@ -14,6 +14,7 @@ public sealed unsafe class EntityManager
         public byte* Data;
         public int Length;
         public int Capacity;
+        public object Managed;
 
         public void Free()
         {
@@ -87,7 +88,10 @@ public sealed unsafe class EntityManager
             return false;
         TypeManager.Info info = type.Info;
         var slot = new Slot();
-        if (info.IsBuffer)
+        if (info.IsManaged)
+        {
+        }
+        else if (info.IsBuffer)
         {
             slot.Capacity = 8;
             slot.Data = (byte*)NativeMemory.AllocZeroed((nuint)(slot.Capacity * info.Size));
@@ -144,6 +148,19 @@ public sealed unsafe class EntityManager
         return GetBuffer<T>(entity);
     }
 
+    // Managed components (classes) hold an object instead of memory.
+    public T GetComponentObject<T>(Entity entity) => (T)SlotOf(entity, ComponentType.ReadWrite<T>().TypeIndex).Managed;
+
+    public void SetComponentObject(Entity entity, ComponentType componentType, object componentObject) =>
+        SlotOf(entity, componentType.TypeIndex).Managed = componentObject;
+
+    public void AddComponentObject(Entity entity, object componentObject)
+    {
+        var type = new ComponentType(TypeManager.Of(componentObject.GetType()));
+        AddComponent(entity, type);
+        SetComponentObject(entity, type, componentObject);
+    }
+
     public NativeArray<ComponentType> GetComponentTypes(Entity entity, Allocator allocator = Allocator.Temp) =>
         new(RecordOf(entity).Components.Keys.Select(index => new ComponentType(TypeManager.Of(index))).ToArray(), allocator);
 
@@ -166,6 +183,7 @@ public sealed unsafe class EntityManager
                 Resize(slot, info, component.Value.Length);
             long bytes = info.IsBuffer ? (long)component.Value.Length * info.Size : info.Size;
             Buffer.MemoryCopy(component.Value.Data, slot.Data, bytes, bytes);
+            slot.Managed = component.Value.Managed;
         }
         return copy;
     }

@@ -15,6 +15,8 @@ public class World : IDisposable
 {
     public static readonly List<World> s_AllWorlds = new();
 
+    public static IReadOnlyList<World> All => s_AllWorlds;
+
     private static ulong _nextSequenceNumber = 1;
 
     private readonly List<ComponentSystemBase> _systems = new();
