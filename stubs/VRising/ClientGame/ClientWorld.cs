@@ -18,6 +18,7 @@ namespace ProjectM
             world.GetOrCreateSystemManaged<PrefabCollectionSystem>();
             world.GetOrCreateSystemManaged<GameDataSystem>();
             world.GetOrCreateSystemManaged<SetupServerSettings>();
+            world.GetOrCreateSystemManaged<BuffBarDataSystem>();
             world.GetOrCreateSystemManaged<InputActionSystem>();
             world.GetOrCreateSystemManaged<ClientChatSystem>();
             world.GetOrCreateSystemManaged<UIDataSystem>();
