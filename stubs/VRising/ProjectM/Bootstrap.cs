@@ -256,10 +256,10 @@ namespace ProjectM
                 BloodMoonFrequency = DayNightCycleSystem.BloodMoonFrequency,
                 NextBloodMoonDay = DayNightCycleSystem.BloodMoonFrequency,
             });
-            Entity settings = em.CreateEntity(ComponentType.ReadWrite<SystemInstance>());
+            Entity settings = em.CreateEntity();
             em.AddComponentData(settings, new SyncedServerDebugSettings());
 
-            foreach ((string region, (float X, float Z)[] outline) in Layout<(string, (float, float)[])>("Regions"))
+            foreach ((string region, (float X, float Z)[] outline) in GameContent.Content.Regions)
             {
                 Entity polygon = em.CreateEntity();
                 em.AddComponentData(polygon, new WorldRegionPolygon { WorldRegion = Enum.Parse<WorldRegionType>(region) });
@@ -273,7 +273,7 @@ namespace ProjectM
             if (prefabs._PrefabLookupMap.TryGetPrefabGuidWithName(Fishing.SpotPrefabName, ref spotGuid)
                 && prefabs._PrefabGuidToEntityMap.TryGetValue(spotGuid, out Entity spotPrefab))
             {
-                foreach ((float x, float y, float z) in Layout<(float, float, float)>("FishingSpots"))
+                foreach ((float x, float y, float z) in GameContent.Content.FishingSpots)
                 {
                     Entity spot = em.Instantiate(spotPrefab);
                     em.AddComponentData(spot, NetworkIds.Next());
@@ -281,10 +281,6 @@ namespace ProjectM
                 }
             }
         }
-
-        // A table of the world's layout in the game content (none until the content has it).
-        private static T[] Layout<T>(string table) =>
-            typeof(GameContent.Content).GetField(table)?.GetValue(null) as T[] ?? Array.Empty<T>();
 
         public static void Place(EntityManager em, Entity e, float3 position)
         {
@@ -315,6 +311,7 @@ namespace ProjectM
             world.GetOrCreateSystemManaged<ServerBootstrapSystem>();
             world.GetOrCreateSystemManaged<LoadPersistenceSystemV2>();
             world.GetOrCreateSystemManaged<SpawnTeamSystem_OnPersistenceLoad>();
+            world.GetOrCreateSystemManaged<NetworkIdSystem_Server>();
             world.GetOrCreateSystemManaged<DayNightCycleSystem>();
             world.GetOrCreateSystemManaged<WorldRegionSystem>();
             world.GetOrCreateSystemManaged<ChatMessageSystem>();
@@ -372,6 +369,33 @@ namespace ProjectM
             em.SetComponentData(ability, new EntityOwner { Owner = character });
             Entity started = em.CreateEntity();
             em.AddComponentData(started, new AbilityCastStartedEvent { Ability = ability, Character = character });
+        }
+
+        public const float AttackReach = 10f;
+
+        // A blow at the unit nearest the character (not a player, not a fishing spot): it loses that much health, and dies at 0.
+        public static bool Attack(World world, Entity character, float damage)
+        {
+            EntityManager em = world.EntityManager;
+            float3 aim = em.GetComponentData<Translation>(character).Value;
+            Entity target = Entity.Null;
+            float best = AttackReach;
+            foreach (Entity unit in em.CreateEntityQuery(ComponentType.ReadOnly<Health>(), ComponentType.ReadOnly<Translation>()).ToEntityArray(Allocator.Temp))
+            {
+                if (em.HasComponent<PlayerCharacter>(unit) || em.HasComponent<UnitRespawnTime>(unit))
+                    continue;
+                float distance = math.distance(em.GetComponentData<Translation>(unit).Value.xz, aim.xz);
+                if (distance <= best)
+                {
+                    best = distance;
+                    target = unit;
+                }
+            }
+            if (target == Entity.Null)
+                return false;
+            Entity change = em.CreateEntity();
+            em.AddComponentData(change, new StatChangeEvent { Entity = target, Reason = StatChangeReason.DealDamage, StatType = StatType.Health, Change = -damage, OriginalChange = -damage });
+            return true;
         }
 
         // Whether the character's cast is waiting, has a bite, or is reeling in; null without a cast.

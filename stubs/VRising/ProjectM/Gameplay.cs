@@ -422,6 +422,18 @@ namespace ProjectM
         private static float Between(float min, float max) => min + (float)Fishing.Random.NextDouble() * (max - min);
     }
 
+    // Networked entities made this frame (instances of a prefab with a NetworkId of 0) get a network id of their own.
+    public class NetworkIdSystem_Server : SystemBase
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnUpdate()
+        {
+            foreach (Entity e in EntityManager.CreateEntityQuery(ComponentType.ReadWrite<NetworkId>()).ToEntityArray(Allocator.Temp))
+                if (EntityManager.GetComponentData<NetworkId>(e).Normal == 0)
+                    EntityManager.SetComponentData(e, NetworkIds.Next());
+        }
+    }
+
     public class DayNightCycleSystem : SystemBase
     {
         public const float DayDurationInSeconds = 1200f;
@@ -467,6 +479,9 @@ namespace ProjectM.Gameplay.Systems
                     health.Value = Math.Clamp(health.Value + evt.Change, 0f, health.MaxHealth._Value);
                     health.IsDead = health.Value <= 0f;
                     EntityManager.SetComponentData(evt.Entity, health);
+                    // A unit that dies is gone; a player's character stays, dead.
+                    if (health.IsDead && !EntityManager.HasComponent<PlayerCharacter>(evt.Entity))
+                        DestroyUtility.Destroy(EntityManager, evt.Entity, DestroyDebugReason.Death);
                 }
                 EntityManager.DestroyEntity(change);
             }

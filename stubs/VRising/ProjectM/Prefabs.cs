@@ -179,8 +179,11 @@ namespace ProjectM
                     em.AddComponentData(e, new UnitLevel { Level = new ModifiableInt { _Value = 10 } });
                     AddPosition(em, e);
                     em.AddBuffer<BuffBuffer>(e);
+                    em.AddComponentData(e, new NetworkId());
                     if (name == "Char_Fish_General")
                         em.AddComponentData(e, new UnitRespawnTime { RespawnTime = 60 });
+                    else
+                        em.AddComponentData(e, new BloodConsumeSource { UnitBloodType = new PrefabGUID(1), BloodQuality = 10 + (uint)guid.GuidHash % 90 });
                     WriteSnapshot(em, e, guid);
                     break;
                 case PrefabKind.Buff:
