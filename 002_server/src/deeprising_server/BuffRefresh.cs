@@ -8,6 +8,7 @@ using Unity.Entities;
 using Il2CppInterop.Runtime;
 using Unity.Collections;
 using BepInEx.Logging;
+using DeepRising.CustomItems;
 
 namespace DeepRising.Server;
 

@@ -158,7 +158,7 @@ internal static class SealCatalog
             case BrewFamily.Hunt:
                 return new[] { new BrewStat(UnitStatType.ResourceYield, v.SealYieldBonus, BrewStatUnit.Percent) };
             case BrewFamily.Blood:
-                return new[] { new BrewStat(UnitStatType.ReducedBloodDrain, v.SealBloodDrainReduction, BrewStatUnit.Percent) };
+                return new[] { new BrewStat(UnitStatType.BloodDrainReductionFactor, v.SealBloodDrainReduction, BrewStatUnit.Percent) };
             case BrewFamily.Shadow:
                 return new[]
                 {
@@ -170,8 +170,8 @@ internal static class SealCatalog
             default:
                 return new[]
                 {
-                    new BrewStat(UnitStatType.BonusPhysicalPower, v.SealPowerBonus, BrewStatUnit.Percent),
-                    new BrewStat(UnitStatType.BonusSpellPower, v.SealPowerBonus, BrewStatUnit.Percent)
+                    new BrewStat(UnitStatType.PhysicalPower, v.SealPowerBonus, BrewStatUnit.Percent),
+                    new BrewStat(UnitStatType.SpellPower, v.SealPowerBonus, BrewStatUnit.Percent)
                 };
         }
     }
