@@ -148,6 +148,7 @@ namespace ProjectM
     internal static class Players
     {
         public const float StartHealth = 500f;
+        public static readonly float3 StartOffset = new(3, 0, 0);
 
         // A user with their progression and map zones, and their character at the start place.
         public static Entity Create(World world, ulong platformId, string name, bool isAdmin, int index)
@@ -198,7 +199,7 @@ namespace ProjectM
 
             // The start place: by the first of the world's fishing spots.
             List<float3> spots = Fishing.SpotPositions(world);
-            float3 start = spots.Count > 0 ? spots[0] + new float3(3, 0, 0) : float3.zero;
+            float3 start = spots.Count > 0 ? spots[0] + StartOffset : float3.zero;
             PlayerActions.Move(world, character, start);
             PlayerActions.Aim(world, character, spots.Count > 0 ? spots[0] : start);
             return user;
@@ -280,6 +281,10 @@ namespace ProjectM
                     Place(em, spot, new float3(x, y, z));
                 }
             }
+
+            // The castle: the stations, by the start place.
+            List<float3> spots = Fishing.SpotPositions(world);
+            Stations.Place(world, (spots.Count > 0 ? spots[0] : float3.zero) + Players.StartOffset + new float3(0, 0, 2 * Stations.StationSpacing));
         }
 
         public static void Place(EntityManager em, Entity e, float3 position)
@@ -319,6 +324,8 @@ namespace ProjectM
             world.GetOrCreateSystemManaged<FishingSystem_Server>();
             world.GetOrCreateSystemManaged<BuffSystem_Spawn_Server>();
             world.GetOrCreateSystemManaged<BuffSystem_Lifetime_Server>();
+            world.GetOrCreateSystemManaged<RefinementSystem_Server>();
+            world.GetOrCreateSystemManaged<WorkstationSystem_Server>();
             world.GetOrCreateSystemManaged<UpdatePrisonSystem>();
             world.GetOrCreateSystemManaged<Gameplay.Systems.StatChangeSystem>();
             return world;
@@ -345,7 +352,7 @@ namespace ProjectM
     }
 
     // What a player does in the world besides chat, as the game takes it.
-    public static class PlayerActions
+    public static partial class PlayerActions
     {
         public static void Aim(World world, Entity character, float3 position) =>
             world.EntityManager.SetComponentData(character, new EntityInput { AimPosition = position });
