@@ -12,10 +12,6 @@ namespace VampireCommandFramework;
 public abstract class CommandMiddleware
 {
     public virtual bool CanExecute(ICommandContext ctx, CommandAttribute command, MethodInfo method) => true;
-
-    public virtual void BeforeExecute(ICommandContext ctx, CommandAttribute command, MethodInfo method) { }
-
-    public virtual void AfterExecute(ICommandContext ctx, CommandAttribute command, MethodInfo method) { }
 }
 
 // Refuses adminOnly commands to players who are not admins.
@@ -123,12 +119,8 @@ public static class CommandRegistry
     {
         try
         {
-            foreach (CommandMiddleware middleware in Middlewares)
-                middleware.BeforeExecute(ctx, entry.Command, entry.Method);
             object target = entry.Method.IsStatic ? null : Activator.CreateInstance(entry.Method.DeclaringType);
             entry.Method.Invoke(target, arguments);
-            foreach (CommandMiddleware middleware in Middlewares)
-                middleware.AfterExecute(ctx, entry.Command, entry.Method);
             return CommandResult.Success;
         }
         catch (TargetInvocationException e) when (e.InnerException is CommandException error)
@@ -144,15 +136,14 @@ public static class CommandRegistry
         }
     }
 
-    // How many words name the command (group and command, by name or shorthand), or 0.
+    // How many words name the command (group and command), or 0.
     private static int Matches(Entry entry, List<string> words)
     {
-        static bool Is(string word, string name, string shortHand) =>
-            string.Equals(word, name, StringComparison.OrdinalIgnoreCase) || (shortHand != null && string.Equals(word, shortHand, StringComparison.OrdinalIgnoreCase));
+        static bool Is(string word, string name) => string.Equals(word, name, StringComparison.OrdinalIgnoreCase);
 
         if (entry.Group == null)
-            return Is(words[0], entry.Command.Name, entry.Command.ShortHand) ? 1 : 0;
-        return words.Count >= 2 && Is(words[0], entry.Group.Name, entry.Group.ShortHand) && Is(words[1], entry.Command.Name, entry.Command.ShortHand) ? 2 : 0;
+            return Is(words[0], entry.Command.Name) ? 1 : 0;
+        return words.Count >= 2 && Is(words[0], entry.Group.Name) && Is(words[1], entry.Command.Name) ? 2 : 0;
     }
 
     // The method's arguments from the words, or null when they do not fit.

@@ -38,8 +38,6 @@ public static class IL2CPPChainloader
     // Set by the engine (UnityEngine stand-in): makes a component of the given type on a lasting game object.
     public static Func<Type, object> ComponentFactory;
 
-    public static List<BasePlugin> Plugins { get; } = new();
-
     // Creates every [BepInPlugin] class of the assembly and calls its Load; returns the plugins loaded.
     public static List<BasePlugin> LoadPlugins(Assembly assembly)
     {
@@ -49,18 +47,9 @@ public static class IL2CPPChainloader
             if (type.IsAbstract || !typeof(BasePlugin).IsAssignableFrom(type) || type.GetCustomAttribute<BepInPlugin>() == null)
                 continue;
             var plugin = (BasePlugin)Activator.CreateInstance(type);
-            Plugins.Add(plugin);
             plugin.Load();
             loaded.Add(plugin);
         }
         return loaded;
-    }
-
-    // Calls Unload on every plugin loaded, last first.
-    public static void UnloadAll()
-    {
-        for (int i = Plugins.Count - 1; i >= 0; i--)
-            Plugins[i].Unload();
-        Plugins.Clear();
     }
 }

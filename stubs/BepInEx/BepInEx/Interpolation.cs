@@ -32,13 +32,6 @@ public class BepInExLogInterpolatedStringHandler
 }
 
 [InterpolatedStringHandler]
-public class BepInExFatalLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
-{
-    public BepInExFatalLogInterpolatedStringHandler(int literalLength, int formattedCount, ManualLogSource logSource, out bool isEnabled)
-        : base(literalLength, formattedCount, LogLevel.Fatal, out isEnabled) { }
-}
-
-[InterpolatedStringHandler]
 public class BepInExErrorLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
 {
     public BepInExErrorLogInterpolatedStringHandler(int literalLength, int formattedCount, ManualLogSource logSource, out bool isEnabled)
@@ -53,22 +46,8 @@ public class BepInExWarningLogInterpolatedStringHandler : BepInExLogInterpolated
 }
 
 [InterpolatedStringHandler]
-public class BepInExMessageLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
-{
-    public BepInExMessageLogInterpolatedStringHandler(int literalLength, int formattedCount, ManualLogSource logSource, out bool isEnabled)
-        : base(literalLength, formattedCount, LogLevel.Message, out isEnabled) { }
-}
-
-[InterpolatedStringHandler]
 public class BepInExInfoLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
 {
     public BepInExInfoLogInterpolatedStringHandler(int literalLength, int formattedCount, ManualLogSource logSource, out bool isEnabled)
         : base(literalLength, formattedCount, LogLevel.Info, out isEnabled) { }
-}
-
-[InterpolatedStringHandler]
-public class BepInExDebugLogInterpolatedStringHandler : BepInExLogInterpolatedStringHandler
-{
-    public BepInExDebugLogInterpolatedStringHandler(int literalLength, int formattedCount, ManualLogSource logSource, out bool isEnabled)
-        : base(literalLength, formattedCount, LogLevel.Debug, out isEnabled) { }
 }

@@ -38,17 +38,11 @@ public class ManualLogSource
         LineLogged?.Invoke(level, SourceName, text);
     }
 
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
-    public void LogFatal([InterpolatedStringHandlerArgument("")] BepInExFatalLogInterpolatedStringHandler handler) => Log(LogLevel.Fatal, handler.ToString());
     public void LogError([InterpolatedStringHandlerArgument("")] BepInExErrorLogInterpolatedStringHandler handler) => Log(LogLevel.Error, handler.ToString());
     public void LogWarning([InterpolatedStringHandlerArgument("")] BepInExWarningLogInterpolatedStringHandler handler) => Log(LogLevel.Warning, handler.ToString());
-    public void LogMessage([InterpolatedStringHandlerArgument("")] BepInExMessageLogInterpolatedStringHandler handler) => Log(LogLevel.Message, handler.ToString());
     public void LogInfo([InterpolatedStringHandlerArgument("")] BepInExInfoLogInterpolatedStringHandler handler) => Log(LogLevel.Info, handler.ToString());
-    public void LogDebug([InterpolatedStringHandlerArgument("")] BepInExDebugLogInterpolatedStringHandler handler) => Log(LogLevel.Debug, handler.ToString());
 }

@@ -9,15 +9,12 @@ public static class Paths
     public static string GameRootPath { get; private set; }
     public static string BepInExRootPath { get; private set; }
     public static string ConfigPath { get; private set; }
-    public static string PluginPath { get; private set; }
 
     public static void SetGameRoot(string gameRoot)
     {
         GameRootPath = Path.GetFullPath(gameRoot);
         BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
         ConfigPath = Path.Combine(BepInExRootPath, "config");
-        PluginPath = Path.Combine(BepInExRootPath, "plugins");
         Directory.CreateDirectory(ConfigPath);
-        Directory.CreateDirectory(PluginPath);
     }
 }

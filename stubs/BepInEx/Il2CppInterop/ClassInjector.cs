@@ -12,10 +12,4 @@ public static class ClassInjector
         lock (Registered)
             Registered.Add(type);
     }
-
-    public static bool IsTypeRegisteredInIl2Cpp(Type type)
-    {
-        lock (Registered)
-            return Registered.Contains(type);
-    }
 }

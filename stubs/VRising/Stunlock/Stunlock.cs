@@ -11,10 +11,6 @@ namespace Stunlock.Core
 
         public PrefabGUID(int guidHash) { GuidHash = guidHash; }
 
-        public static PrefabGUID Empty => default;
-
-        public bool IsEmpty() => GuidHash == 0;
-
         public bool Equals(PrefabGUID other) => GuidHash == other.GuidHash;
         public override bool Equals(object obj) => obj is PrefabGUID other && Equals(other);
         public override int GetHashCode() => GuidHash;

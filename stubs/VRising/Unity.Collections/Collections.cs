@@ -20,8 +20,6 @@ public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
 {
     private T[] _items;
 
-    public NativeArray(int length, Allocator allocator) { _items = new T[length]; }
-
     public NativeArray(T[] items, Allocator allocator) { _items = (T[])items.Clone(); }
 
     public bool IsCreated => _items != null;
@@ -70,8 +68,6 @@ public struct NativeParallelHashMap<TKey, TValue> : IEnumerable<KeyValuePair<TKe
 
     public NativeArray<TKey> GetKeyArray(Allocator allocator) => new(_items.Keys.ToArray(), allocator);
 
-    public NativeArray<TValue> GetValueArray(Allocator allocator) => new(_items.Values.ToArray(), allocator);
-
     public void Dispose() => _items = null;
 
     public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => _items.GetEnumerator();
@@ -85,8 +81,6 @@ public struct NativeList<T> : IDisposable, IEnumerable<T> where T : struct
 
     public NativeList(Allocator allocator) { _items = new List<T>(); }
 
-    public NativeList(int capacity, Allocator allocator) { _items = new List<T>(capacity); }
-
     public bool IsCreated => _items != null;
 
     public int Length => _items.Count;
@@ -99,11 +93,7 @@ public struct NativeList<T> : IDisposable, IEnumerable<T> where T : struct
 
     public void Add(T item) => _items.Add(item);
 
-    public void RemoveAt(int index) => _items.RemoveAt(index);
-
     public void Clear() => _items.Clear();
-
-    public NativeArray<T> ToArray(Allocator allocator) => new(_items.ToArray(), allocator);
 
     public void Dispose() => _items = null;
 
@@ -129,8 +119,6 @@ public unsafe struct FixedString64Bytes : IEquatable<FixedString64Bytes>
     }
 
     public int Length => _length;
-
-    public bool IsEmpty => _length == 0;
 
     public string Value => ToString();
 
@@ -167,8 +155,6 @@ public unsafe struct FixedString128Bytes : IEquatable<FixedString128Bytes>
 
     public int Length => _length;
 
-    public bool IsEmpty => _length == 0;
-
     public string Value => ToString();
 
     public override string ToString()
@@ -203,8 +189,6 @@ public unsafe struct FixedString512Bytes : IEquatable<FixedString512Bytes>
     }
 
     public int Length => _length;
-
-    public bool IsEmpty => _length == 0;
 
     public string Value => ToString();
 

@@ -77,8 +77,6 @@ public sealed class EntityQuery : IDisposable
 
     public bool IsEmptyIgnoreFilter => CalculateEntityCount() == 0;
 
-    public bool IsEmpty => IsEmptyIgnoreFilter;
-
     public void Dispose() { }
 }
 

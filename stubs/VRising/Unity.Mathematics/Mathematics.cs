@@ -32,8 +32,6 @@ public struct float3 : IEquatable<float3>
 
     public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
-    public float3(float2 xy, float z) : this(xy.x, xy.y, z) { }
-
     public static float3 zero => default;
 
     public float2 xz
@@ -118,6 +116,4 @@ public static class math
     public static float sin(float x) => MathF.Sin(x);
     public static float max(float a, float b) => MathF.Max(a, b);
     public static int max(int a, int b) => Math.Max(a, b);
-    public static float min(float a, float b) => MathF.Min(a, b);
-    public static int min(int a, int b) => Math.Min(a, b);
 }

@@ -12,13 +12,10 @@ public struct Translation : IComponentData
 public struct LocalTransform : IComponentData
 {
     public float3 Position;
-    public float4 Rotation;
     public float Scale;
 }
 
 public struct LocalToWorld : IComponentData
 {
     public float4x4 Value;
-
-    public float3 Position => Value.c3.xyz;
 }
