@@ -1,6 +1,7 @@
 // Stand-in for V Rising's game data systems (ProjectM.GameDataSystem, SetupServerSettings) and the item table behind
 // ItemKeyLookup, game code that cannot be had here. The item table is native memory laid out as the game's: an
 // UnsafeList of item GUIDs and a hash map (GUID -> index in the list) with the header layout of Unity's HashMapHelper.
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Stunlock.Core;
 using Stunlock.Localization;
@@ -22,6 +23,21 @@ namespace ProjectM
             RecipeHashLookupMap = new NativeParallelHashMap<PrefabGUID, RecipeData>(512, Allocator.Persistent);
             _OriginalRecipeDurations = new NativeParallelHashMap<PrefabGUID, float>(512, Allocator.Persistent);
             ManagedDataRegistry = new ManagedDataRegistry();
+        }
+
+        private int _prefabsSeen;
+
+        // Item prefabs added to the collection since the last update get their item data entered.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnUpdate()
+        {
+            var prefabs = World.GetExistingSystemManaged<PrefabCollectionSystem>();
+            if (prefabs == null || !prefabs.GameDataInitialized || prefabs._PrefabGuidToEntityMap.Count() == _prefabsSeen)
+                return;
+            _prefabsSeen = prefabs._PrefabGuidToEntityMap.Count();
+            foreach (KeyValuePair<PrefabGUID, Entity> entry in prefabs._PrefabGuidToEntityMap)
+                if (!ItemHashLookupMap.ContainsKey(entry.Key) && EntityManager.Exists(entry.Value) && EntityManager.HasComponent<ItemData>(entry.Value))
+                    ItemHashLookupMap.TryAdd(entry.Key, EntityManager.GetComponentData<ItemData>(entry.Value));
         }
 
         // Reads the prefabs' item and recipe data, names them, and makes the item table.
