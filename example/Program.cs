@@ -42,7 +42,8 @@ host.Framed += () =>
         bites.Release();
     }
 };
-Console.WriteLine($"Players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) or: move X Z, cast X Z, hook, wait SECONDS, wait bite, quit.");
+Console.WriteLine($"The Server world has loaded; players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) " +
+                  "or: move X Z, cast [X Z], hook, wait SECONDS, wait bite, quit.");
 
 for (string line; (line = Console.ReadLine()?.Trim()) != null && line != "quit";)
 {
@@ -52,9 +53,9 @@ for (string line; (line = Console.ReadLine()?.Trim()) != null && line != "quit";
     {
         case null: break;
         case "move" when words.Length == 3: host.Do(() => PlayerActions.Move(host.World, character, At())); break;
-        case "cast" when words.Length == 3:
+        case "cast" when words.Length is 1 or 3:
             while (bites.Wait(0)) { }
-            host.Do(() => PlayerActions.Aim(host.World, character, At()));
+            if (words.Length == 3) host.Do(() => PlayerActions.Aim(host.World, character, At()));
             if (!host.Do(() => PlayerActions.CastFishingPole(host.World, character)))
                 Console.WriteLine("[Admin sees] no cast: no fishing pole in hand (.fish pole, .fish rod) or no fishing spot there.");
             break;
