@@ -169,7 +169,7 @@ namespace ProjectM
             RectTransform slot = Node(name, bar, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(0.5f, 0.5f), at, new Vector2(48f, 48f));
             slot.gameObject.AddComponent<ActionBarEntry>().SlotIndex = index;
             RectTransform ground = Fill("Background", slot);
-            Picture(ground, "BlackSquare", Color.white);
+            slot.gameObject.AddComponent<Button>().targetGraphic = Picture(ground, "BlackSquare", Color.white);
             Picture(Fill("Icon", ground), null, Color.white).enabled = false;
             Picture(Fill("SelectedFrame", ground), "ItemFrame_Normal", Color.white).gameObject.SetActive(false);
             Picture(Fill("Overlay", ground), null, new Color(0f, 0f, 0f, 0.5f)).gameObject.SetActive(false);
@@ -223,13 +223,14 @@ namespace ProjectM
             menu.OuterTabGroup = Node("OuterTabGroup", outer, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(0f, 64f));
             HorizontalLayoutGroup row = menu.OuterTabGroup.gameObject.AddComponent<HorizontalLayoutGroup>();
             row.spacing = 8f;
+            row.padding = new RectOffset { left = 8, top = 4 };
             RectTransform inner = Node("InnerLayout", outer, Vector2.zero, Vector2.one, new Vector2(0.5f, 0.5f), new Vector2(0f, -32f), new Vector2(0f, -64f));
             menu.ViewParent = inner;
             FullscreenMenuMapper mapper = world.GetExistingSystemManaged<FullscreenMenuMapper>();
             for (int i = 0; i < TabNames.Length; i++)
             {
                 int index = i;
-                RectTransform tab = Node("TabEntry_" + TabNames[i], menu.OuterTabGroup, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(8f + 180f * i, 0f), new Vector2(172f, 56f));
+                RectTransform tab = Node("TabEntry_" + TabNames[i], menu.OuterTabGroup, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(172f, 56f));
                 Image ground = Picture(tab, "ListButton_TopGradient", Color.white);
                 TextMeshProUGUI name = Text(Fill("Name", tab), TabNames[i], 20f, "menu.tab." + TabNames[i]);
                 SimpleStunButton button = tab.gameObject.AddComponent<SimpleStunButton>();

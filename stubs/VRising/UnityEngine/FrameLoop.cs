@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's player loop, Time, Application and Screen (the engine, which cannot be had here).
 // A host runs the game by calling FrameLoop.Step once per frame: the clock moves, every live and enabled
-// MonoBehaviour gets Start (once), then Update, then the host's systems run, then LateUpdate, then the canvases'
+// MonoBehaviour gets Start (once), then Update, then the host's systems run, then LateUpdate, then the UI layout and the canvases'
 // willRenderCanvases, and the objects destroyed during the frame go away.
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -52,6 +52,7 @@ public static class FrameLoop
             systems?.Invoke();
             foreach (MonoBehaviour behaviour in behaviours)
                 if (Runs(behaviour)) Send(behaviour, 2);
+            UnityEngine.UI.HorizontalOrVerticalLayoutGroup.ArrangeAll();
             Canvas.SendWillRenderCanvases();
         }
         finally

@@ -1,7 +1,8 @@
 // Stand-in for Unity UI (UnityEngine.UI: graphics, images, buttons, layout components) and UnityEngine.EventSystems,
 // the engine's user interface, which cannot be had here. Components hold what is set on them; a button's onClick
 // holds its listeners and a host clicks it with Click (or onClick.Invoke); the event system holds the selected
-// object. Layout components keep their settings (the layout pass itself is not run).
+// object. Horizontal and vertical layout groups place their children before the canvases are drawn; the other
+// layout components keep their settings.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.EventSystems
@@ -172,6 +173,32 @@ namespace UnityEngine.UI
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
+
+        // The layout pass before the canvases are drawn: every active group places its children.
+        internal static void ArrangeAll()
+        {
+            foreach (HorizontalOrVerticalLayoutGroup group in Object.Live.OfType<HorizontalOrVerticalLayoutGroup>().ToList())
+                if (group.isActiveAndEnabled) group.Arrange();
+        }
+
+        // The active children one after another from the top left, inside the padding and spacing apart, each at its
+        // own size; a child whose LayoutElement ignores layout keeps its place.
+        private void Arrange()
+        {
+            bool across = this is HorizontalLayoutGroup;
+            float at = across ? padding.left : padding.top;
+            foreach (Transform child in transform.Children)
+            {
+                if (!child.gameObject.activeSelf || child is not RectTransform rect) continue;
+                if (child.gameObject.GetComponent<LayoutElement>()?.ignoreLayout == true) continue;
+                Vector2 size = rect.rect.size;
+                rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
+                rect.sizeDelta = size;
+                float left = across ? at : padding.left, top = across ? padding.top : at;
+                rect.anchoredPosition = new Vector2(left + rect.pivot.x * size.x, -top - (1f - rect.pivot.y) * size.y);
+                at += (across ? size.x : size.y) + spacing;
+            }
+        }
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
