@@ -13,15 +13,7 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 zero => new(0f, 0f);
     public static Vector2 one => new(1f, 1f);
 
-    public float magnitude => MathF.Sqrt(x * x + y * y);
-
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    }
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
@@ -47,12 +39,8 @@ public struct Vector3 : IEquatable<Vector3>
 
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
-    public Vector3(float x, float y) : this(x, y, 0f) { }
-
     public static Vector3 zero => new(0f, 0f, 0f);
     public static Vector3 one => new(1f, 1f, 1f);
-
-    public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
 
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
 
@@ -99,20 +87,11 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
     public static Color white => new(1f, 1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
 
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
     public static bool operator !=(Color x, Color y) => !(x == y);
-
-    public static Color Lerp(Color x, Color y, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-    }
 
     public bool Equals(Color other) => this == other;
     public override bool Equals(object obj) => obj is Color other && this == other;
@@ -154,9 +133,6 @@ public struct Rect : IEquatable<Rect>
     public Vector2 min => new(x, y);
     public Vector2 max => new(xMax, yMax);
     public Vector2 size => new(width, height);
-    public Vector2 center => new(x + width / 2f, y + height / 2f);
-
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 
     public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
     public static bool operator !=(Rect a, Rect b) => !(a == b);
