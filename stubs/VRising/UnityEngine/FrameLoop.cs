@@ -49,7 +49,15 @@ public static class FrameLoop
             }
             foreach (MonoBehaviour behaviour in behaviours)
                 if (Runs(behaviour)) Send(behaviour, 1);
-            systems?.Invoke();
+            try
+            {
+                systems?.Invoke();
+            }
+            catch (Exception e)
+            {
+                // As in the game: the exception is logged and the frame goes on.
+                Log.LogError($"systems: {e}");
+            }
             foreach (MonoBehaviour behaviour in behaviours)
                 if (Runs(behaviour)) Send(behaviour, 2);
             UnityEngine.UI.HorizontalOrVerticalLayoutGroup.ArrangeAll();
