@@ -1,11 +1,15 @@
-// The start of DeepRising on the stand-ins: `server` plays the dedicated server (see README, "Start").
+// The start of DeepRising on the stand-ins: `server` plays the dedicated server, `client` the game client joining it
+// (see README, "Start").
 using System.Globalization;
+using BepInEx;
 using BepInEx.Logging;
 using DeepRising.Example;
 using ProjectM;
+using ProjectM.UI;
 using Stunlock.Network;
 using Unity.Entities;
 using Unity.Mathematics;
+using UnityEngine;
 
 string Option(string name, string fallback)
 {
@@ -13,58 +17,105 @@ string Option(string name, string fallback)
     return at >= 0 && at + 1 < args.Length ? args[at + 1] : fallback;
 }
 
-if (args.FirstOrDefault() != "server")
+string mode = args.FirstOrDefault();
+if (mode is not ("server" or "client"))
 {
-    Console.Error.WriteLine("usage: DeepRising.Example server [--dir run/server] [--port 9876]");
+    Console.Error.WriteLine("usage: DeepRising.Example server [--dir run/server] [--port 9876]\n" +
+                            "       DeepRising.Example client [--dir run/client] [--port 9876]");
     return 1;
 }
-
 ManualLogSource.LineLogged += (level, source, text) => Console.WriteLine($"[{level,-7}:{source,10}] {text}");
-var host = new ServerHost();
-host.Start(Option("--dir", "run/server"));
-int port = host.Listen(int.Parse(Option("--port", "9876")));
+int port = int.Parse(Option("--port", "9876"));
 using var stop = new CancellationTokenSource();
+FrameHost host = mode == "server" ? Server() : Client();
 var frames = new Thread(() => host.Run(stop.Token));
 frames.Start();
-
-// The local admin player: standard input is their chat, plus what they do in the world.
-NetConnectionId admin = host.Do(() => host.Join("Admin", true, text => Console.WriteLine("[to Admin] " + text)));
-Entity character = host.Do(() => host.Bootstrap.CharacterOf(admin));
-var bites = new SemaphoreSlim(0);
-string stage = null;
-host.Framed += () =>
-{
-    string was = stage;
-    stage = PlayerActions.FishingStage(host.World, character);
-    if (stage == "bite" && was != "bite")
-    {
-        Console.WriteLine("[Admin sees] the float dips: a fish bites!");
-        bites.Release();
-    }
-};
-Console.WriteLine($"The Server world has loaded; players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) " +
-                  "or: move X Z, cast [X Z], hook, wait SECONDS, wait bite, quit.");
+Action<string[], string> act = mode == "server" ? ServerInput() : ClientInput();
 
 for (string line; (line = Console.ReadLine()?.Trim()) != null && line != "quit";)
 {
     string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    float3 At() => new(float.Parse(words[1], CultureInfo.InvariantCulture), 0, float.Parse(words[2], CultureInfo.InvariantCulture));
-    switch (words.FirstOrDefault())
-    {
-        case null: break;
-        case "move" when words.Length == 3: host.Do(() => PlayerActions.Move(host.World, character, At())); break;
-        case "cast" when words.Length is 1 or 3:
-            while (bites.Wait(0)) { }
-            if (words.Length == 3) host.Do(() => PlayerActions.Aim(host.World, character, At()));
-            if (!host.Do(() => PlayerActions.CastFishingPole(host.World, character)))
-                Console.WriteLine("[Admin sees] no cast: no fishing pole in hand (.fish pole, .fish rod) or no fishing spot there.");
-            break;
-        case "hook": host.Do(() => PlayerActions.Hook(host.World, character)); break;
-        case "wait" when words.Length == 2 && words[1] == "bite": bites.Wait(); break;
-        case "wait" when words.Length == 2: host.Wait(double.Parse(words[1], CultureInfo.InvariantCulture)); break;
-        default: host.Do(() => host.Bootstrap.ReceiveChat(admin, line)); break;
-    }
+    if (words.Length == 2 && words[0] == "wait" && double.TryParse(words[1], CultureInfo.InvariantCulture, out double seconds))
+        host.Wait(seconds);
+    else if (words.Length > 0)
+        act(words, line);
 }
 stop.Cancel();
 frames.Join();
 return 0;
+
+FrameHost Server()
+{
+    var server = new ServerHost();
+    server.Start(Option("--dir", "run/server"));
+    port = server.Listen(port);
+    return server;
+}
+
+FrameHost Client()
+{
+    var client = new ClientHost();
+    client.Start(Option("--dir", "run/client"));
+    ClientChatSystem.MessageShown += (_, text) => Console.WriteLine("[chat] " + text);
+    client.Join("127.0.0.1", (ushort)port);
+    return client;
+}
+
+// The local admin player: standard input is their chat, plus what they do in the world.
+Action<string[], string> ServerInput()
+{
+    var server = (ServerHost)host;
+    NetConnectionId admin = server.Do(() => server.Join("Admin", true, text => Console.WriteLine("[to Admin] " + text)));
+    Entity character = server.Do(() => server.Bootstrap.CharacterOf(admin));
+    var bites = new SemaphoreSlim(0);
+    string stage = null;
+    server.Framed += () =>
+    {
+        string was = stage;
+        stage = PlayerActions.FishingStage(server.World, character);
+        if (stage != "bite" || was == "bite") return;
+        Console.WriteLine("[Admin sees] the float dips: a fish bites!");
+        bites.Release();
+    };
+    Console.WriteLine($"The Server world has loaded; players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) " +
+                      "or: move X Z, cast [X Z], hook, wait SECONDS, wait bite, quit.");
+    return (words, line) =>
+    {
+        float3 At() => new(float.Parse(words[1], CultureInfo.InvariantCulture), 0, float.Parse(words[2], CultureInfo.InvariantCulture));
+        switch (words[0])
+        {
+            case "move" when words.Length == 3: server.Do(() => PlayerActions.Move(server.World, character, At())); break;
+            case "cast" when words.Length is 1 or 3:
+                while (bites.Wait(0)) { }
+                if (words.Length == 3) server.Do(() => PlayerActions.Aim(server.World, character, At()));
+                if (!server.Do(() => PlayerActions.CastFishingPole(server.World, character)))
+                    Console.WriteLine("[Admin sees] no cast: no fishing pole in hand (.fish pole, .fish rod) or no fishing spot there.");
+                break;
+            case "hook": server.Do(() => PlayerActions.Hook(server.World, character)); break;
+            case "wait" when line == "wait bite": bites.Wait(); break;
+            default: server.Do(() => server.Bootstrap.ReceiveChat(admin, line)); break;
+        }
+    };
+}
+
+// The player at the client: a key's name taps that key, `dump` writes and shows the UI dump, anything else is chat.
+Action<string[], string> ClientInput()
+{
+    var client = (ClientHost)host;
+    Console.WriteLine($"Joined 127.0.0.1:{port}. Type a key (F6, H, Escape, Mouse0, ...), dump, chat (.fish status), wait SECONDS or quit.");
+    return (words, line) =>
+    {
+        if (line == "dump")
+        {
+            string path = Path.Combine(Paths.BepInExRootPath, "DeepRising.ui.txt");
+            File.Delete(path);
+            client.Do(() => UnityEngine.Input.Tap(ClientHost.UiDumpKey));
+            client.Wait(2 * FrameHost.FrameSeconds);
+            Console.WriteLine(File.Exists(path) ? File.ReadAllText(path) : "(no UI dump was written)");
+        }
+        else if (words.Length == 1 && char.IsLetter(line[0]) && Enum.TryParse(line, out KeyCode key))
+            client.Do(() => UnityEngine.Input.Tap(key));
+        else
+            client.Do(() => client.World.GetExistingSystemManaged<ClientChatSystem>().Say(line));
+    };
+}

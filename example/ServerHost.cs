@@ -1,11 +1,11 @@
 // The dedicated server's host: loads VampireCommandFramework and the server plugin as BepInEx does, makes the Server
 // world, runs the game's start, then frames. Players join over loopback: each connection is a player, each line from it
 // is that player's chat, and what the game sends that player goes back down it. All game work runs on the frame thread.
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using BepInEx;
+using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using ProjectM;
 using Stunlock.Network;
@@ -14,16 +14,12 @@ using UnityEngine;
 
 namespace DeepRising.Example;
 
-public sealed class ServerHost
+public sealed class ServerHost : FrameHost
 {
-    public const float FrameSeconds = 1f / 30;
-
-    private readonly ConcurrentQueue<Action> _work = new();
     private readonly Dictionary<NetConnectionId, Action<string>> _receivers = new();
     private readonly Dictionary<NetConnectionId, List<string>> _unclaimed = new(); // sent while joining
-    private int _joined;
-
-    public World World { get; private set; }
+    private static readonly ManualLogSource Log = new("Server");
+    private int _joined, _anglers;
 
     public ServerBootstrapSystem Bootstrap => World.GetExistingSystemManaged<ServerBootstrapSystem>();
 
@@ -45,55 +41,16 @@ public sealed class ServerHost
         ServerWorld.RunUntilLoaded(World, FrameSeconds, 10000);
     }
 
-    // Runs after each frame, on the frame thread.
-    public event Action Framed;
+    protected override void Step() => ServerWorld.Frame(World, FrameSeconds);
 
-    // One frame: what other threads asked for, then the MonoBehaviours, the systems and the clock.
-    public void Frame()
-    {
-        while (_work.TryDequeue(out Action action)) action();
-        ServerWorld.Frame(World, FrameSeconds);
-        Framed?.Invoke();
-    }
-
-    // Frames in real time until stopped.
-    public void Run(CancellationToken stop)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        for (long frame = 1; !stop.IsCancellationRequested; frame++)
-        {
-            Frame();
-            int ahead = (int)(frame * FrameSeconds * 1000 - clock.ElapsedMilliseconds);
-            if (ahead > 0) Thread.Sleep(ahead);
-        }
-    }
-
-    // Runs the action on the frame thread before the next frame and waits for it (call from other threads).
-    public T Do<T>(Func<T> action)
-    {
-        var done = new TaskCompletionSource<T>();
-        _work.Enqueue(() =>
-        {
-            try { done.SetResult(action()); }
-            catch (Exception e) { done.SetException(e); }
-        });
-        return done.Task.GetAwaiter().GetResult();
-    }
-
-    public void Do(Action action) => Do(() => { action(); return 0; });
-
-    // Blocks until the game's clock has moved on by the given seconds.
-    public void Wait(double seconds)
-    {
-        double until = Do(() => Time.timeAsDouble) + seconds;
-        while (Do(() => Time.timeAsDouble) < until) Thread.Sleep(10);
-    }
-
-    // A player joins (frame thread); receive gets what the game sends them, the greeting on joining included.
+    // A player joins (frame thread), by default as Angler1, Angler2, ...; receive gets what the game sends them, the
+    // greeting on joining included.
     public NetConnectionId Join(string name, bool admin, Action<string> receive)
     {
         _joined++;
-        NetConnectionId connection = Bootstrap.ConnectUser(76561198000000000 + (ulong)_joined, name ?? "Angler" + _joined, admin);
+        name ??= "Angler" + ++_anglers;
+        NetConnectionId connection = Bootstrap.ConnectUser(76561198000000000 + (ulong)_joined, name, admin);
+        Log.LogInfo($"{name} joined.");
         _receivers[connection] = receive;
         if (_unclaimed.Remove(connection, out List<string> lines)) lines.ForEach(receive);
         return connection;
