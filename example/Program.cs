@@ -57,7 +57,12 @@ FrameHost Client()
     var client = new ClientHost();
     client.Start(Option("--dir", "run/client"));
     ClientChatSystem.MessageShown += (_, text) => Console.WriteLine("[chat] " + text);
-    client.Join("127.0.0.1", (ushort)port);
+    try { client.Join("127.0.0.1", (ushort)port); }
+    catch (System.Net.Sockets.SocketException)
+    {
+        Console.Error.WriteLine($"No server on 127.0.0.1:{port}: start one first (server --port {port}).");
+        Environment.Exit(1);
+    }
     return client;
 }
 
