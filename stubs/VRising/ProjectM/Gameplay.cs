@@ -194,10 +194,14 @@ namespace ProjectM
                 foreach (DropFromTablesOnGameplayEvent drop in EntityManager.GetBuffer<DropFromTablesOnGameplayEvent>(travel).ToArray())
                     if (drop.DropTrigger == DropTriggerType.OnGameplayEvent)
                         DropTables.Drop(World, drop.DropTableGuid, owner);
-                Entity cast = Buffs.Find(EntityManager, EntityManager.GetComponentData<Buff>(travel).Target, Fishing.TargetBuff);
+                Entity spot = EntityManager.GetComponentData<Buff>(travel).Target;
+                Entity cast = Buffs.Find(EntityManager, spot, Fishing.TargetBuff);
                 DestroyUtility.Destroy(EntityManager, travel);
                 if (cast != Entity.Null)
                     Fishing.End(World, cast);
+                // The fish is out: the spot is used up and goes.
+                if (EntityManager.Exists(spot))
+                    DestroyUtility.Destroy(EntityManager, spot);
             }
         }
     }

@@ -1,0 +1,57 @@
+using Xunit;
+
+namespace DeepRising.Server.Tests;
+
+// The fishing loop (cast, bite, hook, catch) and the spots it runs on.
+public class FishingTests
+{
+    private const string Pole = "Item_Weapon_FishingPole_T01";
+
+    [Fact]
+    public void A_bite_hooked_at_once_lands_the_mods_catch_instead_of_the_games_loot()
+    {
+        var angler = new Angler();
+        angler.GoFishAt(-1585, 10, spawn: false);
+
+        List<string> lines = angler.Catch();
+
+        Assert.Contains(lines, line => line.StartsWith("Good catch (quality 60)"));
+        Assert.Single(angler.Inventory(), held => held.Item != Pole);
+        Assert.Contains("Last catch: Good catch (quality 60)", string.Join("\n", angler.Say(".fish status")));
+    }
+
+    // The game's spot goes with each catch; the mod puts it back after SpotRespawnSeconds until its 5 catches are spent.
+    [Fact]
+    public void A_spot_comes_back_after_each_catch_until_its_catches_run_out()
+    {
+        var angler = new Angler();
+        angler.GoFishAt(-1200, -500, spawn: false);
+
+        for (int catches = 0; catches < 5; catches++)
+        {
+            Assert.Contains(angler.Catch(), line => line.Contains(" catch (quality "));
+            TestServer.Seconds(3);
+        }
+
+        Assert.False(angler.Cast());
+    }
+
+    [Fact]
+    public void A_hook_before_the_bite_or_after_the_reaction_time_loses_the_fish_and_the_streak()
+    {
+        var angler = new Angler();
+        angler.GoFishAt(-1700, 300);
+        Assert.Contains(angler.Catch(), line => line.Contains(" catch (quality "));
+        TestServer.Seconds(3);
+
+        Assert.True(angler.Cast());
+        Assert.Contains("The fish got away - you pulled before the bite.", angler.Hook());
+        Assert.Contains("Streak: 0 catches (+0 quality).", angler.Say(".fish status"));
+
+        Assert.True(angler.Cast());
+        Assert.True(angler.WaitForBite());
+        Assert.Contains("The fish got away - you were too slow.", angler.WaitFor(line => line.Contains("too slow"), 1.3));
+        Assert.Empty(angler.Hook());
+        Assert.Contains("Last attempt: the fish got away.", angler.Say(".fish status"));
+    }
+}
