@@ -1,3 +1,4 @@
+using DeepRising.Shared;
 using Xunit;
 
 namespace DeepRising.Server.Tests;
@@ -5,19 +6,18 @@ namespace DeepRising.Server.Tests;
 // The fishing loop (cast, bite, hook, catch) and the spots it runs on.
 public class FishingTests
 {
-    private const string Pole = "Item_Weapon_FishingPole_T01";
-
     [Fact]
-    public void A_bite_hooked_at_once_lands_the_mods_catch_instead_of_the_games_loot()
+    public void A_bite_hooked_at_once_and_hauled_in_lands_the_mods_fish_instead_of_the_games_loot()
     {
         var angler = new Angler();
         angler.GoFishAt(-1585, 10, spawn: false);
+        Assert.True(Protocol.TryParseHaulStart(angler.HookAHaul(), out _, out string fish, out _, out _, out _));
+        int carried = angler.Inventory().Sum(held => held.Amount), fishBefore = angler.Holds(fish);
 
-        List<string> lines = angler.Catch();
+        Assert.Contains(angler.Haul(), line => line.StartsWith("Good catch (quality ") && line.Contains(" angler XP."));
 
-        Assert.Contains(lines, line => line.StartsWith("Good catch (quality 60)"));
-        Assert.Single(angler.Inventory(), held => held.Item != Pole);
-        Assert.Contains("Last catch: Good catch (quality 60)", string.Join("\n", angler.Say(".fish status")));
+        Assert.Equal((carried + 1, fishBefore + 1), (angler.Inventory().Sum(held => held.Amount), angler.Holds(fish)));
+        Assert.Contains(angler.Say(".fish status"), line => line.StartsWith("Last catch: Good catch (quality "));
     }
 
     // The game's spot goes with each catch; the mod puts it back after SpotRespawnSeconds until its 5 catches are spent.

@@ -10,9 +10,8 @@ public class ServerStartTests
     [Fact]
     public void A_player_who_joins_is_greeted_and_gets_their_status()
     {
-        var host = new ServerHost();
-        host.Start(Directory.CreateTempSubdirectory("deeprising-server").FullName);
-        int port = host.Listen(0);
+        ServerHost host = TestServer.Host;
+        int port = TestServer.Port;
         using var stop = new CancellationTokenSource();
         var frames = new Thread(() => host.Run(stop.Token));
         frames.Start();

@@ -140,9 +140,22 @@ public sealed class Angler
         return Heard.Skip(from).ToList();
     }
 
+    // Fishes (an admin putting the spot back when it is gone) until a fish that is hauled is on the line; its start.
+    public string HookAHaul()
+    {
+        for (int tries = 0; tries < 12; tries++, TestServer.Seconds(3))
+        {
+            if (!Cast()) Say(".fishprobe spot");
+            if (!Cast() || !WaitForBite()) continue;
+            string start = Hook().LastOrDefault(line => line.StartsWith("[DeepRising:haul] "));
+            if (start != null) return start;
+        }
+        throw new Xunit.Sdk.XunitException("no fish to haul came");
+    }
+
     // Plays the last haul the server started, as the client module does, and answers in parts of 160 steps once
-    // the game's time has passed. With keepOn false the line is let go at once.
-    public List<string> Haul(bool keepOn = true)
+    // the game's time has passed (or at once). With keepOn false the line is let go at once.
+    public List<string> Haul(bool keepOn = true, bool wait = true)
     {
         Assert.True(Protocol.TryParseHaulStart(Heard.Last(line => line.StartsWith("[DeepRising:haul] ")),
             out HaulGameRules rules, out _, out _, out _, out _));
@@ -153,7 +166,7 @@ public sealed class Angler
             pulls.Add(BestPull(rules, pulls));
             game.Step(pulls[^1]);
         }
-        TestServer.Seconds(pulls.Count * HaulGame.StepSeconds);
+        if (wait) TestServer.Seconds(pulls.Count * HaulGame.StepSeconds);
         int from = Heard.Count;
         for (int sent = 0; sent == 0 || sent < pulls.Count; sent += 160)
             Say(Protocol.BuildHaulAnswer(HaulInput.ToText(pulls, sent, Math.Min(160, pulls.Count - sent)), sent + 160 >= pulls.Count));
