@@ -101,8 +101,11 @@ public sealed class Angler
         if (PlayerActions.FishingStage(World, Character) == null && !Pole()) Say(".fish rod");
     }
 
-    private bool Pole() =>
-        TestServer.Em.GetBuffer<BuffBuffer>(Character).ToArray().Any(b => b.PrefabGuid.GuidHash == 1697379100);
+    private bool Pole() => Buffs().Contains("EquipBuff_Weapon_FishingPole_Base");
+
+    // The prefab names of the buffs on the character.
+    public List<string> Buffs() => TestServer.Em.GetBuffer<BuffBuffer>(Character).ToArray()
+        .Select(buff => World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.TryGetName(buff.PrefabGuid, out string name) ? name : "?").ToList();
 
     public bool Cast()
     {
