@@ -83,7 +83,7 @@ Action<string[], string> ServerInput()
         bites.Release();
     };
     Console.WriteLine($"The Server world has loaded; players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) " +
-                      "or: move X Z, cast [X Z], hook, wait SECONDS, wait bite, quit.");
+                      "or: move X Z, cast [X Z], hook, attack, use RECIPE, wait SECONDS, wait bite, quit.");
     return (words, line) =>
     {
         float3 At() => new(float.Parse(words[1], CultureInfo.InvariantCulture), 0, float.Parse(words[2], CultureInfo.InvariantCulture));
@@ -97,6 +97,13 @@ Action<string[], string> ServerInput()
                     Console.WriteLine("[Admin sees] no cast: no fishing pole in hand (.fish pole, .fish rod) or no fishing spot there.");
                 break;
             case "hook": server.Do(() => PlayerActions.Hook(server.World, character)); break;
+            case "attack":
+                if (!server.Do(() => PlayerActions.Attack(server.World, character, 100))) Console.WriteLine("[Admin sees] nothing to hit within 10 m.");
+                break;
+            case "use" when words.Length == 2:
+                string refused = server.Do(() => PlayerActions.UseStation(server.World, character, words[1]));
+                Console.WriteLine("[Admin sees] " + (refused ?? "the station takes it in hand."));
+                break;
             case "wait" when line == "wait bite": bites.Wait(); break;
             default: server.Do(() => server.Bootstrap.ReceiveChat(admin, line)); break;
         }
