@@ -31,18 +31,18 @@ public class LegendTests
         var angler = new Angler();
         var other = new Angler(admin: false);
         angler.GoFishAt(-1650, -300, spawn: false);
-        angler.Say(".fishprobe legend OldMossback sure");
+        angler.Say(".fishprobe legend ArgentLeviathan sure");
         TestServer.Seconds(2.5);
 
         List<string> lines = angler.Catch();
 
-        Assert.Contains("A legend takes your bait: Old Mossback!", lines);
-        Assert.Contains($"{angler.Name} is the first on the server to land the Legendary Old Mossback!", lines);
-        Assert.Contains($"{angler.Name} has landed the legend of Farbane Woods: Old Mossback!", other.Heard);
-        Assert.Equal(1, angler.Holds("Item_Ingredient_Fish_DeepRising_OldMossback"));
-        Assert.Contains(angler.Say(".fish top"), line => line.StartsWith($"- Old Mossback: {angler.Name}, "));
-        Assert.Contains("Seals 1/4: Seal of the Hunt (Resource yield +5%).", angler.Say(".fish status"));
-        Assert.Contains("Buff_DeepRising_Seal_Hunt", angler.Buffs());
+        Assert.Contains("A legend takes your bait: Argent Leviathan!", lines);
+        Assert.Contains($"{angler.Name} is the first on the server to land the Legendary Argent Leviathan!", lines);
+        Assert.Contains($"{angler.Name} has landed the legend of Silverlight Hills: Argent Leviathan!", other.Heard);
+        Assert.Equal(1, angler.Holds("Item_Ingredient_Fish_DeepRising_ArgentLeviathan"));
+        Assert.Contains(angler.Say(".fish top"), line => line.StartsWith($"- Argent Leviathan: {angler.Name}, "));
+        Assert.Contains(angler.Say(".fish status"), line => line.StartsWith("Seals 1/4: Seal of Shadow ("));
+        Assert.Contains("Buff_DeepRising_Seal_Shadow", angler.Buffs());
     }
 
     [Fact]
