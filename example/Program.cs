@@ -5,6 +5,7 @@ using BepInEx;
 using BepInEx.Logging;
 using DeepRising.Example;
 using ProjectM;
+using ProjectM.Network;
 using ProjectM.UI;
 using Stunlock.Network;
 using Unity.Entities;
@@ -66,48 +67,89 @@ FrameHost Client()
     return client;
 }
 
-// The local admin player: standard input is their chat, plus what they do in the world.
+// The local admin player: standard input is their chat, plus what they do in the world; `as NAME ...` does the same for
+// a player who joined over loopback, `admin NAME` makes that player an admin (as the game's admin list does).
 Action<string[], string> ServerInput()
 {
     var server = (ServerHost)host;
-    NetConnectionId admin = server.Do(() => server.Join("Admin", true, text => Console.WriteLine("[to Admin] " + text)));
-    Entity character = server.Do(() => server.Bootstrap.CharacterOf(admin));
-    var bites = new SemaphoreSlim(0);
-    string stage = null;
+    server.Do(() => server.Join("Admin", true, text => Console.WriteLine("[to Admin] " + text)));
+    var bites = new Dictionary<string, SemaphoreSlim>();
+    var stages = new Dictionary<string, string>();
     server.Framed += () =>
     {
-        string was = stage;
-        stage = PlayerActions.FishingStage(server.World, character);
-        if (stage != "bite" || was == "bite") return;
-        Console.WriteLine("[Admin sees] the float dips: a fish bites!");
-        bites.Release();
+        foreach (string name in stages.Keys.ToList())
+        {
+            string was = stages[name];
+            stages[name] = Player(name) is var (_, _, character) ? PlayerActions.FishingStage(server.World, character) : null;
+            if (stages[name] != "bite" || was == "bite") continue;
+            Console.WriteLine($"[{name} sees] the float dips: a fish bites!");
+            bites[name].Release();
+        }
     };
     Console.WriteLine($"The Server world has loaded; players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) " +
-                      "or: move X Z, cast [X Z], hook, attack, use RECIPE, wait SECONDS, wait bite, quit.");
+                      "or: move X Z, cast [X Z], hook, attack, use RECIPE, wait SECONDS, wait bite, as NAME ..., admin NAME, quit.");
     return (words, line) =>
     {
+        if (words[0] == "admin" && words.Length == 2)
+            Console.WriteLine(server.Do(() => MakeAdmin(words[1])) ? $"[server] {words[1]} is an admin." : $"[server] no player {words[1]}.");
+        else if (words[0] == "as" && words.Length > 2)
+            Act(words[1], words[2..], string.Join(' ', words[2..]));
+        else
+            Act("Admin", words, line);
+    };
+
+    // A player by name: their connection, user and character.
+    (NetConnectionId, Entity, Entity)? Player(string name)
+    {
+        foreach (ServerBootstrapSystem.ServerClient client in server.Bootstrap._ApprovedUsersLookup)
+            if (server.World.EntityManager.GetComponentData<User>(client.UserEntity).CharacterName.ToString() == name)
+                return (client.NetConnectionId, client.UserEntity, server.Bootstrap.CharacterOf(client.NetConnectionId));
+        return null;
+    }
+
+    bool MakeAdmin(string name)
+    {
+        if (Player(name) is not var (_, userEntity, _)) return false;
+        User user = server.World.EntityManager.GetComponentData<User>(userEntity);
+        user.IsAdmin = true;
+        server.World.EntityManager.SetComponentData(userEntity, user);
+        return true;
+    }
+
+    void Act(string name, string[] words, string line)
+    {
+        if (server.Do(() => Player(name)) is not var (connection, _, character))
+        {
+            Console.WriteLine($"[server] no player {name}.");
+            return;
+        }
         float3 At() => new(float.Parse(words[1], CultureInfo.InvariantCulture), 0, float.Parse(words[2], CultureInfo.InvariantCulture));
         switch (words[0])
         {
             case "move" when words.Length == 3: server.Do(() => PlayerActions.Move(server.World, character, At())); break;
             case "cast" when words.Length is 1 or 3:
-                while (bites.Wait(0)) { }
+                SemaphoreSlim bitten = server.Do(() =>
+                {
+                    stages.TryAdd(name, null);
+                    return bites.TryGetValue(name, out SemaphoreSlim known) ? known : bites[name] = new SemaphoreSlim(0);
+                });
+                while (bitten.Wait(0)) { }
                 if (words.Length == 3) server.Do(() => PlayerActions.Aim(server.World, character, At()));
                 if (!server.Do(() => PlayerActions.CastFishingPole(server.World, character)))
-                    Console.WriteLine("[Admin sees] no cast: no fishing pole in hand (.fish pole, .fish rod) or no fishing spot there.");
+                    Console.WriteLine($"[{name} sees] no cast: no fishing pole in hand (.fish pole, .fish rod) or no fishing spot there.");
                 break;
             case "hook": server.Do(() => PlayerActions.Hook(server.World, character)); break;
             case "attack":
-                if (!server.Do(() => PlayerActions.Attack(server.World, character, 100))) Console.WriteLine("[Admin sees] nothing to hit within 10 m.");
+                if (!server.Do(() => PlayerActions.Attack(server.World, character, 100))) Console.WriteLine($"[{name} sees] nothing to hit within 10 m.");
                 break;
             case "use" when words.Length == 2:
                 string refused = server.Do(() => PlayerActions.UseStation(server.World, character, words[1]));
-                Console.WriteLine("[Admin sees] " + (refused ?? "the station takes it in hand."));
+                Console.WriteLine($"[{name} sees] " + (refused ?? "the station takes it in hand."));
                 break;
-            case "wait" when line == "wait bite": bites.Wait(); break;
-            default: server.Do(() => server.Bootstrap.ReceiveChat(admin, line)); break;
+            case "wait" when line == "wait bite": server.Do(() => bites.GetValueOrDefault(name))?.Wait(); break;
+            default: server.Do(() => server.Bootstrap.ReceiveChat(connection, line)); break;
         }
-    };
+    }
 }
 
 // The player at the client: a key's name taps that key, `dump` writes and shows the UI dump, anything else is chat.

@@ -1,0 +1,129 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using BepInEx.Logging;
+using DeepRising.Example;
+using ProjectM.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// One server and one client for the whole run: the plugins keep statics and patches per process, and the tests drive
+// the client's frames one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DeepRising.Client.Tests;
+
+[CollectionDefinition(Pair.Name)]
+public sealed class PairCollection : ICollectionFixture<Pair> { }
+
+// A server as the example starts it (its own process, as users run it; the research commands on, no school by chance)
+// and the client joining it as the example does, in this process. The client's player is Angler1, made an admin on the
+// server's standard input. The server runs in real time; the tests drive the client's frames.
+public sealed class Pair : IDisposable
+{
+    public const string Name = "server and client";
+    public const string Player = "Angler1";
+    public const string Hello = "DeepRising 0.1.0 is active on this server.";
+
+    private readonly Process _server;
+    private readonly List<string> _serverLines = new();
+    public readonly ClientHost Client = new();
+    public readonly string Dir = Directory.CreateTempSubdirectory("deeprising-client").FullName;
+    public readonly ushort Port;
+
+    public readonly List<string> Log = new();
+
+    public Pair()
+    {
+        ManualLogSource.LineLogged += (level, source, text) => { lock (Log) Log.Add(text); };
+        string config = Path.Combine(Dir, "server", "BepInEx", "config");
+        Directory.CreateDirectory(config);
+        File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\n\n[Schools]\nSchoolAppearChance = 0\n");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "DeepRising.Example.dll"), "server", "--dir", Path.Combine(Dir, "server"), "--port", "0" })
+            start.ArgumentList.Add(arg);
+        _server = Process.Start(start);
+        for (string line; Port == 0 && (line = _server.StandardOutput.ReadLine()) != null;)
+            if (Regex.Match(line, @"players join on 127\.0\.0\.1:(\d+)") is { Success: true } found) Port = ushort.Parse(found.Groups[1].Value);
+        new Thread(() =>
+        {
+            for (string line; (line = _server.StandardOutput.ReadLine()) != null;)
+                lock (_serverLines) _serverLines.Add(line);
+        }) { IsBackground = true }.Start();
+
+        Client.Start(Path.Combine(Dir, "client"));
+        Client.Join("127.0.0.1", Port);
+        Until(() => Shown.Contains(Hello), "the hello");
+        Admin("admin " + Player);
+        Until(() => ServerSaid(Player + " is an admin."), "the admin");
+    }
+
+    public ClientChatSystem Chat => Client.World.GetExistingSystemManaged<ClientChatSystem>();
+    public List<string> Shown => Chat.Shown;
+
+    // Client frames, as fast as they run.
+    public void Frames(int count = 1)
+    {
+        for (int i = 0; i < count; i++) Client.Frame();
+    }
+
+    public void Seconds(double seconds) => Frames((int)Math.Ceiling(seconds / FrameHost.FrameSeconds));
+
+    // Client frames until done, giving the server's process time to answer between them.
+    public void Until(Func<bool> done, string what)
+    {
+        var waited = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(20), "timed out waiting for " + what);
+            Client.Frame();
+            Thread.Sleep(2);
+        }
+    }
+
+    public void Tap(KeyCode key)
+    {
+        Input.Tap(key);
+        Frames();
+    }
+
+    // The player types a chat line and sends it.
+    public void Say(string text)
+    {
+        Chat.Say(text);
+        Frames();
+    }
+
+    // The admin at the server's console: chat or what they do in the world.
+    public void Admin(string line)
+    {
+        _server.StandardInput.WriteLine(line);
+        _server.StandardInput.Flush();
+    }
+
+    public bool Logged(string part)
+    {
+        lock (Log) return Log.Any(line => line.Contains(part));
+    }
+
+    public bool ServerSaid(string part)
+    {
+        lock (_serverLines) return _serverLines.Any(line => line.Contains(part));
+    }
+
+    public static Transform Find(string path) => GameObject.Find(path)?.transform;
+
+    public static bool IsShown(string path) => Find(path) is { } at && at.gameObject.activeInHierarchy;
+
+    public static string TextOf(string path) => Find(path)?.GetComponent<TextMeshProUGUI>()?.text;
+
+    public static Sprite SpriteOf(string path) => Find(path)?.GetComponent<Image>()?.sprite;
+
+    public void Dispose()
+    {
+        Admin("quit");
+        if (!_server.WaitForExit(10000)) _server.Kill();
+        _server.Dispose();
+    }
+}
