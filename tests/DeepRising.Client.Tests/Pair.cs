@@ -45,7 +45,10 @@ public sealed class Pair : IDisposable
             start.ArgumentList.Add(arg);
         _server = Process.Start(start);
         for (string line; Port == 0 && (line = _server.StandardOutput.ReadLine()) != null;)
+        {
+            _serverLines.Add(line);
             if (Regex.Match(line, @"players join on 127\.0\.0\.1:(\d+)") is { Success: true } found) Port = ushort.Parse(found.Groups[1].Value);
+        }
         new Thread(() =>
         {
             for (string line; (line = _server.StandardOutput.ReadLine()) != null;)

@@ -53,7 +53,7 @@ internal static class PrefabCloner
         var conversions = lookup._PrefabLookupMap._ConversionStateLookup;
         if (!conversions.ContainsKey(newGuid))
         {
-            conversions.TryAdd(newGuid, AssetConversionState.DraftAsset);
+            conversions.TryAdd(newGuid, AssetConversionState.PARTIALLY_MODIFIED_USED);
         }
 
         if (!Made.TryGetValue(world.SequenceNumber, out var perWorld))
