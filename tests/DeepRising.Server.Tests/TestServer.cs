@@ -101,6 +101,14 @@ public sealed class Angler
         if (PlayerActions.FishingStage(World, Character) == null && !Pole()) Say(".fish rod");
     }
 
+    // Walks up to the castle's stations (all within reach of the prison cell); the cell.
+    public Entity GoToStations()
+    {
+        Entity cell = TestServer.Em.CreateEntityQuery(ComponentType.ReadOnly<PrisonCell>(), ComponentType.ReadOnly<Translation>()).ToEntityArray(Unity.Collections.Allocator.Temp)[0];
+        PlayerActions.Move(World, Character, TestServer.Em.GetComponentData<Translation>(cell).Value + new float3(0, 0, 2));
+        return cell;
+    }
+
     private bool Pole() => Buffs().Contains("EquipBuff_Weapon_FishingPole_Base");
 
     // The prefab names of the buffs on the character.
