@@ -1,7 +1,6 @@
 using DeepRising.Shared;
 using ProjectM;
 using ProjectM.Scripting;
-using Stunlock.Core;
 using Xunit;
 
 namespace DeepRising.Server.Tests;
@@ -47,9 +46,7 @@ public class GearTests
         Assert.Equal(tables.HaulOf(tables.FindBiome("FarbaneWoods").Fish.First(entry => entry.Item == fish)).Seconds * 0.7f, rules.Seconds, 3);
 
         ServerGameManager game = angler.World.GetExistingSystemManaged<ServerScriptMapper>().GetServerGameManager();
-        PrefabGUID reel = default;
-        angler.World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.TryGetPrefabGuidWithName("Item_DeepRising_Accessory_Reel", ref reel);
-        Assert.True(game.TryRemoveInventoryItem(angler.Character, reel, 1));
+        Assert.True(game.TryRemoveInventoryItem(angler.Character, TestServer.Guid("Item_DeepRising_Accessory_Reel"), 1));
         Assert.Contains("Accessory: none.", angler.Say(".fish status"));
     }
 }

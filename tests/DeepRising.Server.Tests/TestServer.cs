@@ -3,6 +3,7 @@ using DeepRising.Example;
 using DeepRising.Shared;
 using ProjectM;
 using ProjectM.Scripting;
+using Stunlock.Core;
 using Stunlock.Network;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -36,6 +37,16 @@ public static class TestServer
     public static string ConfigPath => Path.Combine(Dir, "BepInEx", "config", "DeepRising.cfg");
     public static string DataPath(string file) => Path.Combine(Dir, "BepInEx", "config", "DeepRising", file);
     public static EntityManager Em => Host.World.EntityManager;
+
+    public static PrefabGUID Guid(string prefab)
+    {
+        PrefabGUID guid = default;
+        Assert.True(Host.World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.TryGetPrefabGuidWithName(prefab, ref guid), prefab);
+        return guid;
+    }
+
+    public static string Name(PrefabGUID guid) =>
+        Host.World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.TryGetName(guid, out string name) ? name : guid.GuidHash.ToString();
 
     public static void Seconds(double seconds)
     {
@@ -113,7 +124,7 @@ public sealed class Angler
 
     // The prefab names of the buffs on the character.
     public List<string> Buffs() => TestServer.Em.GetBuffer<BuffBuffer>(Character).ToArray()
-        .Select(buff => World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap.TryGetName(buff.PrefabGuid, out string name) ? name : "?").ToList();
+        .Select(buff => TestServer.Name(buff.PrefabGuid)).ToList();
 
     public bool Cast()
     {
@@ -199,10 +210,9 @@ public sealed class Angler
     public List<(string Item, int Amount)> Inventory()
     {
         ServerGameManager game = World.GetExistingSystemManaged<ServerScriptMapper>().GetServerGameManager();
-        var names = World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
         if (!InventoryUtilities.TryGetInventoryEntity(game, Character, out Entity inventory)) return new();
         return TestServer.Em.GetBuffer<InventoryBuffer>(inventory).ToArray().Where(slot => slot.Amount > 0)
-            .Select(slot => (names.TryGetName(slot.ItemType, out string name) ? name : "?", slot.Amount)).ToList();
+            .Select(slot => (TestServer.Name(slot.ItemType), slot.Amount)).ToList();
     }
 
     public int Holds(string item) => Inventory().Where(held => held.Item == item).Sum(held => held.Amount);
