@@ -1,6 +1,7 @@
 // Stand-in for V Rising's gameplay systems on the server (buffs, abilities, the fishing cast, prisons, stat changes,
-// the day and night cycle), game code that cannot be had here. Each system's OnUpdate does the game's part of the
-// frame; a buff is spawned with SpawnTag, seen once by BuffSystem_Spawn_Server._Query, and ages until its LifeTime.
+// the day and night cycle, a consumable used), game code that cannot be had here. Each system's OnUpdate does the
+// game's part of the frame; a buff is spawned with SpawnTag, seen once by BuffSystem_Spawn_Server._Query, and ages
+// until its LifeTime.
 using System.Runtime.CompilerServices;
 using ProjectM.Gameplay.Scripting;
 using ProjectM.Network;
@@ -305,6 +306,30 @@ namespace ProjectM
             if (ready != Entity.Null && em.GetComponentData<EntityOwner>(ready).Owner.Equals(em.GetComponentData<EntityOwner>(cast).Owner))
                 DestroyUtility.Destroy(em, ready);
             DestroyUtility.Destroy(em, cast);
+        }
+    }
+
+    public static partial class PlayerActions
+    {
+        // Uses one of a consumable the character carries: its ability group starts the cast, the cast spawns the
+        // activation, and the activation puts its buff on the character. False without the item or an ability to use.
+        public static bool UseItem(World world, Entity character, string itemName)
+        {
+            EntityManager em = world.EntityManager;
+            var prefabs = world.GetExistingSystemManaged<PrefabCollectionSystem>();
+            PrefabGUID item = default;
+            if (!prefabs._PrefabLookupMap.TryGetPrefabGuidWithName(itemName, ref item) || !prefabs._PrefabGuidToEntityMap.TryGetValue(item, out Entity prefab)
+                || !em.HasComponent<CastAbilityOnConsume>(prefab)
+                || !prefabs._PrefabGuidToEntityMap.TryGetValue(em.GetComponentData<CastAbilityOnConsume>(prefab).AbilityGroupGuid, out Entity group)
+                || !em.HasComponent<AbilityGroupStartAbilitiesBuffer>(group)
+                || !prefabs._PrefabGuidToEntityMap.TryGetValue(em.GetBuffer<AbilityGroupStartAbilitiesBuffer>(group)[0].PrefabGUID, out Entity cast)
+                || !em.HasComponent<AbilitySpawnPrefabOnCast>(cast)
+                || !prefabs._PrefabGuidToEntityMap.TryGetValue(em.GetBuffer<AbilitySpawnPrefabOnCast>(cast)[0].SpawnPrefab, out Entity activate)
+                || !em.HasComponent<ApplyBuffOnGameplayEvent>(activate)
+                || !world.GetExistingSystemManaged<Scripting.ServerScriptMapper>().GetServerGameManager().TryRemoveInventoryItem(character, item, 1))
+                return false;
+            Buffs.Apply(world, em.GetBuffer<ApplyBuffOnGameplayEvent>(activate)[0].Buff0, character, character);
+            return true;
         }
     }
 
