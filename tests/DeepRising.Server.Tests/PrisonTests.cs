@@ -32,13 +32,13 @@ public class PrisonTests
     public void A_legendary_blood_fish_raises_the_prisoners_blood_quality_by_the_mods_rule()
     {
         var angler = new Angler();
-        angler.GoToStations();
+        angler.GoToStations(off: 0.5f); // nearer the prisoner than anyone else
         angler.Say(".fishprobe blood 50");
         angler.Say($".fish give {angler.Name} CrimsonMatriarch 1");
 
         Assert.Null(PlayerActions.UseStation(angler.World, angler.Character, "Recipe_Misc_FeedPrisoner_Fish_DeepRising_CrimsonMatriarch"));
         TestServer.Seconds(11);
 
-        Assert.Contains($"CHAR_Undead_Drowned at 2.0 m: blood quality {BloodQualityRules.AfterLegendaryFish(50):0}% -> 50%, imprisoned: True", angler.Say(".fishprobe blood 50"));
+        Assert.Contains($"CHAR_Undead_Drowned at 0.5 m: blood quality {BloodQualityRules.AfterLegendaryFish(50):0}% -> 50%, imprisoned: True", angler.Say(".fishprobe blood 50"));
     }
 }

@@ -129,11 +129,11 @@ public sealed class Angler
         if (PlayerActions.FishingStage(World, Character) == null && !Pole()) Say(".fish rod");
     }
 
-    // Walks up to the castle's stations (all within reach of the prison cell); the cell.
-    public Entity GoToStations()
+    // Walks up to the castle's stations (all within reach of the prison cell), this far from the cell; the cell.
+    public Entity GoToStations(float off = 2)
     {
         Entity cell = TestServer.Em.CreateEntityQuery(ComponentType.ReadOnly<PrisonCell>(), ComponentType.ReadOnly<Translation>()).ToEntityArray(Unity.Collections.Allocator.Temp)[0];
-        PlayerActions.Move(World, Character, TestServer.Em.GetComponentData<Translation>(cell).Value + new float3(0, 0, 2));
+        PlayerActions.Move(World, Character, TestServer.Em.GetComponentData<Translation>(cell).Value + new float3(0, 0, off));
         return cell;
     }
 
