@@ -2,9 +2,25 @@ using Xunit;
 
 namespace DeepRising.Server.Tests;
 
-// The shipped data files on the server's own path, and .fish reload refusing a broken one.
+// What the world load brings in: the mod's own prefabs, the shipped data files on the server's own path, and
+// .fish reload refusing a broken file.
 public class DataFileTests
 {
+    [Fact]
+    public void The_mods_items_recipes_brews_and_seals_are_registered_and_verified_before_the_save_loads()
+    {
+        new Angler();
+        lock (TestServer.Log)
+        {
+            int ready = TestServer.Log.FindIndex(line => line.StartsWith("Info: Custom item prefabs ready after holding the save load for "));
+            Assert.InRange(ready, 0, TestServer.Log.FindIndex(line => line.Contains("Loot table loaded from ")));
+            foreach (string summary in new[] { "43 custom item prefabs registered", "43 custom recipe prefabs registered", "verify summary: 12/12 brews OK, 5/5 seal buffs OK",
+                         "verify summary: 43/43 items OK; item table 1126 items", "verify summary: 43/43 recipes OK" })
+                Assert.Contains(TestServer.Log, line => line.Contains("[custom items, Server] " + summary));
+            Assert.DoesNotContain(TestServer.Log, line => line.StartsWith("Error: "));
+        }
+    }
+
     [Fact]
     public void The_shipped_loot_tables_baits_and_places_load_when_the_world_loads()
     {

@@ -34,6 +34,30 @@ public class FishingTests
         }
 
         Assert.False(angler.Cast());
+        Assert.Matches(@"""X"": -1200,\s+""Y"": 0,\s+""Z"": -500", File.ReadAllText(TestServer.DataPath("known_spots.json"))); // the place is learned
+    }
+
+    // A place shipped in known_spots.json keeps a spot: once emptied, it gets one back after PlacedSpotRestSeconds.
+    [Fact]
+    public void An_emptied_bundled_place_gets_its_spot_back_after_a_rest()
+    {
+        var angler = new Angler();
+        angler.GoFishAt(-1460, 150, spawn: false);
+        TestServer.Configure("SpotCatches", "1");
+        TestServer.Configure("PlacedSpotRestSeconds", "5");
+        try
+        {
+            Assert.Contains(angler.Catch(), line => line.Contains(" catch (quality "));
+            TestServer.Seconds(4);
+            Assert.False(angler.Cast());
+            TestServer.Seconds(21);
+            Assert.True(angler.Cast());
+        }
+        finally
+        {
+            TestServer.Configure("SpotCatches", "5");
+            TestServer.Configure("PlacedSpotRestSeconds", "720");
+        }
     }
 
     [Fact]
