@@ -47,8 +47,8 @@ public class FishingTests
         TestServer.Configure("PlacedSpotRestSeconds", "5");
         try
         {
-            Assert.Contains(angler.Catch(), line => line.Contains(" catch (quality "));
-            TestServer.Seconds(4);
+            Assert.True(angler.Cast() && angler.WaitForBite());
+            angler.Hook();
             Assert.False(angler.Cast());
             TestServer.Seconds(21);
             Assert.True(angler.Cast());

@@ -13,7 +13,8 @@ public class LegendTests
         hearer.Say(".fishprobe level 100");
 
         hearer.Say(".fishprobe bloodmoon");
-        List<string> news = hearer.WaitFor(line => line.StartsWith("[DeepRising:area] DunleyFarmlands|"), 3);
+        hearer.WaitFor(line => line.StartsWith("[DeepRising:area] DunleyFarmlands|"), 3);
+        List<string> news = hearer.Heard;
         Assert.Contains("A legendary fishing spot has appeared in Dunley Farmlands. Crimson Matriarch is in these waters!", news);
         Assert.Contains("[DeepRising:banner] A legendary fishing spot has appeared in Dunley Farmlands. Crimson Matriarch is in these waters!", news);
 

@@ -36,4 +36,20 @@ public class ProbeTests
         Assert.False(TestServer.Em.GetComponentData<SyncedServerDebugSettings>(settings).ServantTimersDisabled);
         Assert.Equal(new[] { "[DeepRising:probe-inventory]", "Custom item state written to the server log; the client module writes its own." }, admin.Say(".fishprobe verify"));
     }
+
+    [Fact]
+    public void The_start_up_dumps_asked_for_in_the_config_are_written()
+    {
+        string Dump(string name) => File.ReadAllText(Path.Combine(TestServer.Dir, "BepInEx", "DeepRising." + name + ".txt"));
+        new Angler();
+
+        Assert.StartsWith("# ", Dump("probe"));
+        Assert.Contains("Item_Ingredient_Fish_FatGoby_T01", Dump("items"));
+        Assert.Contains("Char_Fish_General", Dump("prefabs"));
+        Assert.Contains("=== Char_Fish_General [", Dump("chain"));
+        Assert.Matches(@"\nGloomrot_South\t1498\t0\.0\t-500\t\d+\t\d+\tDeep", Dump("waters"));
+        Assert.NotEmpty(Dump("trace"));
+        lock (TestServer.Log)
+            Assert.Contains(TestServer.Log, line => line.Contains("[radiation probe] OldMossback: zone of TM_Zone_Environment_CursedFog, radius 20, "));
+    }
 }

@@ -15,7 +15,8 @@ using Xunit;
 
 namespace DeepRising.Server.Tests;
 
-// The dedicated server as the example starts it, with the research commands on and no school rolled in by chance.
+// The dedicated server as the example starts it, with the research commands and the start-up dumps on, and no school
+// rolled in by chance.
 public static class TestServer
 {
     public static readonly List<string> Log = new();
@@ -23,7 +24,8 @@ public static class TestServer
     {
         Dir = Directory.CreateTempSubdirectory("deeprising-tests").FullName;
         Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
-        File.WriteAllText(ConfigPath, "[Debug]\nProbeCommands = true\n\n[Schools]\nSchoolAppearChance = 0\n");
+        File.WriteAllText(ConfigPath, "[Debug]\nProbeCommands = true\nDumpFishingPrefabs = true\nDumpPrefabChain = Char_Fish_General\n" +
+                                      "ProbeRadiationZone = true\nTraceFile = true\n\n[Schools]\nSchoolAppearChance = 0\n");
         ManualLogSource.LineLogged += (level, source, text) => { lock (Log) Log.Add($"{level}: {text}"); };
         var host = new ServerHost();
         host.Start(Dir);
