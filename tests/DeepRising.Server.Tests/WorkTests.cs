@@ -4,7 +4,8 @@ using Xunit;
 
 namespace DeepRising.Server.Tests;
 
-// What the mod adds to the castle's work: the refining bonus of a fish and the fish servants bring from missions.
+// What the mod adds to the castle's work: its recipes at the stations, the refining bonus of a fish and the fish
+// servants bring from missions.
 public class WorkTests
 {
     [Fact]
@@ -20,6 +21,24 @@ public class WorkTests
 
         Assert.Equal(topaz + 1, Refined("Item_Ingredient_Gem_Topaz_T03"));
         Assert.True(Refined("Item_BloodEssence_T02_Greater") >= 5);
+    }
+
+    [Fact]
+    public void The_mods_brews_and_gear_are_made_at_the_castles_stations_from_what_their_recipes_ask()
+    {
+        var angler = new Angler();
+        angler.GoToStations();
+        angler.Say($".fish give {angler.Name} AshgillPerch 1");
+        angler.Say(".fishprobe item Item_BloodEssence_T01 30");
+        angler.Say(".fishprobe item Item_Ingredient_FishBone 30");
+
+        Assert.Equal("missing what it takes", PlayerActions.UseStation(angler.World, angler.Character, "Recipe_DeepRising_Item_DeepRising_Accessory_Reel"));
+        Assert.Null(PlayerActions.UseStation(angler.World, angler.Character, "Recipe_Consumable_DeepRising_Brew_Hunt1"));
+        Assert.Null(PlayerActions.UseStation(angler.World, angler.Character, "Recipe_DeepRising_Item_DeepRising_Accessory_Float"));
+        TestServer.Seconds(11);
+
+        Assert.Equal((1, 1), (angler.Holds("Item_Consumable_DeepRising_Brew_Hunt1"), angler.Holds("Item_DeepRising_Accessory_Float")));
+        Assert.Equal((0, 0, 0), (angler.Holds("Item_Ingredient_Fish_DeepRising_AshgillPerch"), angler.Holds("Item_BloodEssence_T01"), angler.Holds("Item_Ingredient_FishBone")));
     }
 
     [Fact]
