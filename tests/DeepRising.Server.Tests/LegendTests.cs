@@ -6,7 +6,7 @@ namespace DeepRising.Server.Tests;
 public class LegendTests
 {
     [Fact]
-    public void Only_anglers_of_level_100_hear_that_a_legendary_spot_rose_with_the_blood_moon_or_went_quiet_after_a_missed_bite()
+    public void Only_anglers_of_level_100_hear_that_a_legendary_spot_rose_with_the_blood_moon_or_went_quiet_after_a_missed_bite_or_its_time()
     {
         var hearer = new Angler();
         var deaf = new Angler();
@@ -23,6 +23,18 @@ public class LegendTests
         TestServer.Seconds(2.5);
         Assert.True(hearer.Cast() && hearer.WaitForBite());
         Assert.Contains("The legendary fishing spot of Farbane Woods has gone quiet.", hearer.WaitFor(line => line.Contains("gone quiet"), 2));
+
+        TestServer.Configure("LegendarySpotDurationMinutes", "1");
+        try
+        {
+            hearer.Say(".fishprobe legend OldMossback");
+            Assert.Contains("A legendary spot is somewhere in this region for another 1 min, with 5 catch(es) left in it.", hearer.Say(".fish status"));
+            Assert.Contains("The legendary fishing spot of Farbane Woods has gone quiet.", hearer.WaitFor(line => line.Contains("gone quiet"), 62));
+        }
+        finally
+        {
+            TestServer.Configure("LegendarySpotDurationMinutes", "30");
+        }
         Assert.DoesNotContain(deaf.Heard, line => line.Contains("legendary"));
     }
 
