@@ -37,7 +37,7 @@ public class DataFileTests
     }
 
     [Fact]
-    public void A_broken_loot_table_is_refused_by_reload_and_the_previous_one_stays()
+    public void A_broken_loot_table_is_refused_by_reload_the_previous_one_stays_and_a_missing_file_is_written_out_again()
     {
         var admin = new Angler();
         string path = TestServer.DataPath("loot_tables.json"), shipped = File.ReadAllText(path);
@@ -59,5 +59,9 @@ public class DataFileTests
             File.WriteAllText(path, shipped);
             admin.Say(".fish reload");
         }
+
+        File.Delete(TestServer.DataPath("baits.json"));
+        Assert.Contains("Baits: 10.", admin.Say(".fish reload"));
+        Assert.True(File.Exists(TestServer.DataPath("baits.json")));
     }
 }
