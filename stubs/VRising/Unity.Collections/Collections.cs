@@ -102,6 +102,19 @@ public struct NativeList<T> : IDisposable, IEnumerable<T> where T : struct
     IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
 }
 
+internal static unsafe class FixedText
+{
+    // Writes the text's UTF-8 bytes, cut at the capacity, and returns how many were written.
+    public static ushort Write(byte* bytes, int capacity, string text)
+    {
+        byte[] utf8 = Encoding.UTF8.GetBytes(text ?? string.Empty);
+        ushort length = (ushort)Math.Min(utf8.Length, capacity);
+        for (int i = 0; i < length; i++)
+            bytes[i] = utf8[i];
+        return length;
+    }
+}
+
 // UTF-8 text of at most 61 bytes, stored inline: a ushort length and the bytes.
 [StructLayout(LayoutKind.Sequential, Size = 64)]
 public unsafe struct FixedString64Bytes : IEquatable<FixedString64Bytes>
@@ -112,10 +125,8 @@ public unsafe struct FixedString64Bytes : IEquatable<FixedString64Bytes>
 
     public FixedString64Bytes(string text)
     {
-        byte[] utf8 = Encoding.UTF8.GetBytes(text ?? string.Empty);
-        _length = (ushort)Math.Min(utf8.Length, Capacity);
-        for (int i = 0; i < _length; i++)
-            _bytes[i] = utf8[i];
+        fixed (byte* bytes = _bytes)
+            _length = FixedText.Write(bytes, Capacity, text);
     }
 
     public int Length => _length;
@@ -147,10 +158,8 @@ public unsafe struct FixedString128Bytes : IEquatable<FixedString128Bytes>
 
     public FixedString128Bytes(string text)
     {
-        byte[] utf8 = Encoding.UTF8.GetBytes(text ?? string.Empty);
-        _length = (ushort)Math.Min(utf8.Length, Capacity);
-        for (int i = 0; i < _length; i++)
-            _bytes[i] = utf8[i];
+        fixed (byte* bytes = _bytes)
+            _length = FixedText.Write(bytes, Capacity, text);
     }
 
     public int Length => _length;
@@ -182,10 +191,8 @@ public unsafe struct FixedString512Bytes : IEquatable<FixedString512Bytes>
 
     public FixedString512Bytes(string text)
     {
-        byte[] utf8 = Encoding.UTF8.GetBytes(text ?? string.Empty);
-        _length = (ushort)Math.Min(utf8.Length, Capacity);
-        for (int i = 0; i < _length; i++)
-            _bytes[i] = utf8[i];
+        fixed (byte* bytes = _bytes)
+            _length = FixedText.Write(bytes, Capacity, text);
     }
 
     public int Length => _length;
