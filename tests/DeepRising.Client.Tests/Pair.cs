@@ -39,7 +39,9 @@ public sealed class Pair : IDisposable
         ManualLogSource.LineLogged += (level, source, text) => { lock (Log) Log.Add(text); };
         string config = Path.Combine(Dir, "server", "BepInEx", "config");
         Directory.CreateDirectory(config);
-        File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\n\n[Schools]\nSchoolAppearChance = 0\n");
+        File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\n\n[Schools]\nSchoolAppearChance = 0\n\n[Fishing]\nMinBiteDelaySeconds = 1\nMaxBiteDelaySeconds = 2\n");
+        Directory.CreateDirectory(Path.Combine(Dir, "client", "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(Dir, "client", "BepInEx", "config", "valrenix.deeprising.client.cfg"), "[Research]\nVerboseLog = true\n");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "DeepRising.Example.dll"), "server", "--dir", Path.Combine(Dir, "server"), "--port", "0" })
             start.ArgumentList.Add(arg);
@@ -79,9 +81,24 @@ public sealed class Pair : IDisposable
         var waited = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(20), "timed out waiting for " + what);
+            if (waited.Elapsed > TimeSpan.FromSeconds(20))
+                lock (_serverLines) Assert.Fail($"timed out waiting for {what}; the server's last lines:\n" + string.Join("\n", _serverLines.TakeLast(8))
+                    + "\nthe client's chat:\n" + string.Join("\n", Shown.TakeLast(8)));
             Client.Frame();
             Thread.Sleep(2);
+        }
+    }
+
+    // Client frames at the game's own pace, while going: for what the server times by its clock (a haul's answer).
+    public void Live(Func<bool> going)
+    {
+        var clock = Stopwatch.StartNew();
+        for (int frame = 1; going(); frame++)
+        {
+            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(60), "timed out playing in real time");
+            Client.Frame();
+            int ahead = (int)(frame * FrameHost.FrameSeconds * 1000 - clock.ElapsedMilliseconds);
+            if (ahead > 0) Thread.Sleep(ahead);
         }
     }
 
@@ -110,9 +127,23 @@ public sealed class Pair : IDisposable
         lock (Log) return Log.Any(line => line.Contains(part));
     }
 
-    public bool ServerSaid(string part)
+    // How many lines the server has printed so far, to look only at those after.
+    public int ServerMark
     {
-        lock (_serverLines) return _serverLines.Any(line => line.Contains(part));
+        get { lock (_serverLines) return _serverLines.Count; }
+    }
+
+    public bool ServerSaid(string part, int from = 0)
+    {
+        lock (_serverLines) return _serverLines.Skip(from).Any(line => line.Contains(part));
+    }
+
+    // The player says a line and waits for the server's answer to it (the first line shown after it that matches).
+    public void Ask(string text, string answer)
+    {
+        int from = Shown.Count;
+        Say(text);
+        Until(() => Shown.Skip(from).Any(line => line.Contains(answer)), $"the answer to {text}");
     }
 
     public static Transform Find(string path) => GameObject.Find(path)?.transform;

@@ -1,0 +1,84 @@
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace DeepRising.Client.Tests;
+
+[Collection(Pair.Name)]
+public class BaitTests(Pair pair)
+{
+    private const string Slot = "BottomBarCanvas/DeepRisingBaitSlot";
+    private const string Panel = "BottomBarCanvas/DeepRisingBaitPanel";
+
+    // The panel's row whose name reads so, or null.
+    private static Transform Row(string name)
+    {
+        Transform list = Pair.Find(Panel + "/View/List");
+        for (int i = 0; list != null && i < list.childCount; i++)
+            if (list.GetChild(i).name == "Row" && list.GetChild(i).GetChild(2).GetComponent<TextMeshProUGUI>().text == name)
+                return list.GetChild(i);
+        return null;
+    }
+
+    private void Carry(string item, int count) => pair.Ask($".fishprobe item {item} {count}", item);
+
+    // J5: F6 opens the panel with the baits and accessories carried; a click on a row puts it on the hook (or rod) and
+    // closes the panel; the slot then shows it, and the panel marks it in use.
+    [Fact]
+    public void F6_lists_what_is_carried_and_a_click_puts_it_on()
+    {
+        Carry("Item_Ingredient_Worm", 5);
+        Carry("Item_DeepRising_Accessory_Float", 1);
+        pair.Tap(KeyCode.F6);
+        pair.Until(() => Row("Worm") != null && Row("Bone Float") != null, "the rows");
+        Assert.Equal("5", Row("Worm").Find("Slot/CountText").GetComponent<TextMeshProUGUI>().text);
+        Assert.NotNull(Row("No bait"));
+
+        Row("Worm").GetComponent<Button>().Click();
+        pair.Frames();
+        Assert.False(Pair.IsShown(Panel));
+        pair.Until(() => Pair.TextOf(Slot + "/CountText") == "5" && Pair.SpriteOf(Slot + "/Background/Icon")?.name == "Icon_Item_Ingredient_Worm", "the worm on the hook");
+
+        pair.Tap(KeyCode.F6);
+        pair.Until(() => Row("Bone Float") != null, "the rows");
+        Row("Bone Float").GetComponent<Button>().Click();
+        pair.Tap(KeyCode.F6);
+        pair.Until(() => Row("Bone Float")?.Find("Slot/Background/SelectedFrame").gameObject.activeSelf == true, "the float on the rod");
+        Assert.True(Row("Worm").Find("Slot/Background/SelectedFrame").gameObject.activeSelf);
+        pair.Tap(KeyCode.Escape);
+        Assert.False(Pair.IsShown(Panel));
+    }
+
+    // J4: the slot notes special water near the player (who senses water from level 10), and drops the note away from it.
+    [Fact]
+    public void The_slot_notes_deep_water_near_the_player()
+    {
+        pair.Ask(".fishprobe level 40", "level");
+        pair.Admin($"as {Pair.Player} move 1450 -500");
+        pair.Until(() => Pair.IsShown(Slot + "/DeepRisingWaterNote") && Pair.TextOf(Slot + "/DeepRisingWaterNote") == "Deep", "the note");
+        pair.Admin($"as {Pair.Player} move -1500 0");
+        pair.Until(() => !Pair.IsShown(Slot + "/DeepRisingWaterNote"), "the note gone");
+        Assert.Equal("F6", Pair.TextOf(Slot + "/KeybindBackground/Keybind"));
+    }
+
+    // J6: H takes the pole from the inventory into the hand, so the player can cast; H again puts it away.
+    [Fact]
+    public void H_takes_the_pole_out_and_puts_it_away()
+    {
+        pair.Ask(".fish pole", "Fishing pole added");
+        pair.Tap(KeyCode.H);
+        pair.Ask(".fish status", "Region:"); // answered after the pole came out
+        int from = pair.ServerMark;
+        pair.Admin($"as {Pair.Player} cast");
+        pair.Admin($"as {Pair.Player} wait bite");
+        pair.Until(() => pair.ServerSaid($"[{Pair.Player} sees] the float dips", from), "a bite");
+        Assert.False(pair.ServerSaid("no cast", from));
+
+        pair.Tap(KeyCode.H);
+        pair.Ask(".fish status", "Region:");
+        from = pair.ServerMark;
+        pair.Admin($"as {Pair.Player} cast");
+        pair.Until(() => pair.ServerSaid($"[{Pair.Player} sees] no cast", from), "no cast");
+    }
+}
