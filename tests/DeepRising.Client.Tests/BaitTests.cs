@@ -55,9 +55,9 @@ public class BaitTests(Pair pair)
     public void The_slot_notes_deep_water_near_the_player()
     {
         pair.Ask(".fishprobe level 40", "level");
-        pair.Admin($"as {Pair.Player} move 1450 -500");
+        pair.Admin($"as {pair.Player} move 1450 -500");
         pair.Until(() => Pair.IsShown(Slot + "/DeepRisingWaterNote") && Pair.TextOf(Slot + "/DeepRisingWaterNote") == "Deep", "the note");
-        pair.Admin($"as {Pair.Player} move -1500 0");
+        pair.Admin($"as {pair.Player} move -1500 0");
         pair.Until(() => !Pair.IsShown(Slot + "/DeepRisingWaterNote"), "the note gone");
         Assert.Equal("F6", Pair.TextOf(Slot + "/KeybindBackground/Keybind"));
     }
@@ -70,15 +70,15 @@ public class BaitTests(Pair pair)
         pair.Tap(KeyCode.H);
         pair.Ask(".fish status", "Region:"); // answered after the pole came out
         int from = pair.ServerMark;
-        pair.Admin($"as {Pair.Player} cast");
-        pair.Admin($"as {Pair.Player} wait bite");
-        pair.Until(() => pair.ServerSaid($"[{Pair.Player} sees] the float dips", from), "a bite");
+        pair.Admin($"as {pair.Player} cast");
+        pair.Admin($"as {pair.Player} wait bite");
+        pair.Until(() => pair.ServerSaid($"[{pair.Player} sees] the float dips", from), "a bite");
         Assert.False(pair.ServerSaid("no cast", from));
 
         pair.Tap(KeyCode.H);
         pair.Ask(".fish status", "Region:");
         from = pair.ServerMark;
-        pair.Admin($"as {Pair.Player} cast");
-        pair.Until(() => pair.ServerSaid($"[{Pair.Player} sees] no cast", from), "no cast");
+        pair.Admin($"as {pair.Player} cast");
+        pair.Until(() => pair.ServerSaid($"[{pair.Player} sees] no cast", from), "no cast");
     }
 }

@@ -13,8 +13,8 @@ public class ClientStartTests(Pair pair)
     [Fact]
     public void The_bait_slot_shows_what_the_server_says_is_on_the_hook()
     {
-        pair.Admin($".fish give {Pair.Player} FatGoby 3");
-        pair.Until(() => pair.ServerSaid($"Gave 3x Fat Goby to {Pair.Player}."), "the gift");
+        pair.Admin($".fish give {pair.Player} FatGoby 3");
+        pair.Until(() => pair.ServerSaid($"Gave 3x Fat Goby to {pair.Player}."), "the gift");
         pair.Say(".fish bait goby");
         pair.Until(() =>
         {

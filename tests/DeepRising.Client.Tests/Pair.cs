@@ -23,7 +23,6 @@ public sealed class PairCollection : ICollectionFixture<Pair> { }
 public sealed class Pair : IDisposable
 {
     public const string Name = "server and client";
-    public const string Player = "Angler1";
     public const string Hello = "DeepRising 0.1.0 is active on this server.";
 
     private readonly Process _server;
@@ -31,6 +30,10 @@ public sealed class Pair : IDisposable
     public readonly ClientHost Client = new();
     public readonly string Dir = Directory.CreateTempSubdirectory("deeprising-client").FullName;
     public readonly ushort Port;
+    private int _joins = 1;
+
+    // The client's player on the server: Angler1, the next angler after each Rejoin.
+    public string Player { get; private set; } = "Angler1";
 
     public readonly List<string> Log = new();
 
@@ -60,6 +63,17 @@ public sealed class Pair : IDisposable
         Client.Start(Path.Combine(Dir, "client"));
         Client.Join("127.0.0.1", Port);
         Until(() => Shown.Contains(Hello), "the hello");
+        Admin("admin " + Player);
+        Until(() => ServerSaid(Player + " is an admin."), "the admin");
+    }
+
+    // Joins the server again as the main menu does: a new connection, and on the server the next angler (made an admin).
+    public void Rejoin()
+    {
+        int from = Shown.Count;
+        Client.Join("127.0.0.1", Port);
+        Until(() => Shown.Skip(from).Contains(Hello), "the hello");
+        Player = "Angler" + ++_joins;
         Admin("admin " + Player);
         Until(() => ServerSaid(Player + " is an admin."), "the admin");
     }
