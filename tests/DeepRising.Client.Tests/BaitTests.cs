@@ -35,14 +35,14 @@ public class BaitTests(Pair pair)
         Assert.Equal("5", Row("Worm").Find("Slot/CountText").GetComponent<TextMeshProUGUI>().text);
         Assert.NotNull(Row("No bait"));
 
-        Row("Worm").GetComponent<Button>().Click();
+        Pair.Click(Row("Worm"));
         pair.Frames();
         Assert.False(Pair.IsShown(Panel));
         pair.Until(() => Pair.TextOf(Slot + "/CountText") == "5" && Pair.SpriteOf(Slot + "/Background/Icon")?.name == "Icon_Item_Ingredient_Worm", "the worm on the hook");
 
         pair.Tap(KeyCode.F6);
         pair.Until(() => Row("Bone Float") != null, "the rows");
-        Row("Bone Float").GetComponent<Button>().Click();
+        Pair.Click(Row("Bone Float"));
         pair.Tap(KeyCode.F6);
         pair.Until(() => Row("Bone Float")?.Find("Slot/Background/SelectedFrame").gameObject.activeSelf == true, "the float on the rod");
         Assert.True(Row("Worm").Find("Slot/Background/SelectedFrame").gameObject.activeSelf);

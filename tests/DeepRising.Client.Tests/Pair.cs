@@ -42,7 +42,7 @@ public sealed class Pair : IDisposable
         ManualLogSource.LineLogged += (level, source, text) => { lock (Log) Log.Add(text); };
         string config = Path.Combine(Dir, "server", "BepInEx", "config");
         Directory.CreateDirectory(config);
-        File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\n\n[Schools]\nSchoolAppearChance = 0\n\n[Fishing]\nMinBiteDelaySeconds = 1\nMaxBiteDelaySeconds = 2\n");
+        File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\nLogFishingEvents = true\n\n[Schools]\nSchoolAppearChance = 0\n\n[Fishing]\nMinBiteDelaySeconds = 1\nMaxBiteDelaySeconds = 2\n");
         Directory.CreateDirectory(Path.Combine(Dir, "client", "BepInEx", "config"));
         File.WriteAllText(Path.Combine(Dir, "client", "BepInEx", "config", "valrenix.deeprising.client.cfg"), "[Research]\nVerboseLog = true\n");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -147,6 +147,8 @@ public sealed class Pair : IDisposable
         get { lock (_serverLines) return _serverLines.Count; }
     }
 
+    public List<string> ServerLinesAfter(int from) { lock (_serverLines) return _serverLines.Skip(from).ToList(); }
+
     public bool ServerSaid(string part, int from = 0)
     {
         lock (_serverLines) return _serverLines.Skip(from).Any(line => line.Contains(part));
@@ -158,6 +160,13 @@ public sealed class Pair : IDisposable
         int from = Shown.Count;
         Say(text);
         Until(() => Shown.Skip(from).Any(line => line.Contains(answer)), $"the answer to {text}");
+    }
+
+    // A click on a button of the game's kind or of Unity's.
+    public static void Click(Transform button)
+    {
+        if (button.GetComponent<ProjectM.UI.SimpleStunButton>() is { } game) Assert.True(game.Click());
+        else Assert.True(button.GetComponent<Button>().Click());
     }
 
     public static Transform Find(string path) => GameObject.Find(path)?.transform;
