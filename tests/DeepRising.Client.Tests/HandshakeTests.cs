@@ -25,7 +25,7 @@ public class HandshakeTests(Pair pair)
     public void Another_version_is_named_and_a_new_connection_starts_clean()
     {
         pair.Ask(".fishprobe level 40", "level");
-        pair.Tap(KeyCode.M);
+        pair.Menu(true);
         pair.Until(() => MapTests.Marks("DeepRisingWater").Count == 2, "the outlines");
 
         var other = new TcpListener(IPAddress.Loopback, 0);
@@ -44,6 +44,6 @@ public class HandshakeTests(Pair pair)
         Assert.Empty(MapTests.Marks("DeepRisingWater"));
         pair.Seconds(3);
         Assert.Empty(MapTests.Marks("DeepRisingWater"));
-        pair.Tap(KeyCode.M);
+        pair.Menu(false);
     }
 }

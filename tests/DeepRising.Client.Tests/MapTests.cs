@@ -32,17 +32,16 @@ public class MapTests(Pair pair)
         pair.Until(() => Pair.IsShown("BottomBarCanvas/DeepRisingBanner"), "the banner");
         Assert.Contains(Pair.TextOf("BottomBarCanvas/DeepRisingBanner"), pair.Shown.Skip(from));
 
-        pair.Tap(KeyCode.M);
+        pair.Menu(true);
         pair.Until(() => Marks("DeepRisingSearchArea").Count == 1, "the ring");
         Transform ring = Marks("DeepRisingSearchArea")[0];
         Assert.Equal("School of fish", Caption(ring));
         Assert.NotNull(ring.Find("Icon").GetComponent<Image>().sprite);
         Assert.True(((RectTransform)ring).sizeDelta.x > 0);
-        pair.Tap(KeyCode.M);
+        pair.Menu(false);
 
         pair.Seconds(8.5);
         Assert.False(Pair.IsShown("BottomBarCanvas/DeepRisingBanner"));
-        pair.Ask(".fishprobe school leave", "school");
     }
 
     // J10: an angler who senses water (level 10) is told the region's special waters once per connection: the map
@@ -51,11 +50,11 @@ public class MapTests(Pair pair)
     public void Special_waters_are_outlined_on_the_map()
     {
         pair.Ask(".fishprobe level 40", "level");
-        pair.Tap(KeyCode.M);
+        pair.Menu(true);
         pair.Until(() => Marks("DeepRisingWater").Count == 2, "the outlines");
         var waters = Marks("DeepRisingWater");
         Assert.Equal(new[] { "Deep", "Silver" }, waters.Select(Caption).Order());
         Assert.All(waters, water => Assert.NotNull(water.Find("Icon").GetComponent<Image>().sprite));
-        pair.Tap(KeyCode.M);
+        pair.Menu(false);
     }
 }

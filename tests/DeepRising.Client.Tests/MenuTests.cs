@@ -33,7 +33,7 @@ public class MenuTests(Pair pair)
     public void The_fishing_tab_shows_the_codex_and_the_servers_pages()
     {
         pair.Ask(".fishprobe codex fill", "species of");
-        pair.Tap(KeyCode.M);
+        pair.Menu(true);
         Transform tab = Pair.Find(Tabs + "/TabEntry_DeepRising");
         Assert.Equal("Fishing", tab.Find("Name").GetComponent<TextMeshProUGUI>().text);
         Assert.Equal(Pair.Find(Tabs + "/TabEntry_Social").GetSiblingIndex() - 1, tab.GetSiblingIndex());
@@ -52,7 +52,7 @@ public class MenuTests(Pair pair)
         pair.Frames();
         Assert.False(Pair.IsShown(Page));
         Assert.True(Pair.IsShown("FullscreenMenu/Root/OuterLayout/InnerLayout/MapView"));
-        pair.Tap(KeyCode.M);
+        pair.Menu(false);
     }
 
     // J12: at a prison cell whose prisoner was fed a lasting fish, the cell window gets a line of that fish under the

@@ -97,7 +97,7 @@ public sealed class Pair : IDisposable
         {
             if (waited.Elapsed > TimeSpan.FromSeconds(20))
                 lock (_serverLines) Assert.Fail($"timed out waiting for {what}; the server's last lines:\n" + string.Join("\n", _serverLines.TakeLast(8))
-                    + "\nthe client's chat:\n" + string.Join("\n", Shown.TakeLast(8)));
+                    + "\nthe client's chat:\n" + string.Join("\n", Shown.TakeLast(8)) + "\nthe client's log:\n" + string.Join("\n", Log.TakeLast(6)));
             Client.Frame();
             Thread.Sleep(2);
         }
@@ -114,6 +114,13 @@ public sealed class Pair : IDisposable
             int ahead = (int)(frame * FrameHost.FrameSeconds * 1000 - clock.ElapsedMilliseconds);
             if (ahead > 0) Thread.Sleep(ahead);
         }
+    }
+
+    // The full-screen menu opened (on the map, as M does) or closed.
+    public void Menu(bool open)
+    {
+        if (IsShown("FullscreenMenu") != open) Tap(KeyCode.M);
+        Assert.Equal(open, IsShown("FullscreenMenu"));
     }
 
     public void Tap(KeyCode key)
