@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using DeepRising.Shared;
+using ProjectM.UI;
 using UnityEngine;
 using Xunit;
 
@@ -19,10 +20,11 @@ public class HandshakeTests(Pair pair)
         Assert.True(Pair.IsShown("BottomBarCanvas/DeepRisingBaitSlot"));
     }
 
-    // A server of another version gets the mismatch verdict; joining ours again is a new connection that starts clean:
-    // the outlines told on the last one are gone (the new angler, level 1, is told none).
+    // A server of another version gets the mismatch verdict; Continue in the main menu then joins ours again, at the
+    // address the settings name (a developer aid, J16), and the new connection starts clean: the outlines told on the
+    // last one are gone (the new angler, level 1, is told none).
     [Fact]
-    public void Another_version_is_named_and_a_new_connection_starts_clean()
+    public void Another_version_is_named_and_Continue_starts_a_clean_connection()
     {
         pair.Ask(".fishprobe level 40", "level");
         pair.Menu(true);
@@ -40,7 +42,14 @@ public class HandshakeTests(Pair pair)
         }
         finally { other.Stop(); }
 
-        pair.Rejoin();
+        pair.Rejoin(() =>
+        {
+            GameObject menu = Resources.FindObjectsOfTypeAll<MainMenuNewView>().Single().gameObject;
+            menu.SetActive(true);
+            Pair.Click(Pair.Find("MainMenuCanvas/ContinueButton"));
+            menu.SetActive(false);
+        });
+        Assert.True(pair.Logged($"Continue joins 127.0.0.1:{pair.Port} (ContinueAddress)."));
         Assert.Empty(MapTests.Marks("DeepRisingWater"));
         pair.Seconds(3);
         Assert.Empty(MapTests.Marks("DeepRisingWater"));

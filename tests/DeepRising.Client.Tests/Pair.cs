@@ -43,8 +43,6 @@ public sealed class Pair : IDisposable
         string config = Path.Combine(Dir, "server", "BepInEx", "config");
         Directory.CreateDirectory(config);
         File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\nLogFishingEvents = true\n\n[Schools]\nSchoolAppearChance = 0\n\n[Fishing]\nMinBiteDelaySeconds = 1\nMaxBiteDelaySeconds = 2\n");
-        Directory.CreateDirectory(Path.Combine(Dir, "client", "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(Dir, "client", "BepInEx", "config", "valrenix.deeprising.client.cfg"), "[Research]\nVerboseLog = true\n");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "DeepRising.Example.dll"), "server", "--dir", Path.Combine(Dir, "server"), "--port", "0" })
             start.ArgumentList.Add(arg);
@@ -60,6 +58,11 @@ public sealed class Pair : IDisposable
                 lock (_serverLines) _serverLines.Add(line);
         }) { IsBackground = true }.Start();
 
+        // The player's own settings: the log says what the mod builds, the item registration is traced, and Continue
+        // in the main menu joins this server.
+        Directory.CreateDirectory(Path.Combine(Dir, "client", "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(Dir, "client", "BepInEx", "config", "valrenix.deeprising.client.cfg"),
+            $"[Research]\nVerboseLog = true\nTraceFile = true\nContinueAddress = 127.0.0.1:{Port}\n");
         Client.Start(Path.Combine(Dir, "client"));
         Client.Join("127.0.0.1", Port);
         Until(() => Shown.Contains(Hello), "the hello");
@@ -67,11 +70,11 @@ public sealed class Pair : IDisposable
         Until(() => ServerSaid(Player + " is an admin."), "the admin");
     }
 
-    // Joins the server again as the main menu does: a new connection, and on the server the next angler (made an admin).
-    public void Rejoin()
+    // Joins the server again (as the main menu does, or by join): a new connection, and on the server the next angler (made an admin).
+    public void Rejoin(Action join = null)
     {
         int from = Shown.Count;
-        Client.Join("127.0.0.1", Port);
+        (join ?? (() => Client.Join("127.0.0.1", Port)))();
         Until(() => Shown.Skip(from).Contains(Hello), "the hello");
         Player = "Angler" + ++_joins;
         Admin("admin " + Player);

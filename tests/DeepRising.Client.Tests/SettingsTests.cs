@@ -1,0 +1,41 @@
+using BepInEx;
+using UnityEngine;
+using Xunit;
+
+namespace DeepRising.Client.Tests;
+
+[Collection(Pair.Name)]
+public class SettingsTests(Pair pair)
+{
+    // J15: the settings file lists every key, button and switch with its default, and keeps what the player wrote:
+    // their switches are in force (the verbose log says what the mod built).
+    [Fact]
+    public void The_settings_file_lists_every_setting_and_keeps_the_players()
+    {
+        string settings = File.ReadAllText(Path.Combine(Paths.ConfigPath, "valrenix.deeprising.client.cfg"));
+        foreach (string line in new[] { "RodKey = H", "BaitPanelKey = F6", "HaulKey = Mouse0", "HaulLetGoKey = Mouse1",
+                     "Modifier = RightStickPress", "Rod = DpadUp", "BaitPanel = DpadDown", "Haul = RightTrigger", "HaulLetGo = East",
+                     "BuffStateLog = false", "FrameTimings = false", "UiDumpKey = F12", "ClonesShareSourceAsset = false",
+                     $"ContinueAddress = 127.0.0.1:{pair.Port}", "VerboseLog = true", "SpawnWireLog = false", "TraceFile = true" })
+            Assert.Contains(line, settings);
+        Assert.Contains("# Opens and closes the list of baits; a click on the bait slot does the same.", settings);
+        Assert.True(pair.Logged("Bait slot added (a copy of the game's; icon True, count True, button True)."));
+    }
+
+    // J16: the UI dump key writes every canvas and what it shows to BepInEx/DeepRising.ui.txt and the pictures of the
+    // game's menus beside it; the trace file holds each step of registering the items.
+    [Fact]
+    public void The_dump_key_writes_what_is_on_screen()
+    {
+        string dump = Path.Combine(Paths.BepInExRootPath, "DeepRising.ui.txt");
+        File.Delete(dump);
+        pair.Tap(KeyCode.F12);
+        string text = File.ReadAllText(dump);
+        Assert.Contains("=== canvas BottomBarCanvas: ScreenSpaceOverlay, order 10, active True", text);
+        Assert.Matches(@"DeepRisingBaitSlot \[48x48 at \d+,\d+\] \{Button\}", text);
+        Assert.Contains("TabEntry_DeepRising", text);
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(Paths.BepInExRootPath, "DeepRising.sprites"), "*.png"));
+        Assert.Contains("[Client_0] cloning Item_Ingredient_Fish_FatGoby_T01 as Item_Ingredient_Fish_DeepRising_AshgillPerch",
+            File.ReadAllLines(Path.Combine(Paths.BepInExRootPath, "DeepRising.trace.txt")));
+    }
+}
