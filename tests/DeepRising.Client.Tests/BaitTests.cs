@@ -31,14 +31,7 @@ public class BaitTests(Pair pair)
         Carry("Item_Ingredient_Worm", 5);
         Carry("Item_DeepRising_Accessory_Float", 1);
         pair.Tap(KeyCode.F6);
-        Assert.True(Pair.IsShown(Panel), $"panel; slot shown {Pair.IsShown(Slot)}, menu {Pair.IsShown("FullscreenMenu")}, haul {Pair.IsShown("BottomBarCanvas/DeepRisingHaulBar")}");
-        try { pair.Until(() => Row("Worm") != null && Row("Bone Float") != null, "the rows"); }
-        catch (Exception e)
-        {
-            var list = Pair.Find(Panel + "/View/List");
-            string rows = list == null ? "no list" : string.Join(",", Enumerable.Range(0, list.childCount).Select(i => list.GetChild(i).name + ":" + string.Join("/", list.GetChild(i).GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.text))));
-            throw new Exception($"DIAG panel {Pair.IsShown(Panel)} slot {Pair.IsShown(Slot)} rows {rows}\n" + e.Message);
-        }
+        pair.Until(() => Row("Worm") != null && Row("Bone Float") != null, "the rows");
         Assert.Equal("5", Row("Worm").Find("Slot/CountText").GetComponent<TextMeshProUGUI>().text);
         Assert.NotNull(Row("No bait"));
 

@@ -26,9 +26,9 @@ public class MenuTests(Pair pair)
         return null;
     }
 
-    // J11: the Fishing tab stands before Social in the full-screen menu; clicking it shows the codex of the player's
-    // region from the server (the species entered by name), the page bar turns to the server's pages, and the game's
-    // own tab takes the menu back.
+    // J11: the Fishing tab stands before Social in the full-screen menu; clicking it shows the codex from the server
+    // (its regions in the server's order, the player's region with the species entered by name), the page bar turns
+    // to the server's pages, and the game's own tab takes the menu back.
     [Fact]
     public void The_fishing_tab_shows_the_codex_and_the_servers_pages()
     {
@@ -41,7 +41,10 @@ public class MenuTests(Pair pair)
         Pair.Click(tab);
         pair.Until(() => Texts(Page).Contains("Ashgill Perch"), "the codex");
         Assert.False(Pair.IsShown("FullscreenMenu/Root/OuterLayout/InnerLayout/MapView"));
-        Assert.Contains("Farbane Woods", Texts(Page));
+        Transform rows = Pair.Find(Page + "/Content/Body/Rows");
+        Assert.Equal(new[] { "Farbane Woods", "Dunley Farmlands", "Silverlight Hills", "Gloomrot" }, // in the server's order
+            Enumerable.Range(0, rows.childCount).Select(rows.GetChild).Where(row => row.name == "Button")
+                .Select(row => row.GetComponentInChildren<TextMeshProUGUI>(true).text));
         Assert.Contains("How to catch: only by day", Texts(Page));
 
         pair.Until(() => PageTab("Gear") != null, "the server's pages");

@@ -26,12 +26,14 @@ public sealed unsafe class EntityManager
     private sealed class Record
     {
         public int Version = 1;
+        public long Made; // when it was made: a query lists entities in that order, as a chunk keeps them
         public bool Alive;
         public readonly Dictionary<int, Slot> Components = new();
     }
 
     private readonly List<Record> _records = new() { new Record() };
     private readonly Stack<int> _free = new();
+    private long _made;
     private readonly Dictionary<int, HashSet<int>> _withType = new();
 
     internal EntityManager(World world) { World = world; }
@@ -52,6 +54,7 @@ public sealed unsafe class EntityManager
         }
         Record record = _records[index];
         record.Alive = true;
+        record.Made = ++_made;
         var entity = new Entity { Index = index, Version = record.Version };
         foreach (ComponentType type in types)
             AddComponent(entity, type);
@@ -194,7 +197,8 @@ public sealed unsafe class EntityManager
     public EntityQuery CreateEntityQuery(ref EntityQueryBuilder builder) =>
         new(this, builder.All.ToArray(), builder.None.ToArray(), builder.Options);
 
-    // The entities holding every type of `all` and none of `none`, the tagged ones left out as the options say.
+    // The entities holding every type of `all` and none of `none`, the tagged ones left out as the options say, in the
+    // order they were made.
     internal List<Entity> Match(ComponentType[] all, ComponentType[] none, EntityQueryOptions options)
     {
         var excluded = new List<int>(none.Select(type => type.TypeIndex.Value));
@@ -219,7 +223,7 @@ public sealed unsafe class EntityManager
         }
 
         var found = new List<Entity>();
-        foreach (int index in candidates.OrderBy(index => index))
+        foreach (int index in candidates.OrderBy(index => _records[index].Made))
         {
             Record record = _records[index];
             if (excluded.Any(record.Components.ContainsKey))
