@@ -24,7 +24,7 @@ public class BaitTests(Pair pair)
     private void Carry(string item, int count) => pair.Ask($".fishprobe item {item} {count}", item);
 
     // J5: F6 opens the panel with the baits and accessories carried; a click on a row puts it on the hook (or rod) and
-    // closes the panel; the slot then shows it, and the panel marks it in use.
+    // closes the panel; the slot then shows it, and the panel marks it in use. A click on the slot and Escape work too.
     [Fact]
     public void F6_lists_what_is_carried_and_a_click_puts_it_on()
     {
@@ -46,6 +46,12 @@ public class BaitTests(Pair pair)
         pair.Tap(KeyCode.F6);
         pair.Until(() => Row("Bone Float")?.Find("Slot/Background/SelectedFrame").gameObject.activeSelf == true, "the float on the rod");
         Assert.True(Row("Worm").Find("Slot/Background/SelectedFrame").gameObject.activeSelf);
+        Pair.Click(Pair.Find(Slot)); // a click on the slot closes it as F6 does, and opens it again
+        pair.Frames();
+        Assert.False(Pair.IsShown(Panel));
+        Pair.Click(Pair.Find(Slot));
+        pair.Frames();
+        Assert.True(Pair.IsShown(Panel));
         pair.Tap(KeyCode.Escape);
         Assert.False(Pair.IsShown(Panel));
     }
@@ -70,7 +76,7 @@ public class BaitTests(Pair pair)
         pair.Tap(KeyCode.H);
         pair.Ask(".fish status", "Region:"); // answered after the pole came out
         int from = pair.ServerMark;
-        pair.Admin($"as {pair.Player} cast");
+        pair.Admin($"as {pair.Player} cast -1600 0");
         pair.Admin($"as {pair.Player} wait bite");
         pair.Until(() => pair.ServerSaid($"[{pair.Player} sees] the float dips", from), "a bite");
         Assert.False(pair.ServerSaid("no cast", from));
@@ -78,7 +84,7 @@ public class BaitTests(Pair pair)
         pair.Tap(KeyCode.H);
         pair.Ask(".fish status", "Region:");
         from = pair.ServerMark;
-        pair.Admin($"as {pair.Player} cast");
+        pair.Admin($"as {pair.Player} cast -1600 0");
         pair.Until(() => pair.ServerSaid($"[{pair.Player} sees] no cast", from), "no cast");
     }
 }

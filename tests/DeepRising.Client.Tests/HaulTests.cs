@@ -64,4 +64,35 @@ public class HaulTests(Pair pair)
         Assert.False(Pair.IsShown(Bar));
         pair.Until(() => pair.Shown.Skip(from).Any(line => line.StartsWith("The line was let go")), "the fish gone");
     }
+
+    // The server calls a haul off when the angler walks away from the spot: the bar goes at once, and the server says
+    // why.
+    [Fact]
+    public void Walking_away_from_the_spot_calls_the_haul_off()
+    {
+        pair.Ask(".fish pole", "Fishing pole added");
+        pair.Tap(KeyCode.H);
+        pair.Admin($"as {pair.Player} move -1567 0");
+        pair.Ask(".fish status", "Region:"); // answered after the pole came out
+        try
+        {
+            for (int tries = 0; tries < 5 && !Pair.IsShown(Bar); tries++)
+            {
+                int cast = pair.Shown.Count;
+                pair.Admin($"as {pair.Player} cast -1570 0");
+                pair.Admin($"as {pair.Player} wait bite");
+                pair.Admin($"as {pair.Player} hook");
+                pair.Until(() => Pair.IsShown(Bar) || pair.Shown.Skip(cast).Any(line => line.Contains("catch (")), "a haul");
+            }
+            int from = pair.Shown.Count;
+            pair.Admin($"as {pair.Player} move 0 0");
+            pair.Until(() => !Pair.IsShown(Bar), "the haul called off");
+            pair.Until(() => pair.Shown.Skip(from).Any(line => line.StartsWith("Too far from the spot")), "the reason");
+        }
+        finally
+        {
+            pair.Tap(KeyCode.H);
+            pair.Ask(".fish status", "Region:");
+        }
+    }
 }
