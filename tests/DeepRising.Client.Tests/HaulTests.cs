@@ -8,10 +8,10 @@ namespace DeepRising.Client.Tests;
 [Collection(Pair.Name)]
 public class HaulTests(Pair pair)
 {
-    private const string Bar = "BottomBarCanvas/DeepRisingHaulBar";
+    internal const string Bar = "BottomBarCanvas/DeepRisingHaulBar";
 
     // A hooked bite (the research command's, at once); a catch that is only junk has no haul, so it is tried again.
-    private void Hook()
+    internal static void Hook(Pair pair)
     {
         for (int tries = 0; tries < 10 && !Pair.IsShown(Bar); tries++)
         {
@@ -30,7 +30,7 @@ public class HaulTests(Pair pair)
     [Fact]
     public void Keeping_the_marker_on_the_fish_lands_it()
     {
-        Hook();
+        Hook(pair);
         pair.Frames();
         Assert.NotEmpty(Text(0));
         Assert.NotNull(Pair.SpriteOf(Bar + "/Bar/Fish/FishIcon"));
@@ -56,7 +56,7 @@ public class HaulTests(Pair pair)
     [Fact]
     public void Escape_lets_the_line_go()
     {
-        Hook();
+        Hook(pair);
         pair.Tap(KeyCode.F6);
         Assert.False(Pair.IsShown("BottomBarCanvas/DeepRisingBaitPanel"));
         int from = pair.Shown.Count;

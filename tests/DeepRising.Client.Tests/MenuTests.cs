@@ -27,8 +27,8 @@ public class MenuTests(Pair pair)
     }
 
     // J11: the Fishing tab stands before Social in the full-screen menu; clicking it shows the codex from the server
-    // (its regions in the server's order, the player's region with the species entered by name), the page bar turns
-    // to the server's pages, and the game's own tab takes the menu back.
+    // (its regions in the server's order; a click on one shows its fish, the species entered by name), the page bar
+    // turns to the server's pages, and the game's own tab takes the menu back.
     [Fact]
     public void The_fishing_tab_shows_the_codex_and_the_servers_pages()
     {
@@ -39,7 +39,9 @@ public class MenuTests(Pair pair)
         Assert.Equal(Pair.Find(Tabs + "/TabEntry_Social").GetSiblingIndex() - 1, tab.GetSiblingIndex());
 
         Pair.Click(tab);
-        pair.Until(() => Texts(Page).Contains("Ashgill Perch"), "the codex");
+        pair.Until(() => Texts(Page).Contains("Farbane Woods"), "the codex");
+        Pair.Click(Pair.Find(Page + "/Content/Body/Rows/Button")); // the first region's row
+        pair.Until(() => Texts(Page).Contains("Ashgill Perch"), "the region's fish");
         Assert.False(Pair.IsShown("FullscreenMenu/Root/OuterLayout/InnerLayout/MapView"));
         Transform rows = Pair.Find(Page + "/Content/Body/Rows");
         Assert.Equal(new[] { "Farbane Woods", "Dunley Farmlands", "Silverlight Hills", "Gloomrot" }, // in the server's order

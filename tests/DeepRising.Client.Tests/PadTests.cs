@@ -76,7 +76,8 @@ public class PadTests(Pair pair)
         Assert.False(GameInputHeldBack);
     }
 
-    // The shoulder buttons step through the menu's tabs with the Fishing tab among them, between Map and Social.
+    // The shoulder buttons step through the menu's tabs with the Fishing tab among them, between Map and Social; on its
+    // page the pad works the page, and East closes it.
     [Fact]
     public void The_shoulder_buttons_step_onto_and_off_the_fishing_tab()
     {
@@ -95,10 +96,55 @@ public class PadTests(Pair pair)
         pair.Frames(2);
         Assert.True(Pair.IsShown(Views + "DeepRisingPage"));
         Assert.False(Pair.IsShown(Views + "SocialView"));
+        pair.Until(() => Pair.Find(Views + "DeepRisingPage/Content/Body/Rows").GetComponentsInChildren<Button>(false).Length == 4
+                         && Pair.Find(Views + "DeepRisingPage/Content").GetComponentsInChildren<ProjectM.UI.SimpleStunButton>(false).Length > 1, "the pages");
+
+        // On the page the triggers turn its pages, the D-pad moves between its buttons and South presses one.
+        pad.rightTrigger.Tap();
+        pair.Frames(2);
+        Assert.True(PageTab("Level").ForceSelect);
+        pad.leftTrigger.Tap();
+        pair.Frames(2);
+        Assert.True(PageTab("Codex").ForceSelect);
+        pad.dpad.down.Tap();
+        pair.Frames();
+        pad.buttonSouth.Tap();
+        pair.Frames(2);
+        Assert.StartsWith("Dunley Farmlands", Pair.TextOf(Views + "DeepRisingPage/Content/Body/Rows/Text"));
+
         pad.buttonEast.Tap();
         pair.Frames(2);
         Assert.False(Pair.IsShown(Views + "DeepRisingPage"));
         pair.Menu(false);
+        pair.Tap(KeyCode.LeftShift);
+    }
+
+    private static ProjectM.UI.SimpleStunButton PageTab(string name) =>
+        Pair.Find("FullscreenMenu/Root/OuterLayout/InnerLayout/DeepRisingPage/Content").GetComponentsInChildren<ProjectM.UI.SimpleStunButton>(false)
+            .Single(tab => tab.GetComponentInChildren<TextMeshProUGUI>(true).text == name);
+
+    // With the controller a haul shows the trigger's and East's glyphs; the trigger pulls as far as it is pressed, and
+    // East lets go.
+    [Fact]
+    public void The_controller_plays_the_haul()
+    {
+        Gamepad pad = Gamepad.current;
+        HaulTests.Hook(pair);
+        pad.buttonNorth.Tap();
+        pair.Frames(2);
+        Assert.Equal(new[] { "Xbox_rightTrigger", "pull", "Xbox_buttonEast", "let go" },
+            Pair.Find(HaulTests.Bar + "/DeepRisingKeyHints").GetComponentsInChildren<Graphic>(false)
+                .Select(part => part is Image picture ? picture.sprite?.name : ((TextMeshProUGUI)part).text).Where(shown => !string.IsNullOrEmpty(shown)));
+        float before = ((RectTransform)Pair.Find(HaulTests.Bar + "/Bar/Marker")).anchoredPosition.x;
+        pad.rightTrigger.Press(1f);
+        pair.Seconds(0.5);
+        pad.rightTrigger.Release();
+        Assert.True(((RectTransform)Pair.Find(HaulTests.Bar + "/Bar/Marker")).anchoredPosition.x > before);
+        int from = pair.Shown.Count;
+        pad.buttonEast.Tap();
+        pair.Frames();
+        Assert.False(Pair.IsShown(HaulTests.Bar));
+        pair.Until(() => pair.Shown.Skip(from).Any(line => line.StartsWith("The line was let go")), "the fish gone");
         pair.Tap(KeyCode.LeftShift);
     }
 }

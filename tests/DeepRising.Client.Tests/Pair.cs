@@ -58,11 +58,11 @@ public sealed class Pair : IDisposable
                 lock (_serverLines) _serverLines.Add(line);
         }) { IsBackground = true }.Start();
 
-        // The player's own settings: the log says what the mod builds, the item registration is traced, and Continue
-        // in the main menu joins this server.
+        // The player's own settings: the log says what the mod builds, the item registration is traced, the mod's buffs
+        // are logged, and Continue in the main menu joins this server.
         Directory.CreateDirectory(Path.Combine(Dir, "client", "BepInEx", "config"));
         File.WriteAllText(Path.Combine(Dir, "client", "BepInEx", "config", "valrenix.deeprising.client.cfg"),
-            $"[Research]\nVerboseLog = true\nTraceFile = true\nContinueAddress = 127.0.0.1:{Port}\n");
+            $"[Research]\nVerboseLog = true\nTraceFile = true\nBuffStateLog = true\nContinueAddress = 127.0.0.1:{Port}\n");
         Client.Start(Path.Combine(Dir, "client"));
         Client.Join("127.0.0.1", Port);
         Until(() => Shown.Contains(Hello), "the hello");
@@ -119,10 +119,11 @@ public sealed class Pair : IDisposable
         }
     }
 
-    // The full-screen menu opened (on the map, as M does) or closed.
+    // The full-screen menu opened afresh on the map (as M does), or closed.
     public void Menu(bool open)
     {
-        if (IsShown("FullscreenMenu") != open) Tap(KeyCode.M);
+        if (IsShown("FullscreenMenu")) Tap(KeyCode.M);
+        if (open) Tap(KeyCode.M);
         Assert.Equal(open, IsShown("FullscreenMenu"));
     }
 

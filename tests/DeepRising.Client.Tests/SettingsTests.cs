@@ -15,7 +15,7 @@ public class SettingsTests(Pair pair)
         string settings = File.ReadAllText(Path.Combine(Paths.ConfigPath, "valrenix.deeprising.client.cfg"));
         foreach (string line in new[] { "RodKey = H", "BaitPanelKey = F6", "HaulKey = Mouse0", "HaulLetGoKey = Mouse1",
                      "Modifier = RightStickPress", "Rod = DpadUp", "BaitPanel = DpadDown", "Haul = RightTrigger", "HaulLetGo = East",
-                     "BuffStateLog = false", "FrameTimings = false", "UiDumpKey = F12", "ClonesShareSourceAsset = false",
+                     "BuffStateLog = true", "FrameTimings = false", "UiDumpKey = F12", "ClonesShareSourceAsset = false",
                      $"ContinueAddress = 127.0.0.1:{pair.Port}", "VerboseLog = true", "SpawnWireLog = false", "TraceFile = true" })
             Assert.Contains(line, settings);
         Assert.Contains("# Opens and closes the list of baits; a click on the bait slot does the same.", settings);
@@ -23,7 +23,8 @@ public class SettingsTests(Pair pair)
     }
 
     // J16: the UI dump key writes every canvas and what it shows to BepInEx/DeepRising.ui.txt and the pictures of the
-    // game's menus beside it; the trace file holds each step of registering the items.
+    // game's menus beside it; the trace file holds each step of registering the items, the buff state file which of
+    // the mod's buffs are in the world.
     [Fact]
     public void The_dump_key_writes_what_is_on_screen()
     {
@@ -37,5 +38,8 @@ public class SettingsTests(Pair pair)
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(Paths.BepInExRootPath, "DeepRising.sprites"), "*.png"));
         Assert.Contains("[Client_0] cloning Item_Ingredient_Fish_FatGoby_T01 as Item_Ingredient_Fish_DeepRising_AshgillPerch",
             File.ReadAllLines(Path.Combine(Paths.BepInExRootPath, "DeepRising.trace.txt")));
+        string buffs = Path.Combine(Paths.BepInExRootPath, "DeepRising.buffbar.txt");
+        pair.Until(() => File.Exists(buffs), "the buff state file"); // written within a second
+        Assert.EndsWith("buffs of the mod in the world: none", File.ReadAllLines(buffs).Last());
     }
 }
