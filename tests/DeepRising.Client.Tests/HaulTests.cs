@@ -32,7 +32,7 @@ public class HaulTests(Pair pair)
     {
         Hook(pair);
         pair.Frames();
-        Assert.NotEmpty(Text(0));
+        Assert.Equal(pair.Shown.Last(line => line.EndsWith(" is on your line! Now haul it in.")).Split(" is on your line!")[0], Text(0));
         Assert.NotNull(Pair.SpriteOf(Bar + "/Bar/Fish/FishIcon"));
         Assert.StartsWith("Keep the marker on the fish", Text(3));
         string keys = string.Join(" ", Pair.Find(Bar + "/DeepRisingKeyHints").GetComponentsInChildren<TextMeshProUGUI>(false).Select(text => text.text));

@@ -3,6 +3,7 @@
 // UnsafeList of item GUIDs and a hash map (GUID -> index in the list) with the header layout of Unity's HashMapHelper.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Stunlock.Core;
 using Stunlock.Localization;
 using Unity.Collections;
@@ -81,9 +82,10 @@ namespace ProjectM
             EntityManager.AddComponentData(holder, ItemTable.Create(items));
         }
 
-        // "Item_Ingredient_Fish_FatGoby_T01" -> "Fish FatGoby".
+        // "Item_Ingredient_Fish_FatGoby_T01" -> "Fat Goby": the last part of the name that is not a tier, in words.
         private static string DisplayName(string prefabName) =>
-            string.Join(' ', prefabName.Split('_').Skip(1).Where(part => !(part.Length <= 3 && part.StartsWith('T') && part.Skip(1).All(char.IsDigit))).Skip(1));
+            Regex.Replace(prefabName.Split('_').LastOrDefault(part => !(part.Length <= 3 && part.StartsWith('T') && part.Skip(1).All(char.IsDigit))) ?? prefabName,
+                "(?<=[a-z])(?=[A-Z])", " ");
     }
 
     // The items' icons: one cell each of an atlas texture, coloured by the item's GUID.
