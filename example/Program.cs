@@ -156,9 +156,21 @@ Action<string[], string> ServerInput()
 Action<string[], string> ClientInput()
 {
     var client = (ClientHost)host;
-    Console.WriteLine($"Joined 127.0.0.1:{port}. Type a key (F6, H, Escape, Mouse0, ...), dump, chat (.fish status), wait SECONDS or quit.");
+    Console.WriteLine($"Joined 127.0.0.1:{port}. Type a key (F6, H, Escape, Mouse0, ...), press KEY, release KEY, click NAME, dump, " +
+                      "chat (.fish status), wait SECONDS or quit.");
     return (words, line) =>
     {
+        if (words.Length == 2 && words[0] is "press" or "release" && Enum.TryParse(words[1], out KeyCode held))
+        {
+            client.Do(() => { if (words[0] == "press") UnityEngine.Input.Press(held); else UnityEngine.Input.Release(held); });
+            return;
+        }
+        if (words[0] == "click" && words.Length > 1)
+        {
+            string name = line["click ".Length..].Trim();
+            if (!client.Do(() => Click(name))) Console.WriteLine($"(nothing to click called {name})");
+            return;
+        }
         if (line == "dump")
         {
             string path = Path.Combine(Paths.BepInExRootPath, "DeepRising.ui.txt");
@@ -172,4 +184,14 @@ Action<string[], string> ClientInput()
         else
             client.Do(() => client.World.GetExistingSystemManaged<ClientChatSystem>().Say(line));
     };
+}
+
+// A click on the button at that path of the UI (as the dump shows it), or else on the one shown whose text says it.
+static bool Click(string name)
+{
+    Component Find<T>() where T : Component =>
+        GameObject.Find(name)?.GetComponent<T>() ?? (Component)Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(button =>
+            button.gameObject.activeInHierarchy && button.GetComponentsInChildren<TMPro.TextMeshProUGUI>(false).Any(label => label.text == name));
+    if (Find<SimpleStunButton>() is SimpleStunButton gameButton) return gameButton.Click();
+    return Find<UnityEngine.UI.Button>() is UnityEngine.UI.Button button && button.Click();
 }

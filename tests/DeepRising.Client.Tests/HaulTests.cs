@@ -10,14 +10,15 @@ public class HaulTests(Pair pair)
 {
     internal const string Bar = "BottomBarCanvas/DeepRisingHaulBar";
 
-    // A hooked bite (the research command's, at once); a catch that is only junk has no haul, so it is tried again.
+    // A hooked bite (the research command's, at once); a catch without a haul (junk) is tried again.
     internal static void Hook(Pair pair)
     {
         for (int tries = 0; tries < 10 && !Pair.IsShown(Bar); tries++)
         {
             int from = pair.Shown.Count;
             pair.Say(".fishprobe catch");
-            pair.Until(() => Pair.IsShown(Bar) || pair.Shown.Skip(from).Any(line => line.Contains("catch (")), "a bite");
+            pair.Until(() => pair.Shown.Count > from, "the catch");
+            if (pair.Shown.Skip(from).Any(line => line.EndsWith("is on your line! Now haul it in."))) pair.Until(() => Pair.IsShown(Bar), "the haul");
         }
         Assert.True(Pair.IsShown(Bar));
     }
@@ -72,18 +73,21 @@ public class HaulTests(Pair pair)
     {
         pair.Ask(".fish pole", "Fishing pole added");
         pair.Tap(KeyCode.H);
-        pair.Admin($"as {pair.Player} move -1567 0");
         pair.Ask(".fish status", "Region:"); // answered after the pole came out
         try
         {
-            for (int tries = 0; tries < 5 && !Pair.IsShown(Bar); tries++)
+            // A spot of the lake by the start for each try: a caught fish (junk too) uses its spot up for a while.
+            foreach ((int x, int z) in new[] { (-1570, 0), (-1585, 10), (-1585, -12), (-1615, -10) })
             {
                 int cast = pair.Shown.Count;
-                pair.Admin($"as {pair.Player} cast -1570 0");
+                pair.Admin($"as {pair.Player} move {x + 3} {z}");
+                pair.Admin($"as {pair.Player} cast {x} {z}");
                 pair.Admin($"as {pair.Player} wait bite");
                 pair.Admin($"as {pair.Player} hook");
                 pair.Until(() => Pair.IsShown(Bar) || pair.Shown.Skip(cast).Any(line => line.Contains("catch (")), "a haul");
+                if (Pair.IsShown(Bar)) break;
             }
+            Assert.True(Pair.IsShown(Bar));
             int from = pair.Shown.Count;
             pair.Admin($"as {pair.Player} move 0 0");
             pair.Until(() => !Pair.IsShown(Bar), "the haul called off");
