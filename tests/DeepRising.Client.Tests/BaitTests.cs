@@ -87,4 +87,24 @@ public class BaitTests(Pair pair)
         pair.Admin($"as {pair.Player} cast -1600 0");
         pair.Until(() => pair.ServerSaid($"[{pair.Player} sees] no cast", from), "no cast");
     }
+
+    // With the game in Polish the panel speaks Polish, and asks the server for its list in Polish.
+    [Fact]
+    public void In_polish_the_panel_and_the_servers_list_are_polish()
+    {
+        Carry("Item_Ingredient_Fishoil", 1);
+        Stunlock.Localization.Localization.CurrentLanguage = "polish";
+        try
+        {
+            pair.Tap(KeyCode.F6);
+            pair.Until(() => Row("Przynęta z tranu") != null, "the Polish rows");
+            Assert.Equal("Przynęta", Pair.TextOf(Panel + "/Text"));
+            Assert.NotNull(Row("Bez przynęty"));
+        }
+        finally
+        {
+            Stunlock.Localization.Localization.CurrentLanguage = "english";
+            pair.Tap(KeyCode.Escape);
+        }
+    }
 }

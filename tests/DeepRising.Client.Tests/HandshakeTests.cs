@@ -15,7 +15,7 @@ public class HandshakeTests(Pair pair)
     public void The_hello_becomes_the_version_verdict()
     {
         Assert.Contains(Pair.Hello, pair.Shown);
-        Assert.DoesNotContain(pair.Shown, line => line.Contains("[DeepRising:"));
+        Assert.DoesNotContain(pair.Shown, line => line.StartsWith("[DeepRising:hello]"));
         pair.Frames();
         Assert.True(Pair.IsShown("BottomBarCanvas/DeepRisingBaitSlot"));
     }

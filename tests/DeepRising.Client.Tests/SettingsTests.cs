@@ -42,4 +42,16 @@ public class SettingsTests(Pair pair)
         pair.Until(() => File.Exists(buffs), "the buff state file"); // written within a second
         Assert.EndsWith("buffs of the mod in the world: none", File.ReadAllLines(buffs).Last());
     }
+
+    // `.fishprobe verify` (an admin's) has each side write its item state to its log: the client's item table is the
+    // server's, item for item in the same order.
+    [Fact]
+    public void Verify_writes_the_same_item_table_on_both_sides()
+    {
+        pair.Ask(".fishprobe verify", "[DeepRising:probe-inventory]");
+        string table;
+        lock (pair.Log) table = pair.Log.Last(line => line.StartsWith("[verify inventory] item table: "));
+        Assert.Contains("item table: 1126 items, order hash ", table);
+        pair.Until(() => pair.ServerSaid(table), "the server's table");
+    }
 }
