@@ -10,7 +10,7 @@ public class CustomItemTests(Pair pair)
 {
     // J2: once the server announced the mod, the client knows its items as the server does: each passes the client's
     // check, the item table grew to the server's size with the custom items at the server's places, the recipes and
-    // techs are there, and an item has its name, icon and tooltip.
+    // techs are there, and an item has its name, icon and tooltip, a brew's with the balance the server announced.
     [Fact]
     public void The_client_knows_the_mods_items_as_the_server_does()
     {
@@ -26,6 +26,7 @@ public class CustomItemTests(Pair pair)
         Assert.Equal("Ashgill Perch", Localization.Get(item.Name));
         Assert.Equal("DeepRising_AshgillPerch", item.Icon.name);
         Assert.NotEmpty(Localization.Get(item.Description.Key));
+        Assert.Contains(">45</color> minutes", Localization.Get(Item("Item_Consumable_DeepRising_Brew_Hunt1").Description.Key));
     }
 
     // J3: the brews' and seals' buffs show on the game's buff bar as themselves: a brew with its item's name and icon,

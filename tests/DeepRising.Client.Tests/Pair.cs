@@ -17,8 +17,8 @@ namespace DeepRising.Client.Tests;
 [CollectionDefinition(Pair.Name)]
 public sealed class PairCollection : ICollectionFixture<Pair> { }
 
-// A server as the example starts it (its own process, as users run it; the research commands on, no school by chance)
-// and the client joining it as the example does, in this process. The client's player is Angler1, made an admin on the
+// A server as the example starts it (its own process, as users run it; the research commands on, no school by chance,
+// quick bites, tier 1 brews of 45 minutes) and the client joining it as the example does, in this process. The client's player is Angler1, made an admin on the
 // server's standard input. The server runs in real time; the tests drive the client's frames.
 public sealed class Pair : IDisposable
 {
@@ -42,7 +42,8 @@ public sealed class Pair : IDisposable
         ManualLogSource.LineLogged += (level, source, text) => { lock (Log) Log.Add(text); };
         string config = Path.Combine(Dir, "server", "BepInEx", "config");
         Directory.CreateDirectory(config);
-        File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\nLogFishingEvents = true\n\n[Schools]\nSchoolAppearChance = 0\n\n[Fishing]\nMinBiteDelaySeconds = 1\nMaxBiteDelaySeconds = 2\n");
+        File.WriteAllText(Path.Combine(config, "DeepRising.cfg"), "[Debug]\nProbeCommands = true\nLogFishingEvents = true\n\n[Schools]\nSchoolAppearChance = 0\n\n" +
+            "[Fishing]\nMinBiteDelaySeconds = 1\nMaxBiteDelaySeconds = 2\n\n[Brews]\nDurationMinutes = 45, 60, 120\n");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
         foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "DeepRising.Example.dll"), "server", "--dir", Path.Combine(Dir, "server"), "--port", "0" })
             start.ArgumentList.Add(arg);
