@@ -24,12 +24,18 @@ public class BaitTests(Pair pair)
     private void Carry(string item, int count) => pair.Ask($".fishprobe item {item} {count}", item);
 
     // J5: F6 opens the panel with the baits and accessories carried; a click on a row puts it on the hook (or rod) and
-    // closes the panel; the slot then shows it, and the panel marks it in use. A click on the slot and Escape work too.
+    // closes the panel; the slot then shows it, and the panel marks it in use. A click on the slot and Escape work too;
+    // while the player types in the chat box, F6 does nothing.
     [Fact]
     public void F6_lists_what_is_carried_and_a_click_puts_it_on()
     {
         Carry("Item_Ingredient_Worm", 5);
         Carry("Item_DeepRising_Accessory_Float", 1);
+        var chat = Pair.Find("ChatCanvas/ChatWindow/InputField").GetComponent<TMP_InputField>();
+        chat.ActivateInputField(); // typing in the chat box: F6 is the player's text, not the panel
+        pair.Tap(KeyCode.F6);
+        Assert.False(Pair.IsShown(Panel));
+        chat.DeactivateInputField();
         pair.Tap(KeyCode.F6);
         pair.Until(() => Row("Worm") != null && Row("Bone Float") != null, "the rows");
         Assert.Equal("5", Row("Worm").Find("Slot/CountText").GetComponent<TextMeshProUGUI>().text);
