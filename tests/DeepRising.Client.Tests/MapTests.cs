@@ -57,4 +57,22 @@ public class MapTests(Pair pair)
         Assert.All(waters, water => Assert.NotNull(water.Find("Icon").GetComponent<Image>().sprite));
         pair.Menu(false);
     }
+
+    // A legendary spot's search area (told to anglers of level 100) rings the map named by its legendary fish.
+    [Fact]
+    public void A_legendary_spot_shows_its_search_area_named_by_its_fish()
+    {
+        pair.Ask(".fishprobe level 100", "level");
+        try
+        {
+            pair.Ask(".fishprobe legend", "legend");
+            pair.Menu(true);
+            pair.Until(() => Marks("DeepRisingSearchArea").Any(ring => Caption(ring) == "Old Mossback"), "the legend's ring");
+        }
+        finally
+        {
+            pair.Menu(false);
+            pair.Ask(".fishprobe level 40", "level");
+        }
+    }
 }
