@@ -23,7 +23,7 @@ public class SettingsTests(Pair pair)
     }
 
     // J16: the UI dump key writes every canvas and what it shows to BepInEx/DeepRising.ui.txt and the pictures of the
-    // game's menus beside it; the trace file holds each step of registering the items, the buff state file which of
+    // game's menus and map beside it; the trace file holds each step of registering the items, the buff state file which of
     // the mod's buffs are in the world.
     [Fact]
     public void The_dump_key_writes_what_is_on_screen()
@@ -36,6 +36,7 @@ public class SettingsTests(Pair pair)
         Assert.Matches(@"DeepRisingBaitSlot \[48x48 at \d+,\d+\] \{Button\}", text);
         Assert.Contains("TabEntry_DeepRising", text);
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(Paths.BepInExRootPath, "DeepRising.sprites"), "*.png"));
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(Paths.BepInExRootPath, "DeepRising.map"), "map_*.png"));
         Assert.Contains("[Client_0] cloning Item_Ingredient_Fish_FatGoby_T01 as Item_Ingredient_Fish_DeepRising_AshgillPerch",
             File.ReadAllLines(Path.Combine(Paths.BepInExRootPath, "DeepRising.trace.txt")));
         string buffs = Path.Combine(Paths.BepInExRootPath, "DeepRising.buffbar.txt");

@@ -24,7 +24,7 @@ public class HaulTests
         Assert.Contains(angler.Say(".fish haul done 0G"), line => line.StartsWith("The line was let go"));
 
         angler.HookAHaul();
-        Assert.Contains(angler.Haul(wait: false), line => line.StartsWith("Too far from the spot"));
+        Assert.Contains(angler.Haul(wait: false), line => line.StartsWith("The fish broke free - the line snaps"));
 
         angler.HookAHaul();
         PlayerActions.Move(angler.World, angler.Character, angler.Position + new float3(0, 0, 20));

@@ -28,6 +28,7 @@ public class ProbeTests
         Assert.Contains("Taught 4 brew recipes.", admin.Say(".fishprobe brewrecipes 2"));
         Assert.Contains("There is no brew tier 9.", admin.Say(".fishprobe brewrecipes 9"));
         Assert.Contains(admin.Say(".fishprobe lockall"), line => line.StartsWith("Removed 5 unlocked techs, recipes and buildings."));
+        Assert.Contains("Taught 12 brew recipes.", admin.Say(".fishprobe brewrecipes"));
 
         Assert.Contains("Servant missions are over at once; send a servant and collect at the coffin.", admin.Say(".fishprobe servanttimers off"));
         Entity settings = TestServer.Em.CreateEntityQuery(ComponentType.ReadOnly<SyncedServerDebugSettings>()).ToEntityArray(Unity.Collections.Allocator.Temp)[0];

@@ -13,7 +13,7 @@ namespace DeepRising.Client;
 
 /// <summary>Debug aid: on a key press, writes every root canvas and its UI tree to a text file.
 /// Each element is listed with its size, position, components, colours, sprite, font and layout.
-/// The sprite probe's findings go to the log.</summary>
+/// The sprite probe's and the map probe's findings go to the log.</summary>
 public class UiDump : MonoBehaviour
 {
     private const string FileName = "DeepRising.ui.txt";
@@ -51,6 +51,11 @@ public class UiDump : MonoBehaviour
             foreach (string line in SpriteProbe.Run())
             {
                 Plugin.Logger.LogInfo($"[sprite probe] {line}");
+            }
+
+            foreach (string line in MapTextureProbe.Run())
+            {
+                Plugin.Logger.LogInfo($"[map probe] {line}");
             }
         }
         catch (Exception ex)

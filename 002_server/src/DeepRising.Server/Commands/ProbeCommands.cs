@@ -424,7 +424,13 @@ public static class ProbeCommands
             return;
         }
 
-        var count = RecipeUnlocks.Teach(ctx.Event.SenderUserEntity, tech);
+        var count = 0;
+        foreach (var unlockTech in tier == 0 ? BrewCatalog.All.Select(brew => brew.UnlockTech).Distinct() : new[] { tech })
+        {
+            var taught = RecipeUnlocks.Teach(ctx.Event.SenderUserEntity, unlockTech);
+            count = taught < 0 || count < 0 ? -1 : count + taught;
+        }
+
         ctx.Reply(count < 0 ? "Your progression was not found." : $"Taught {count} brew recipes.");
     }
 

@@ -34,5 +34,6 @@ internal enum HaulLoss
     TooFar,
     OutOfTime,
     LetGo,
+    LineBreak,
     AnglerGone
 }

@@ -214,6 +214,7 @@ internal static class Hauls
 		{
 			Lose(haul, outcome == HaulOutcome.LetGo ? HaulLoss.LetGo
 				: outcome == HaulOutcome.TimedOut ? HaulLoss.OutOfTime
+				: outcome == HaulOutcome.LineBreak ? HaulLoss.LineBreak
 				: HaulLoss.TooFar);
 			return;
 		}
