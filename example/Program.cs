@@ -73,6 +73,7 @@ Action<string[], string> ServerInput()
 {
     var server = (ServerHost)host;
     server.Do(() => server.Join("Admin", true, text => Console.WriteLine("[to Admin] " + text)));
+    const int BiteWaitSeconds = 60;
     var bites = new Dictionary<string, SemaphoreSlim>();
     var stages = new Dictionary<string, string>();
     server.Framed += () =>
@@ -87,7 +88,8 @@ Action<string[], string> ServerInput()
         }
     };
     Console.WriteLine($"The Server world has loaded; players join on 127.0.0.1:{port}. Type the admin's chat (.fish status) " +
-                      "or: move X Z, cast [X Z], hook, attack, use RECIPE, wait SECONDS, wait bite, as NAME ..., admin NAME, quit.");
+                      "or: move X Z, cast [X Z], hook, attack, use RECIPE, drink ITEM, defeat VBLOOD, rejoin, wait SECONDS, wait bite, " +
+                      "as NAME ..., admin NAME, quit.");
     return (words, line) =>
     {
         if (words[0] == "admin" && words.Length == 2)
@@ -98,11 +100,11 @@ Action<string[], string> ServerInput()
             Act("Admin", words, line);
     };
 
-    // A player by name: their connection, user and character.
+    // A player on the server by name: their connection, user and character.
     (NetConnectionId, Entity, Entity)? Player(string name)
     {
         foreach (ServerBootstrapSystem.ServerClient client in server.Bootstrap._ApprovedUsersLookup)
-            if (server.World.EntityManager.GetComponentData<User>(client.UserEntity).CharacterName.ToString() == name)
+            if (server.World.EntityManager.GetComponentData<User>(client.UserEntity) is { IsConnected: true } user && user.CharacterName.ToString() == name)
                 return (client.NetConnectionId, client.UserEntity, server.Bootstrap.CharacterOf(client.NetConnectionId));
         return null;
     }
@@ -146,7 +148,19 @@ Action<string[], string> ServerInput()
                 string refused = server.Do(() => PlayerActions.UseStation(server.World, character, words[1]));
                 Console.WriteLine($"[{name} sees] " + (refused ?? "the station takes it in hand."));
                 break;
-            case "wait" when line == "wait bite": server.Do(() => bites.GetValueOrDefault(name))?.Wait(); break;
+            case "drink" when words.Length == 2:
+                bool drunk = server.Do(() => PlayerActions.UseItem(server.World, character, words[1]));
+                Console.WriteLine($"[{name} sees] " + (drunk ? $"{words[1]} drunk." : $"nothing to drink called {words[1]}."));
+                break;
+            case "defeat" when words.Length == 2:
+                bool defeated = server.Do(() => PlayerActions.DefeatVBlood(server.World, character, words[1]));
+                Console.WriteLine($"[{name} sees] " + (defeated ? $"{words[1]} defeated." : $"no V Blood called {words[1]}."));
+                break;
+            case "rejoin" when words.Length == 1: server.Do(() => server.Rejoin(connection)); break;
+            case "wait" when line == "wait bite":
+                if (server.Do(() => bites.GetValueOrDefault(name)) is SemaphoreSlim bite && !bite.Wait(TimeSpan.FromSeconds(BiteWaitSeconds)))
+                    Console.WriteLine($"[{name} sees] no bite within {BiteWaitSeconds} s; gave up waiting.");
+                break;
             default: server.Do(() => server.Bootstrap.ReceiveChat(connection, line)); break;
         }
     }

@@ -8,6 +8,7 @@ using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using ProjectM;
+using ProjectM.Network;
 using Stunlock.Network;
 using Unity.Entities;
 using UnityEngine;
@@ -44,16 +45,31 @@ public sealed class ServerHost : FrameHost
     protected override void Step() => ServerWorld.Frame(World, FrameSeconds);
 
     // A player joins (frame thread), by default as Angler1, Angler2, ...; receive gets what the game sends them, the
-    // greeting on joining included.
-    public NetConnectionId Join(string name, bool admin, Action<string> receive)
+    // greeting on joining included. With a platform id that joined before, that user joins again.
+    public NetConnectionId Join(string name, bool admin, Action<string> receive, ulong platformId = 0)
     {
-        _joined++;
         name ??= "Angler" + ++_anglers;
-        NetConnectionId connection = Bootstrap.ConnectUser(76561198000000000 + (ulong)_joined, name, admin);
+        NetConnectionId connection = Bootstrap.ConnectUser(platformId > 0 ? platformId : 76561198000000000 + (ulong)++_joined, name, admin);
         Log.LogInfo($"{name} joined.");
         _receivers[connection] = receive;
         if (_unclaimed.Remove(connection, out List<string> lines)) lines.ForEach(receive);
         return connection;
+    }
+
+    // The player of the connection leaves and joins again as the same user (same platform id and name, as the game's
+    // reconnect does); what the game sends them still goes to their receiver (frame thread). Returns the new connection.
+    public NetConnectionId Rejoin(NetConnectionId connection)
+    {
+        User user = World.EntityManager.GetComponentData<User>(Bootstrap.UserOf(connection));
+        Action<string> receive = _receivers[connection];
+        Leave(connection);
+        return Join(user.CharacterName.ToString(), user.IsAdmin, receive, user.PlatformId);
+    }
+
+    private void Leave(NetConnectionId connection)
+    {
+        _receivers.Remove(connection);
+        Bootstrap.DisconnectUser(connection);
     }
 
     // Each connection on 127.0.0.1:port is a player; returns the port (0 picks a free one).
@@ -74,13 +90,19 @@ public sealed class ServerHost : FrameHost
         {
             var reader = new StreamReader(client.GetStream());
             var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-            NetConnectionId connection = Do(() => Join(null, false, text =>
+            Entity user = Do(() => Bootstrap.UserOf(Join(null, false, text =>
             {
                 try { writer.WriteLine(text); } catch (IOException) { }
-            }));
-            for (string line; (line = reader.ReadLine()) != null;)
-                Do(() => Bootstrap.ReceiveChat(connection, line));
-            Do(() => { _receivers.Remove(connection); Bootstrap.DisconnectUser(connection); });
+            })));
+            // The player's connection now (a rejoin gives a new one).
+            NetConnectionId Connection() => Bootstrap._ApprovedUsersLookup.First(client => client.UserEntity == user).NetConnectionId;
+            try
+            {
+                for (string line; (line = reader.ReadLine()) != null;)
+                    Do(() => Bootstrap.ReceiveChat(Connection(), line));
+            }
+            catch (IOException) { } // the client went without closing (connection reset): its player leaves all the same
+            Do(() => Leave(Connection()));
         }
     }) { IsBackground = true }.Start();
 }

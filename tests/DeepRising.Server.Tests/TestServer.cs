@@ -73,31 +73,18 @@ public sealed class Angler
     public readonly List<string> Heard = new();
     public readonly string Name = "Angler" + ++_count;
     public readonly Entity Character;
-    private readonly bool _admin;
 
     public Angler(bool admin = true)
     {
         ServerHost host = TestServer.Host;
         Connection = host.Join(Name, admin, Heard.Add);
         Character = host.Bootstrap.CharacterOf(Connection);
-        _admin = admin;
     }
 
     public NetConnectionId Connection { get; private set; }
 
     // Leaves the server and joins again, as the same user; what the game sends on the new connection is heard too.
-    public void Rejoin()
-    {
-        ServerBootstrapSystem game = TestServer.Host.Bootstrap;
-        Entity user = User;
-        NetConnectionId first = Connection;
-        game.DisconnectUser(Connection);
-        ServerBootstrapSystem.MessageToClient += (connection, _, text) =>
-        {
-            if (!connection.Equals(first) && game.UserOf(connection) == user) Heard.Add(text);
-        };
-        Connection = game.ConnectUser(TestServer.Em.GetComponentData<ProjectM.Network.User>(user).PlatformId, Name, _admin);
-    }
+    public void Rejoin() => Connection = TestServer.Host.Rejoin(Connection);
 
     public World World => TestServer.Host.World;
     public Entity User => TestServer.Host.Bootstrap.UserOf(Connection);

@@ -13,8 +13,7 @@ public class UnlockTests
     {
         var angler = new Angler();
         Entity progression = TestServer.Em.GetComponentData<ProgressionMapper>(angler.User).ProgressionEntity.GetEntityOnServer();
-        // The game records the defeat of Finn the Fisherman.
-        TestServer.Em.GetBuffer<UnlockedProgressionElement>(progression).Add(new UnlockedProgressionElement { UnlockedPrefab = TestServer.Guid("Tech_Collection_VBlood_T03_Fisherman") });
+        Assert.True(PlayerActions.DefeatVBlood(angler.World, angler.Character, "CHAR_Bandit_Fisherman_VBlood"));
 
         TestServer.Seconds(10.5);
 

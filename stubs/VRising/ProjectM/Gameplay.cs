@@ -1,7 +1,7 @@
 // Stand-in for V Rising's gameplay systems on the server (buffs, abilities, the fishing cast, prisons, stat changes,
-// the day and night cycle, a consumable used), game code that cannot be had here. Each system's OnUpdate does the
-// game's part of the frame; a buff is spawned with SpawnTag, seen once by BuffSystem_Spawn_Server._Query, and ages
-// until its LifeTime.
+// the day and night cycle, a consumable used, a V Blood defeated), game code that cannot be had here. Each system's
+// OnUpdate does the game's part of the frame; a buff is spawned with SpawnTag, seen once by
+// BuffSystem_Spawn_Server._Query, and ages until its LifeTime.
 using System.Runtime.CompilerServices;
 using ProjectM.Gameplay.Scripting;
 using ProjectM.Network;
@@ -329,6 +329,24 @@ namespace ProjectM
                 || !world.GetExistingSystemManaged<Scripting.ServerScriptMapper>().GetServerGameManager().TryRemoveInventoryItem(character, item, 1))
                 return false;
             Buffs.Apply(world, em.GetBuffer<ApplyBuffOnGameplayEvent>(activate)[0].Buff0, character, character);
+            return true;
+        }
+
+        // Defeats the V Blood unit of that prefab: the kill is recorded in the player's progression as the V Blood's own
+        // tech, the first of its VBloodUnlockTechBuffer (what mods add comes after). False for no such V Blood.
+        public static bool DefeatVBlood(World world, Entity character, string unitName)
+        {
+            EntityManager em = world.EntityManager;
+            var prefabs = world.GetExistingSystemManaged<PrefabCollectionSystem>();
+            PrefabGUID unit = default;
+            if (!prefabs._PrefabLookupMap.TryGetPrefabGuidWithName(unitName, ref unit) || !prefabs._PrefabGuidToEntityMap.TryGetValue(unit, out Entity prefab)
+                || !em.HasComponent<VBloodUnlockTechBuffer>(prefab))
+                return false;
+            PrefabGUID tech = em.GetBuffer<VBloodUnlockTechBuffer>(prefab)[0].Guid;
+            Entity user = em.GetComponentData<PlayerCharacter>(character).UserEntity;
+            DynamicBuffer<UnlockedProgressionElement> known = em.GetBuffer<UnlockedProgressionElement>(em.GetComponentData<ProgressionMapper>(user).ProgressionEntity.GetEntityOnServer());
+            if (!known.Any(entry => entry.UnlockedPrefab.Equals(tech)))
+                known.Add(new UnlockedProgressionElement { UnlockedPrefab = tech });
             return true;
         }
     }
