@@ -1,6 +1,7 @@
 // The dedicated server's host: loads VampireCommandFramework and the server plugin as BepInEx does, makes the Server
 // world, runs the game's start, then frames. Players join over loopback: each connection is a player, each line from it
-// is that player's chat, and what the game sends that player goes back down it. All game work runs on the frame thread.
+// is that player's chat, and what the game sends that player goes back down it: chat as it is, the state of their own
+// character as lines that start with ClientConnection.StateMark. All game work runs on the frame thread.
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -19,6 +20,7 @@ public sealed class ServerHost : FrameHost
 {
     private readonly Dictionary<NetConnectionId, Action<string>> _receivers = new();
     private readonly Dictionary<NetConnectionId, List<string>> _unclaimed = new(); // sent while joining
+    private readonly Dictionary<Entity, Action<string>> _wires = new(); // by user: the players joined over loopback
     private static readonly ManualLogSource Log = new("Server");
     private int _joined, _anglers;
 
@@ -39,6 +41,8 @@ public sealed class ServerHost : FrameHost
             if (_receivers.TryGetValue(connection, out Action<string> receive)) receive(line);
             else (_unclaimed.TryGetValue(connection, out List<string> lines) ? lines : _unclaimed[connection] = new()).Add(line);
         };
+        ServerBootstrapSystem.StateToClient += (connection, line) =>
+            _wires.GetValueOrDefault(Bootstrap.UserOf(connection))?.Invoke(ClientConnection.StateMark + line);
         ServerWorld.RunUntilLoaded(World, FrameSeconds, 10000);
     }
 
@@ -90,10 +94,16 @@ public sealed class ServerHost : FrameHost
         {
             var reader = new StreamReader(client.GetStream());
             var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-            Entity user = Do(() => Bootstrap.UserOf(Join(null, false, text =>
+            void Write(string text)
             {
                 try { writer.WriteLine(text); } catch (IOException) { }
-            })));
+            }
+            Entity user = Do(() =>
+            {
+                Entity joined = Bootstrap.UserOf(Join(null, false, Write));
+                _wires[joined] = Write;
+                return joined;
+            });
             // The player's connection now (a rejoin gives a new one).
             NetConnectionId Connection() => Bootstrap._ApprovedUsersLookup.First(client => client.UserEntity == user).NetConnectionId;
             try
@@ -102,7 +112,7 @@ public sealed class ServerHost : FrameHost
                     Do(() => Bootstrap.ReceiveChat(Connection(), line));
             }
             catch (IOException) { } // the client went without closing (connection reset): its player leaves all the same
-            Do(() => Leave(Connection()));
+            Do(() => { _wires.Remove(user); Leave(Connection()); });
         }
     }) { IsBackground = true }.Start();
 }

@@ -60,10 +60,10 @@ public sealed class Pair : IDisposable
         }) { IsBackground = true }.Start();
 
         // The player's own settings: the log says what the mod builds, the item registration is traced, the mod's buffs
-        // are logged, and Continue in the main menu joins this server.
+        // and their spawns are logged, and Continue in the main menu joins this server.
         Directory.CreateDirectory(Path.Combine(Dir, "client", "BepInEx", "config"));
         File.WriteAllText(Path.Combine(Dir, "client", "BepInEx", "config", "valrenix.deeprising.client.cfg"),
-            $"[Research]\nVerboseLog = true\nTraceFile = true\nBuffStateLog = true\nContinueAddress = 127.0.0.1:{Port}\n");
+            $"[Research]\nVerboseLog = true\nTraceFile = true\nBuffStateLog = true\nSpawnWireLog = true\nContinueAddress = 127.0.0.1:{Port}\n");
         Client.Start(Path.Combine(Dir, "client"));
         Client.Join("127.0.0.1", Port);
         Until(() => Shown.Contains(Hello), "the hello");

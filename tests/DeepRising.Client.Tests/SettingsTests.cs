@@ -16,7 +16,7 @@ public class SettingsTests(Pair pair)
         foreach (string line in new[] { "RodKey = H", "BaitPanelKey = F6", "HaulKey = Mouse0", "HaulLetGoKey = Mouse1",
                      "Modifier = RightStickPress", "Rod = DpadUp", "BaitPanel = DpadDown", "Haul = RightTrigger", "HaulLetGo = East",
                      "BuffStateLog = true", "FrameTimings = false", "UiDumpKey = F12", "ClonesShareSourceAsset = false",
-                     $"ContinueAddress = 127.0.0.1:{pair.Port}", "VerboseLog = true", "SpawnWireLog = false", "TraceFile = true" })
+                     $"ContinueAddress = 127.0.0.1:{pair.Port}", "VerboseLog = true", "SpawnWireLog = true", "TraceFile = true" })
             Assert.Contains(line, settings);
         Assert.Contains("# Opens and closes the list of baits; a click on the bait slot does the same.", settings);
         Assert.True(pair.Logged("Bait slot added (a copy of the game's; icon True, count True, button True)."));
@@ -54,5 +54,26 @@ public class SettingsTests(Pair pair)
         lock (pair.Log) table = pair.Log.Last(line => line.StartsWith("[verify inventory] item table: "));
         Assert.Contains("item table: 1126 items, order hash ", table);
         pair.Until(() => pair.ServerSaid(table), "the server's table");
+    }
+
+    // The client's inventory probe (`.fishprobe verify`) lists the custom items the player carries.
+    [Fact]
+    public void Verify_lists_the_custom_items_the_player_carries()
+    {
+        pair.Admin($".fish give {pair.Player} CrimsonEel 2");
+        pair.Until(() => pair.ServerSaid($"Gave 2x Crimson Eel to {pair.Player}."), "the gift");
+        pair.Ask(".fishprobe verify", "[DeepRising:probe-inventory]");
+        Assert.True(pair.Logged(": Item_Ingredient_Fish_DeepRising_CrimsonEel x2, table index 26, UI name 'Crimson Eel', icon True"));
+    }
+
+    // SpawnWireLog: the log names each buff of the mod that the server spawns, and the prefab the client finds for it.
+    [Fact]
+    public void The_spawn_wire_logs_a_seal_the_server_puts_on_the_player()
+    {
+        pair.Ask(".fishprobe seal Hunt", "Gave 1 seals.");
+        pair.Until(() => pair.Logged("[spawn wire] the server names Buff_DeepRising_Seal_Hunt ("), "the spawn wire");
+        lock (pair.Log)
+            Assert.Matches(@"\(\d+\); the game finds prefab entity \d+ carrying Buff_DeepRising_Seal_Hunt$", pair.Log.Last(line => line.StartsWith("[spawn wire]")));
+        pair.Ask(".fishprobe seal none", "Took 1 seals.");
     }
 }

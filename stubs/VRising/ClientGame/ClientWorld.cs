@@ -22,6 +22,7 @@ namespace ProjectM
             world.GetOrCreateSystemManaged<InputActionSystem>();
             world.GetOrCreateSystemManaged<ClientChatSystem>();
             world.GetOrCreateSystemManaged<UIDataSystem>();
+            world.GetOrCreateSystemManaged<BuffBarSystem>();
             world.GetOrCreateSystemManaged<FullscreenMenuMapper>();
             world.GetOrCreateSystemManaged<MapMenuMapper>();
             world.GetOrCreateSystemManaged<PrisonSubMenuMapper>();

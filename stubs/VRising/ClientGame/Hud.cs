@@ -66,6 +66,7 @@ namespace ProjectM
             Transform hud = RootCanvas("BottomBarCanvas", 10).transform;
             ui._BottomBar_Keyboard = KeyboardBar(hud);
             ui._BottomBar_Gamepad = PadBar(hud);
+            world.GetExistingSystemManaged<BuffBarSystem>()._BuffBar = BuffBar(hud);
             ChatWindow(RootCanvas("ChatCanvas", 20).transform);
 
             world.GetExistingSystemManaged<FullscreenMenuMapper>()._Menu = Menu(world);
@@ -200,6 +201,21 @@ namespace ProjectM
                 }
             }
             root.gameObject.SetActive(false);
+            return bar;
+        }
+
+        // The buff bar above the action bar: eight entries (an icon, a name, the time left), each hidden until a buff shows in it.
+        private static RectTransform BuffBar(Transform hud)
+        {
+            RectTransform bar = Node("BuffBar", hud, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 150f), new Vector2(8 * 56f, 76f));
+            for (int i = 0; i < 8; i++)
+            {
+                RectTransform entry = Node($"BuffBarEntry_{i}", bar, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(56f * i, 0f), new Vector2(48f, 76f));
+                Picture(Node("Icon", entry, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(40f, 40f)), null, Color.white);
+                Text(Node("Time", entry, new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 18f), new Vector2(0f, 16f)), string.Empty, 12f);
+                Text(Node("Name", entry, new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0.5f, 0f), Vector2.zero, new Vector2(0f, 16f)), string.Empty, 10f);
+                entry.gameObject.SetActive(false);
+            }
             return bar;
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for V Rising's client networking (ProjectM.Network server chat events, network event tags, the local user and character, the
 // client's connection to a server; Stunlock.Network.ConnectAddress), game code that cannot be had here. The
 // connection is a TCP stream of UTF-8 lines: each line the client sends is the player's chat, each line it receives
-// is a system message from the server.
+// is a system message from the server, or, when it starts with StateMark (which no chat line starts with), a line of
+// the state of the player's own character that the server sends (SnapshotSystem_Server, ReceivePacketSystem).
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -64,6 +65,8 @@ namespace ProjectM.Network
     // The client's one connection to a server.
     public static class ClientConnection
     {
+        public const char StateMark = '\u0001';
+
         private static readonly ConcurrentQueue<string> Received = new();
         private static TcpClient _client;
         private static StreamWriter _writer;

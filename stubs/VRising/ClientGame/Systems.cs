@@ -1,11 +1,14 @@
 // Stand-in for V Rising's client-side systems (ProjectM.UI mappers, the chat, input contexts, the packet receiver
 // and sender), game code that cannot be had here. The mappers hold the menus the client's UI is built into; the
 // chat system shows the server's messages left after its update and removes them; the packet systems carry chat
-// between the client world and the server over the client's connection.
+// between the client world and the server over the client's connection, and the receiver the state of the local
+// character that the server sends.
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using ProjectM.Network;
+using ProjectM.Shared;
 using Stunlock.Core;
 using Unity.Collections;
 using Unity.Entities;
@@ -202,7 +205,10 @@ namespace ProjectM.UI
 
 namespace ProjectM.Network
 {
-    // Turns what came down the client's connection into the game's events: each line is a system message.
+    // Turns what came down the client's connection into the game's events: a chat line is a system message; a state
+    // line (ClientConnection.StateMark) is the server's word on the local character: a buff put on it is spawned from
+    // the client's prefab and listed in _EntitiesToSpawn (a buff it has already gets the age sent), a buff taken off
+    // goes, and its inventory takes the slots sent. The buffs age with the client's clock in between.
     public class ReceivePacketSystem : SystemBase
     {
         public struct EntityToSpawn
@@ -211,15 +217,51 @@ namespace ProjectM.Network
             public Entity Entity;
         }
 
-        // The entities the last packets asked to spawn (the chat-only connection carries none).
+        // The entities the last packets asked to spawn.
         public NativeList<EntityToSpawn> _EntitiesToSpawn = new(Allocator.Persistent);
+
+        private readonly Dictionary<string, Entity> _spawned = new(); // by the server's id of the buff
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnUpdate()
         {
             _EntitiesToSpawn.Clear();
+            foreach (Entity buff in _spawned.Values)
+                if (EntityManager.Exists(buff))
+                    EntityManager.SetComponentData(buff, new Age { Value = EntityManager.GetComponentData<Age>(buff).Value + World.Time.DeltaTime });
             while (ClientConnection.TryReceive(out string line))
-                ChatMessageServerEvent.Receive(EntityManager, line);
+                if (line.StartsWith(ClientConnection.StateMark)) Apply(line[1..].Split(' '));
+                else ChatMessageServerEvent.Receive(EntityManager, line);
+        }
+
+        private void Apply(string[] words)
+        {
+            NativeArray<Entity> local = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<LocalCharacter>()).ToEntityArray(Allocator.Temp);
+            if (local.Length == 0)
+                return;
+            Entity character = local[0];
+            Entity buff = Entity.Null;
+            if (words[0] == "buff" && !(_spawned.TryGetValue(words[1], out buff) && EntityManager.Exists(buff)))
+            {
+                var guid = new PrefabGUID(int.Parse(words[2]));
+                buff = _spawned[words[1]] = Buffs.Spawn(World, guid, character, character);
+                if (buff != Entity.Null)
+                    EntityManager.RemoveComponent(buff, ComponentType.ReadWrite<SpawnTag>());
+                _EntitiesToSpawn.Add(new EntityToSpawn { PrefabGUID = guid, Entity = buff });
+            }
+            if (words[0] == "buff" && buff != Entity.Null)
+                EntityManager.SetComponentData(buff, new Age { Value = float.Parse(words[3], CultureInfo.InvariantCulture) });
+            else if (words[0] == "unbuff" && _spawned.Remove(words[1], out Entity gone))
+                DestroyUtility.Destroy(EntityManager, gone);
+            else if (words[0] == "inventory")
+            {
+                if (!Inventories.TryGet(EntityManager, character, out Entity inventory))
+                    EntityManager.AddBuffer<InventoryInstanceElement>(character).Add(new InventoryInstanceElement { ExternalInventoryEntity = inventory = Inventories.Create(EntityManager, 0) });
+                DynamicBuffer<InventoryBuffer> slots = EntityManager.GetBuffer<InventoryBuffer>(inventory);
+                slots.Clear();
+                foreach (string[] slot in words.Skip(1).Select(word => word.Split(':')))
+                    slots.Add(new InventoryBuffer { ItemType = new PrefabGUID(int.Parse(slot[0])), Amount = int.Parse(slot[1]) });
+            }
         }
     }
 

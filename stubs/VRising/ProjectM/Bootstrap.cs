@@ -1,7 +1,8 @@
 // Stand-in for V Rising's server start and connections (ProjectM.ServerBootstrapSystem, LoadPersistenceSystemV2,
-// SpawnTeamSystem_OnPersistenceLoad, the world regions), game code that cannot be had here, and the host's side of the
-// dedicated server: ServerWorld makes the "Server" world with its systems in the game's order and runs its frames;
-// PlayerActions turns what a player does besides chat into what the game does.
+// SpawnTeamSystem_OnPersistenceLoad, the world regions, what each client is sent of its own character), game code that
+// cannot be had here, and the host's side of the dedicated server: ServerWorld makes the "Server" world with its systems
+// in the game's order and runs its frames; PlayerActions turns what a player does besides chat into what the game does.
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using ProjectM.Network;
 using ProjectM.Terrain;
@@ -75,6 +76,9 @@ namespace ProjectM
         // What reaches a player's client: (connection, sender name or null for a system message, text). The host sends it on.
         public static event Action<NetConnectionId, string, string> MessageToClient;
 
+        // What reaches a player's client of their own character's state (SnapshotSystem_Server): (connection, line).
+        public static event Action<NetConnectionId, string> StateToClient;
+
         public override void OnCreate() =>
             _NetEndPointToApprovedUserIndex = new NativeParallelHashMap<NetConnectionId, int>(64, Allocator.Persistent);
 
@@ -142,6 +146,56 @@ namespace ProjectM
             foreach (ServerClient client in _ApprovedUsersLookup)
                 if (client.UserEntity.Equals(userEntity) && _NetEndPointToApprovedUserIndex.ContainsKey(client.NetConnectionId))
                     MessageToClient?.Invoke(client.NetConnectionId, sender, text);
+        }
+
+        internal static void SendState(NetConnectionId connection, string line) => StateToClient?.Invoke(connection, line);
+    }
+
+    // What each connected player's client is sent of their own character, once and then as it changes: each buff put on
+    // it (`buff ID PREFABGUID AGE`, again when its age starts over), each buff taken off (`unbuff ID`), and the slots of
+    // its inventory (`inventory GUID:AMOUNT ...`).
+    public class SnapshotSystem_Server : SystemBase
+    {
+        private readonly Dictionary<NetConnectionId, Dictionary<Entity, double>> _buffsSent = new(); // buff: when its age was 0
+        private readonly Dictionary<NetConnectionId, string> _inventorySent = new();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void OnUpdate()
+        {
+            ServerBootstrapSystem bootstrap = World.GetExistingSystemManaged<ServerBootstrapSystem>();
+            double now = World.Time.ElapsedTime;
+            foreach (ServerBootstrapSystem.ServerClient client in bootstrap._ApprovedUsersLookup)
+            {
+                NetConnectionId id = client.NetConnectionId;
+                Entity character = bootstrap.CharacterOf(id);
+                if (!EntityManager.Exists(character))
+                    continue;
+                Dictionary<Entity, double> sent = _buffsSent.TryGetValue(id, out var known) ? known : _buffsSent[id] = new();
+                var held = new HashSet<Entity>();
+                foreach (BuffBuffer buff in EntityManager.GetBuffer<BuffBuffer>(character).ToArray())
+                {
+                    if (!EntityManager.Exists(buff.Entity))
+                        continue;
+                    held.Add(buff.Entity);
+                    float age = EntityManager.HasComponent<Age>(buff.Entity) ? EntityManager.GetComponentData<Age>(buff.Entity).Value : 0;
+                    if (sent.TryGetValue(buff.Entity, out double start) && Math.Abs(now - age - start) < 0.5)
+                        continue;
+                    sent[buff.Entity] = now - age;
+                    ServerBootstrapSystem.SendState(id, $"buff {buff.Entity.Index}:{buff.Entity.Version} {buff.PrefabGuid.GuidHash} {age.ToString(CultureInfo.InvariantCulture)}");
+                }
+                foreach (Entity gone in sent.Keys.Where(buff => !held.Contains(buff)).ToList())
+                {
+                    sent.Remove(gone);
+                    ServerBootstrapSystem.SendState(id, $"unbuff {gone.Index}:{gone.Version}");
+                }
+                if (!Inventories.TryGet(EntityManager, character, out Entity inventory))
+                    continue;
+                string slots = string.Join(" ", EntityManager.GetBuffer<InventoryBuffer>(inventory).Select(slot => $"{slot.ItemType.GuidHash}:{slot.Amount}"));
+                if (_inventorySent.GetValueOrDefault(id) == slots)
+                    continue;
+                _inventorySent[id] = slots;
+                ServerBootstrapSystem.SendState(id, "inventory " + slots);
+            }
         }
     }
 
@@ -328,6 +382,7 @@ namespace ProjectM
             world.GetOrCreateSystemManaged<WorkstationSystem_Server>();
             world.GetOrCreateSystemManaged<UpdatePrisonSystem>();
             world.GetOrCreateSystemManaged<Gameplay.Systems.StatChangeSystem>();
+            world.GetOrCreateSystemManaged<SnapshotSystem_Server>();
             return world;
         }
 
