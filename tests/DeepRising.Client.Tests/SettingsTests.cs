@@ -75,5 +75,6 @@ public class SettingsTests(Pair pair)
         lock (pair.Log)
             Assert.Matches(@"\(\d+\); the game finds prefab entity \d+ carrying Buff_DeepRising_Seal_Hunt$", pair.Log.Last(line => line.StartsWith("[spawn wire]")));
         pair.Ask(".fishprobe seal none", "Took 1 seals.");
+        pair.Until(() => { lock (pair.Log) return pair.Log.Last(line => line.StartsWith("[buff state]")).EndsWith(": none"); }, "the seal gone");
     }
 }
