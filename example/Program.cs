@@ -19,10 +19,12 @@ string Option(string name, string fallback)
 }
 
 string mode = args.FirstOrDefault();
-if (mode is not ("server" or "client"))
+// The game's language, by its code.
+string language = Option("--language", "en") switch { "en" => "english", "pl" => "polish", _ => null };
+if (mode is not ("server" or "client") || language == null)
 {
     Console.Error.WriteLine("usage: DeepRising.Example server [--dir run/server] [--port 9876]\n" +
-                            "       DeepRising.Example client [--dir run/client] [--port 9876]");
+                            "       DeepRising.Example client [--dir run/client] [--port 9876] [--language en|pl]");
     return 1;
 }
 ManualLogSource.LineLogged += (level, source, text) => Console.WriteLine($"[{level,-7}:{source,10}] {text}");
@@ -56,7 +58,7 @@ FrameHost Server()
 FrameHost Client()
 {
     var client = new ClientHost();
-    client.Start(Option("--dir", "run/client"));
+    client.Start(Option("--dir", "run/client"), language);
     ClientChatSystem.MessageShown += (_, text) => Console.WriteLine("[chat] " + text);
     try { client.Join("127.0.0.1", (ushort)port); }
     catch (System.Net.Sockets.SocketException)
@@ -166,17 +168,37 @@ Action<string[], string> ServerInput()
     }
 }
 
-// The player at the client: a key's name taps that key, `dump` writes and shows the UI dump, anything else is chat.
+// The player at the client: a key's name taps that key, `pad BUTTON` a pad button, `mouse X Y` moves the pointer,
+// `cell` opens the prison cell's window, `leave` goes back to the main menu, `dump` writes and shows the UI dump;
+// anything else is chat (typed into the chat box while it is open).
 Action<string[], string> ClientInput()
 {
     var client = (ClientHost)host;
-    Console.WriteLine($"Joined 127.0.0.1:{port}. Type a key (F6, H, Escape, Mouse0, ...), press KEY, release KEY, click NAME, dump, " +
-                      "chat (.fish status), wait SECONDS or quit.");
+    Console.WriteLine($"Joined 127.0.0.1:{port}. Type a key (F6, H, Escape, Mouse0, Return, ...), press KEY, release KEY, pad BUTTON, " +
+                      "press pad BUTTON, release pad BUTTON, mouse X Y, click NAME, cell, cell close, leave, dump, chat (.fish status), " +
+                      "wait SECONDS or quit.");
     return (words, line) =>
     {
         if (words.Length == 2 && words[0] is "press" or "release" && Enum.TryParse(words[1], out KeyCode held))
         {
             client.Do(() => { if (words[0] == "press") UnityEngine.Input.Press(held); else UnityEngine.Input.Release(held); });
+            return;
+        }
+        if (words is ["pad", _] or ["press" or "release", "pad", _])
+        {
+            client.Do(() =>
+            {
+                if (PadControl(words[^1]) is not { } button) Console.WriteLine($"(no pad button {words[^1]})");
+                else if (words[0] == "press") button.Press();
+                else if (words[0] == "release") button.Release();
+                else button.Tap();
+            });
+            return;
+        }
+        if (words is ["mouse", var x, var y] && float.TryParse(x, CultureInfo.InvariantCulture, out float atX)
+                                              && float.TryParse(y, CultureInfo.InvariantCulture, out float atY))
+        {
+            client.Do(() => UnityEngine.Input.MoveMouse(new Vector2(atX, atY)));
             return;
         }
         if (words[0] == "click" && words.Length > 1)
@@ -185,18 +207,42 @@ Action<string[], string> ClientInput()
             if (!client.Do(() => Click(name))) Console.WriteLine($"(nothing to click called {name})");
             return;
         }
-        if (line == "dump")
+        if (line is "cell" or "cell close")
+            client.Do(() => client.World.GetExistingSystemManaged<PrisonSubMenuMapper>().Show(line == "cell"));
+        else if (line == "leave")
+            client.Do(ClientWorld.Leave);
+        else if (line == "dump")
         {
             string path = Path.Combine(Paths.BepInExRootPath, "DeepRising.ui.txt");
             File.Delete(path);
-            client.Do(() => UnityEngine.Input.Tap(ClientHost.UiDumpKey));
+            client.Do(() => UnityEngine.Input.Tap(client.DumpKey));
             client.Wait(2 * FrameHost.FrameSeconds);
             Console.WriteLine(File.Exists(path) ? File.ReadAllText(path) : "(no UI dump was written)");
         }
         else if (words.Length == 1 && char.IsLetter(line[0]) && Enum.TryParse(line, out KeyCode key))
             client.Do(() => UnityEngine.Input.Tap(key));
         else
-            client.Do(() => client.World.GetExistingSystemManaged<ClientChatSystem>().Say(line));
+            client.Do(() =>
+            {
+                ClientChatSystem chat = client.World.GetExistingSystemManaged<ClientChatSystem>();
+                if (chat._InputField.isFocused) UnityEngine.Input.Type(line);
+                else chat.Say(line);
+            });
+    };
+}
+
+// The pad's button of that PadButton name (South, DpadDown, RightStickPress, ...).
+static UnityEngine.InputSystem.Controls.ButtonControl PadControl(string name)
+{
+    UnityEngine.InputSystem.Gamepad pad = UnityEngine.InputSystem.Gamepad.current;
+    return name switch
+    {
+        "South" => pad.buttonSouth, "East" => pad.buttonEast, "West" => pad.buttonWest, "North" => pad.buttonNorth,
+        "LeftShoulder" => pad.leftShoulder, "RightShoulder" => pad.rightShoulder, "LeftTrigger" => pad.leftTrigger, "RightTrigger" => pad.rightTrigger,
+        "LeftStickPress" => pad.leftStickButton, "RightStickPress" => pad.rightStickButton,
+        "DpadUp" => pad.dpad.up, "DpadDown" => pad.dpad.down, "DpadLeft" => pad.dpad.left, "DpadRight" => pad.dpad.right,
+        "Start" => pad.startButton, "Select" => pad.selectButton,
+        _ => null,
     };
 }
 

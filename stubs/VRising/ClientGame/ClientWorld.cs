@@ -1,5 +1,6 @@
 // Stand-in for the V Rising client's start (game code that cannot be had here): the client world with its systems
-// in the game's order, the game's UI, joining a server and the frames. A host calls Create, then Join, then Frame.
+// in the game's order, the game's UI, joining and leaving a server and the frames. A host calls Create, then Join,
+// then Frame.
 using ProjectM.Network;
 using ProjectM.UI;
 using Stunlock.Network;
@@ -37,13 +38,19 @@ namespace ProjectM
             ConnectAddress address = ConnectAddress.CreateSteamIPv4(host, port);
             MainMenuNewView menu = Resources.FindObjectsOfTypeAll<MainMenuNewView>().First();
             menu.JoinGame(address, address);
-            menu.gameObject.SetActive(false);
             EntityManager entities = world.EntityManager;
             Entity user = entities.CreateEntity();
             entities.AddComponentData(user, new LocalUser());
             entities.AddComponentData(user, new NetworkId { Normal = 1 });
             Entity character = entities.CreateEntity();
             entities.AddComponentData(character, new LocalCharacter());
+        }
+
+        // Leaves the server (as the game's menu does): the connection closes and the main menu shows again.
+        public static void Leave()
+        {
+            ClientConnection.Close();
+            Resources.FindObjectsOfTypeAll<MainMenuNewView>().First().gameObject.SetActive(true);
         }
 
         // One frame: the scripts' updates, the world's systems, the late updates and the drawing.

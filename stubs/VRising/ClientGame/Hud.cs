@@ -67,7 +67,7 @@ namespace ProjectM
             ui._BottomBar_Keyboard = KeyboardBar(hud);
             ui._BottomBar_Gamepad = PadBar(hud);
             world.GetExistingSystemManaged<BuffBarSystem>()._BuffBar = BuffBar(hud);
-            ChatWindow(RootCanvas("ChatCanvas", 20).transform);
+            world.GetExistingSystemManaged<ClientChatSystem>()._InputField = ChatWindow(RootCanvas("ChatCanvas", 20).transform);
 
             world.GetExistingSystemManaged<FullscreenMenuMapper>()._Menu = Menu(world);
             world.GetExistingSystemManaged<PrisonSubMenuMapper>()._Menu = PrisonMenu();
@@ -220,12 +220,12 @@ namespace ProjectM
         }
 
         // The chat box: while its field is focused the player is typing.
-        private static void ChatWindow(Transform canvas)
+        private static TMP_InputField ChatWindow(Transform canvas)
         {
             RectTransform window = Node("ChatWindow", canvas, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(20f, 200f), new Vector2(500f, 240f));
             Picture(window, "Background", new Color(1f, 1f, 1f, 0.3f));
             RectTransform field = Node("InputField", window, new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0.5f, 0f), Vector2.zero, new Vector2(0f, 32f));
-            field.gameObject.AddComponent<TMP_InputField>();
+            return field.gameObject.AddComponent<TMP_InputField>();
         }
 
         // The fullscreen menu: the row of outer tabs and a view per tab, closed until opened.

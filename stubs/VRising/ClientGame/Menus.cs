@@ -139,6 +139,7 @@ namespace ProjectM.UI
         {
             LastAddress = address;
             Network.ClientConnection.Join(address);
+            gameObject.SetActive(false);
         }
     }
 

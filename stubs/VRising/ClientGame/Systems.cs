@@ -54,6 +54,9 @@ namespace ProjectM.UI
 
         public InputActionSystem _InputActionSystem;
 
+        // The chat box's input field.
+        public TMPro.TMP_InputField _InputField;
+
         // The messages shown in the chat window, oldest first; a host may print them as they come.
         public readonly List<string> Shown = new();
 
@@ -65,11 +68,21 @@ namespace ProjectM.UI
             _InputActionSystem = World.GetExistingSystemManaged<InputActionSystem>();
         }
 
-        // Shows every message received and not taken, then removes the events.
+        // Return opens the chat box or sends it; then shows every message received and not taken, and removes the events.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnUpdate()
         {
             _InputActionSystem ??= World.GetExistingSystemManaged<InputActionSystem>();
+            if (_InputField != null && UnityEngine.Input.GetKeyDown(UnityEngine.KeyCode.Return))
+            {
+                if (!_InputField.isFocused) _InputField.ActivateInputField();
+                else
+                {
+                    if (_InputField.text.Length > 0) Say(_InputField.text);
+                    _InputField.text = string.Empty;
+                    _InputField.DeactivateInputField();
+                }
+            }
             if (_ReceiveChatMessagesQuery.IsEmptyIgnoreFilter) return;
             NativeArray<Entity> entities = _ReceiveChatMessagesQuery.ToEntityArray(Allocator.Temp);
             foreach (Entity entity in entities)

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's legacy input manager (Input, KeyCode), the engine's reading of the keyboard and mouse,
 // which cannot be had here. The host presses the keys: Press holds a key down from the next frame on, Release lets it
-// go, Tap presses it for the next frame only; MoveMouse and Scroll place the pointer and turn the wheel.
+// go, Tap presses it for the next frame only; MoveMouse and Scroll place the pointer and turn the wheel, Type types.
 namespace UnityEngine;
 
 public enum KeyCode
@@ -70,6 +70,8 @@ public static class Input
     private static readonly Dictionary<KeyCode, KeyState> Keys = new();
     private static Vector2 _scroll;
     private static int _scrollFrame = -1;
+    private static string _typed = string.Empty;
+    private static int _typedFrame = -1;
 
     internal static KeyState StateOf(KeyCode key)
     {
@@ -91,6 +93,11 @@ public static class Input
 
     public static Vector2 mouseScrollDelta => _scrollFrame == Time.frameCount ? _scroll : Vector2.zero;
 
+    // The characters typed this frame: those of the keys pressed (letters, digits, space), then the text typed.
+    public static string inputString =>
+        new string(Keys.Where(pair => pair.Value.PressedThisFrame && pair.Key is KeyCode.Space or >= KeyCode.Alpha0 and <= KeyCode.Alpha9 or >= KeyCode.A and <= KeyCode.Z)
+            .Select(pair => (char)pair.Key).ToArray()) + (_typedFrame == Time.frameCount ? _typed : string.Empty);
+
     // The host's hands.
     public static void Press(KeyCode key) => StateOf(key).Press();
 
@@ -105,5 +112,12 @@ public static class Input
     {
         _scroll = delta;
         _scrollFrame = Time.frameCount + (FrameLoop.InFrame ? 0 : 1);
+    }
+
+    // Types the text during the next frame.
+    public static void Type(string text)
+    {
+        _typed = text;
+        _typedFrame = Time.frameCount + (FrameLoop.InFrame ? 0 : 1);
     }
 }

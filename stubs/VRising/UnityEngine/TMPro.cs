@@ -1,7 +1,8 @@
 // Stand-in for TextMeshPro (TMPro: TMP_Text, TextMeshProUGUI, TMP_InputField, TMP_FontAsset), the engine's text
 // package, which cannot be had here. A text holds what is set on it; its preferred size is measured with a plain
 // font metric (each character half the font size wide plus the spacing, lines 1.2 font sizes high, rich-text tags
-// not counted). An input field is focused when activated and then is the event system's selected object.
+// not counted). An input field is focused when activated and then is the event system's selected object; what is
+// typed while it is focused goes into its text.
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -98,6 +99,13 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public bool isFocused { get; private set; }
+
+        public string text { get; set; } = string.Empty;
+
+        private void Update()
+        {
+            if (isFocused) text += Input.inputString;
+        }
 
         public void ActivateInputField()
         {
