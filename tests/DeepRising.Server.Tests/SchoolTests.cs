@@ -1,7 +1,9 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using ProjectM;
+using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Transforms;
 using Xunit;
 
 namespace DeepRising.Server.Tests;
@@ -39,10 +41,13 @@ public class SchoolTests
         finally
         {
             TestServer.Configure("SpotCatches", "5");
-            foreach (float3 spot in gameSpots) // the water's own spots back, for the tests that fish there
+            angler.World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap.TryGetValue(TestServer.Guid("Char_Fish_General"), out Entity prefab);
+            foreach (float3 spot in gameSpots) // the water's own spots back as the game's, for the tests that fish there or scan the waters
             {
-                PlayerActions.Aim(angler.World, angler.Character, spot);
-                angler.Say(".fishprobe spot");
+                Entity placed = TestServer.Em.Instantiate(prefab);
+                TestServer.Em.SetComponentData(placed, new Translation { Value = spot });
+                TestServer.Em.SetComponentData(placed, new LocalTransform { Position = spot, Scale = 1 });
+                TestServer.Em.SetComponentData(placed, new LocalToWorld { Value = float4x4.Translate(spot) });
             }
         }
     }
