@@ -10,6 +10,7 @@ public class WaterTests
     public void Anglers_of_level_10_are_told_the_special_waters_and_their_fish_and_a_cast_into_deep_water_says_so()
     {
         Assert.DoesNotContain(new Angler().Say(".fish baits all en"), line => line.StartsWith("[DeepRising:water") && !line.StartsWith("[DeepRising:water-near]"));
+        TestServer.Configure("SpotCatches", "5"); // a reload just before: the waters told are those of the tables reloaded
         var angler = new Angler();
         angler.Say(".fishprobe level 10");
 

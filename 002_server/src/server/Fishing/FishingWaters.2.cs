@@ -34,13 +34,13 @@ internal static partial class FishingWaters
 	public static List<FishingWater> All(double now)
 	{
 		var rescan = _waters != null && _tablesAtScan != LootTables.Current;
-		if ((_waters == null || _waters.Count == 0 || rescan) && now >= _nextScan)
+		if (_waters == null || rescan || _waters.Count == 0 && now >= _nextScan)
 		{
 			_nextScan = now + RetrySeconds;
 			try
 			{
-				_waters = Scan();
 				_tablesAtScan = LootTables.Current;
+				_waters = Scan();
 
 				if (_waters.Count > 0)
 				{
