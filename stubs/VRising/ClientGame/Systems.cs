@@ -253,27 +253,32 @@ namespace ProjectM.Network
             if (local.Length == 0)
                 return;
             Entity character = local[0];
-            Entity buff = Entity.Null;
-            if (words[0] == "buff" && !(_spawned.TryGetValue(words[1], out buff) && EntityManager.Exists(buff)))
+            switch (words[0])
             {
-                var guid = new PrefabGUID(int.Parse(words[2]));
-                buff = _spawned[words[1]] = Buffs.Spawn(World, guid, character, character);
-                if (buff != Entity.Null)
-                    EntityManager.RemoveComponent(buff, ComponentType.ReadWrite<SpawnTag>());
-                _EntitiesToSpawn.Add(new EntityToSpawn { PrefabGUID = guid, Entity = buff });
-            }
-            if (words[0] == "buff" && buff != Entity.Null)
-                EntityManager.SetComponentData(buff, new Age { Value = float.Parse(words[3], CultureInfo.InvariantCulture) });
-            else if (words[0] == "unbuff" && _spawned.Remove(words[1], out Entity gone))
-                DestroyUtility.Destroy(EntityManager, gone);
-            else if (words[0] == "inventory")
-            {
-                if (!Inventories.TryGet(EntityManager, character, out Entity inventory))
-                    EntityManager.AddBuffer<InventoryInstanceElement>(character).Add(new InventoryInstanceElement { ExternalInventoryEntity = inventory = Inventories.Create(EntityManager, 0) });
-                DynamicBuffer<InventoryBuffer> slots = EntityManager.GetBuffer<InventoryBuffer>(inventory);
-                slots.Clear();
-                foreach (string[] slot in words.Skip(1).Select(word => word.Split(':')))
-                    slots.Add(new InventoryBuffer { ItemType = new PrefabGUID(int.Parse(slot[0])), Amount = int.Parse(slot[1]) });
+                case "buff":
+                    if (!_spawned.TryGetValue(words[1], out Entity buff) || !EntityManager.Exists(buff))
+                    {
+                        var guid = new PrefabGUID(int.Parse(words[2]));
+                        buff = _spawned[words[1]] = Buffs.Spawn(World, guid, character, character);
+                        if (buff != Entity.Null)
+                            EntityManager.RemoveComponent(buff, ComponentType.ReadWrite<SpawnTag>());
+                        _EntitiesToSpawn.Add(new EntityToSpawn { PrefabGUID = guid, Entity = buff });
+                    }
+                    if (buff != Entity.Null)
+                        EntityManager.SetComponentData(buff, new Age { Value = float.Parse(words[3], CultureInfo.InvariantCulture) });
+                    break;
+                case "unbuff":
+                    if (_spawned.Remove(words[1], out Entity gone))
+                        DestroyUtility.Destroy(EntityManager, gone);
+                    break;
+                case "inventory":
+                    if (!Inventories.TryGet(EntityManager, character, out Entity inventory))
+                        EntityManager.AddBuffer<InventoryInstanceElement>(character).Add(new InventoryInstanceElement { ExternalInventoryEntity = inventory = Inventories.Create(EntityManager, 0) });
+                    DynamicBuffer<InventoryBuffer> slots = EntityManager.GetBuffer<InventoryBuffer>(inventory);
+                    slots.Clear();
+                    foreach (string[] slot in words.Skip(1).Select(word => word.Split(':')))
+                        slots.Add(new InventoryBuffer { ItemType = new PrefabGUID(int.Parse(slot[0])), Amount = int.Parse(slot[1]) });
+                    break;
             }
         }
     }
