@@ -125,20 +125,22 @@ namespace ProjectM.UI
 
     public class MainMenuNewView : MonoBehaviour
     {
-        // The address the game remembers from the last join.
+        // The address the game remembers from the last join that took place.
         public Stunlock.Network.ConnectAddress LastAddress;
 
+        // A join that fails is logged and leaves the main menu up.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void ContinueButton_OnClick()
         {
             if (LastAddress == null) throw new InvalidOperationException("there is no game to continue");
-            JoinGame(LastAddress, LastAddress);
+            try { JoinGame(LastAddress, LastAddress); }
+            catch (System.Net.Sockets.SocketException exception) { Console.WriteLine($"Continue could not join {LastAddress}: {exception.Message}"); }
         }
 
         public void JoinGame(Stunlock.Network.ConnectAddress address, Stunlock.Network.ConnectAddress fallback)
         {
-            LastAddress = address;
             Network.ClientConnection.Join(address);
+            LastAddress = address;
             gameObject.SetActive(false);
         }
     }
