@@ -52,7 +52,7 @@ namespace DeepRising.Shared
             return Math.Max((int)Math.Round(raw), 0);
         }
 
-        // The level's place on the ladder: 0 at level one, 50 at two, 110, 180, ... making the
+        // The level's place on the ladder: 0 at level one, 60 at two, 130, 210, ... making the
         // next level get harder.
         public static long TotalXpForLevel(int level, ProgressionBalance balance)
         {
