@@ -150,7 +150,7 @@ internal static class DeepMonsters
     private static void Reward(Encounter encounter)
     {
         var grants = DeepMonsterRules.RollLoot(encounter.Group, encounter.LootMultiplier, Random);
-        var allFit = true;
+        var allFit = grants.Count == 0 || Core.EntityManager.Exists(encounter.Character);
         if (Core.EntityManager.Exists(encounter.Character))
             foreach (var grant in grants)
             {

@@ -34,6 +34,9 @@ internal static class ServerRecords
 
     private static ServerRecordFile? _current;
 
+    // Set when the file is there but could not be read: it is then never saved over.
+    private static bool _unreadable;
+
     private static string FilePath => Path.Combine(Paths.ConfigPath, "DeepRising", FileName);
 
     public static ServerRecordFile Current
@@ -58,6 +61,7 @@ internal static class ServerRecords
             }
             catch (Exception e)
             {
+                _unreadable = true;
                 Plugin.Logger.LogError($"Could not read {FilePath}; the server records start empty in memory: {e.Message}");
             }
             return _current;
@@ -77,6 +81,10 @@ internal static class ServerRecords
             PlatformId = platformId,
             Date = day.ToString("yyyy-MM-dd")
         };
+        if (_unreadable)
+        {
+            return true;
+        }
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);

@@ -52,6 +52,8 @@ internal static class PlayerProgressStore
         catch (Exception error)
         {
             Plugin.Logger.LogError($"Could not read {path}; this player's progress is not loaded: {error.Message}");
+            // not kept: a save would write the empty record over the player's file
+            return progress;
         }
 
         if (progress.Codex == null || !ReferenceEquals(progress.Codex.Comparer, StringComparer.OrdinalIgnoreCase))

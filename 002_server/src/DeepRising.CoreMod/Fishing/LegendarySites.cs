@@ -733,14 +733,17 @@ internal static class LegendarySites
         }
     }
 
-    // A legend hauled in: the site ends, the angler lands it and everyone hears of it.
+    // A legend hauled in: the angler lands it; where the site is still the biome's current one, the site ends and
+    // everyone hears of it.
     public static void OnLegendHauledIn(LegendarySite site, FishingSession angler)
     {
         var name = angler.UserEntity.TryRead<User>(out var user) ? user.CharacterName.ToString() : null;
-        End(site);
+        var current = IsActive(site);
+        if (current) End(site);
         FishingSessions.Land(angler);
-        Broadcast(language => LegendMessages.Landed(name ?? LegendMessages.UnknownAngler(language), site, language),
-            banner: true);
+        if (current)
+            Broadcast(language => LegendMessages.Landed(name ?? LegendMessages.UnknownAngler(language), site, language),
+                banner: true);
     }
 
     // A haul of the legend was lost: the site ends the way a missed bite ends it, but

@@ -451,7 +451,7 @@ internal static class FishingSessions
 
         // A school keeps its spot after a missed bite.
         if (session.InSchool && session.HasSpotPosition && Schools.IsAt(session.SpotPosition))
-            FishingSpots.ReturnAfterMissedBite(session.SpotPrefab, session.SpotPosition, UnityEngine.Time.timeAsDouble);
+            FishingSpots.ReturnAfterMissedBite(session.Spot, session.SpotPrefab, session.SpotPosition, UnityEngine.Time.timeAsDouble);
     }
 
     // The session a fishing buff belongs to: by its owner, or else by the spot it targets.

@@ -24,7 +24,7 @@ internal static class FishingSpots
     private const double MissedBiteReturnSeconds = 12;
     private const float SameSpotDistance = 2f;
 
-    public static void ReturnAfterMissedBite(PrefabGUID prefab, float3 position, double now)
+    public static void ReturnAfterMissedBite(Entity spot, PrefabGUID prefab, float3 position, double now)
     {
         // A player who bites twice spreads two respawns across one spot: settle for one.
         if (IsPendingNear(position, SameSpotDistance)) return;
@@ -32,7 +32,7 @@ internal static class FishingSpots
         {
             Prefab = prefab,
             Position = position,
-            CatchesLeft = Settings.SpotCatches,
+            CatchesLeft = CatchesLeft.TryGetValue(spot, out int left) ? left : Settings.SpotCatches,
             DueTime = now + MissedBiteReturnSeconds,
             OnlyIfGone = true
         });

@@ -158,8 +158,8 @@ internal static class PrefabMemory
         return names;
     }
 
-    // The unmanaged size of a component, 0 for tags, managed, shared and chunk components and for
-    // anything that cannot be marshalled. Also records the component's name.
+    // The unmanaged size of a component as it lies in memory, 0 for tags, managed, shared and chunk components and
+    // for anything without a size. Also records the component's name.
     private static int SizeOf(ComponentType type)
     {
         int key = type.TypeIndex.Value;
@@ -179,11 +179,11 @@ internal static class PrefabMemory
             {
                 try
                 {
-                    size = System.Runtime.InteropServices.Marshal.SizeOf(managed);
+                    size = System.Runtime.CompilerServices.RuntimeHelpers.SizeOf(managed.TypeHandle);
                 }
                 catch (ArgumentException)
                 {
-                    // not marshallable - left unscanned
+                    // no size - left unscanned
                 }
             }
         }

@@ -82,7 +82,7 @@ internal static class PrefabChainDump
 
             if (argument.StartsWith(DepthPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                int.TryParse(argument[DepthPrefix.Length..], out followDepth);
+                if (int.TryParse(argument[DepthPrefix.Length..], out var depthGiven)) followDepth = depthGiven;
                 continue;
             }
 

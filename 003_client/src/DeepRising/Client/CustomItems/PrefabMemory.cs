@@ -183,7 +183,7 @@ internal static class PrefabMemory
             {
                 try
                 {
-                    size = System.Runtime.InteropServices.Marshal.SizeOf(t);
+                    size = System.Runtime.CompilerServices.RuntimeHelpers.SizeOf(t.TypeHandle);
                 }
                 catch (ArgumentException)
                 {
