@@ -67,6 +67,7 @@ internal static class SpriteProbe
         }
 
         StringBuilder index = new StringBuilder();
+        HashSet<string> saved = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // File names taken, so sprites alike in name and size each get a file
         int written = 0;
         foreach (List<Use> sheet in sheets.Values) // Each is cut from its own region of the shared picture, which was never saved whole.
         {
@@ -93,6 +94,10 @@ internal static class SpriteProbe
                     string name = $"{use.Sprite.name}_{width}x{height}";
                     foreach (char bad in Path.GetInvalidFileNameChars())
                         name = name.Replace(bad, '_'); // Sprite names can carry characters a file name cannot
+                    string unique = name;
+                    for (int nth = 2; !saved.Add(unique); nth++)
+                        unique = $"{name}_{nth}";
+                    name = unique;
                     File.WriteAllBytes(Path.Combine(folder, name + ".png"), ImageConversion.EncodeToPNG(copy));
                     UnityEngine.Object.Destroy(copy);
                     written++;

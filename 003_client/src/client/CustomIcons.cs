@@ -189,8 +189,8 @@ internal static class CustomIcons
     /// </summary>
     private static Texture2D Quarter(Sprite[] parts, string name)
     {
-        int width = parts[0].texture.width;
-        int height = parts[0].texture.height;
+        int width = (int)parts[0].textureRect.width;
+        int height = (int)parts[0].textureRect.height;
         int cols = width / QuartersPerSide;
         int rows = height / QuartersPerSide;
 
@@ -198,7 +198,8 @@ internal static class CustomIcons
         for (int index = 0; index < parts.Length; index++)
         {
             Texture2D source = parts[index].texture;
-            if (source.width != width || source.height != height)
+            Rect area = parts[index].textureRect;
+            if ((int)area.width != width || (int)area.height != height)
             {
                 return null;
             }
@@ -211,8 +212,8 @@ internal static class CustomIcons
             {
                 for (int x = 0; x < cols; x++)
                 {
-                    pixels[(atRow + y) * width + atCol + x] = Average(block, width,
-                        x * QuartersPerSide, y * QuartersPerSide);
+                    pixels[(atRow + y) * width + atCol + x] = Average(block, source.width,
+                        (int)area.x + x * QuartersPerSide, (int)area.y + y * QuartersPerSide);
                 }
             }
         }

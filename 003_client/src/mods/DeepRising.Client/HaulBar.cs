@@ -126,7 +126,7 @@ internal static class HaulBar
 
     private static void Play(bool typing)
     {
-        if (Input.GetKeyDown(LetGoKey) || ClientSettings.Pressed(ClientSettings.HaulLetGoKey) || Pad.Pressed(ClientSettings.PadHaulLetGo))
+        if (!typing && (Input.GetKeyDown(LetGoKey) || ClientSettings.Pressed(ClientSettings.HaulLetGoKey)) || Pad.Pressed(ClientSettings.PadHaulLetGo))
         {
             Finish();
             return;
