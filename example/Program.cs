@@ -130,6 +130,9 @@ Action<string[], string> ServerInput()
         float3 At() => new(float.Parse(words[1], CultureInfo.InvariantCulture), 0, float.Parse(words[2], CultureInfo.InvariantCulture));
         switch (words[0])
         {
+            case "move" or "cast" when words.Length == 3 && !words[1..].All(word => float.TryParse(word, CultureInfo.InvariantCulture, out _)):
+                Console.WriteLine($"[{name} sees] no {words[0]}: X and Z are numbers, not {words[1]} {words[2]}.");
+                break;
             case "move" when words.Length == 3: server.Do(() => PlayerActions.Move(server.World, character, At())); break;
             case "cast" when words.Length is 1 or 3:
                 SemaphoreSlim bitten = server.Do(() =>

@@ -67,6 +67,9 @@ public class BaitTests(Pair pair)
     public void The_slot_notes_deep_water_near_the_player()
     {
         pair.Ask(".fishprobe level 40", "level");
+        int from = pair.ServerMark;
+        pair.Admin($"as {pair.Player} move 1450 -5OO"); // a typo, which the server's console answers
+        pair.Until(() => pair.ServerSaid($"[{pair.Player} sees] no move: X and Z are numbers, not 1450 -5OO.", from), "the typo answered");
         pair.Admin($"as {pair.Player} move 1450 -500");
         pair.Until(() => Pair.IsShown(Slot + "/DeepRisingWaterNote") && Pair.TextOf(Slot + "/DeepRisingWaterNote") == "Deep", "the note");
         pair.Admin($"as {pair.Player} move -1500 0");
