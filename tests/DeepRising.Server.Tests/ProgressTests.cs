@@ -20,12 +20,12 @@ public class ProgressTests
         Assert.Single(angler.Say(".fish codex"), line => line.Contains(": 1 catches, best quality 6"));
 
         // A record that cannot be read is not saved over; the file and the errors it logs are then taken away.
-        ulong next = TestServer.Em.GetComponentData<ProjectM.Network.User>(angler.User).PlatformId + 1;
-        File.WriteAllText(TestServer.DataPath($"players/{next}.json"), "{\"Name\":\"Old\",\"Xp\":5000,");
+        string record = TestServer.DataPath($"players/{TestServer.Em.GetComponentData<ProjectM.Network.User>(angler.User).PlatformId + 1}.json");
+        File.WriteAllText(record, "{\"Name\":\"Old\",\"Xp\":5000,");
         new Angler().Say(".fishprobe xp 100");
-        Assert.Equal("{\"Name\":\"Old\",\"Xp\":5000,", File.ReadAllText(TestServer.DataPath($"players/{next}.json")));
-        File.Delete(TestServer.DataPath($"players/{next}.json"));
-        lock (TestServer.Log) Assert.True(TestServer.Log.RemoveAll(line => line.StartsWith("Error: Could not read ") && line.Contains($"{next}.json")) > 0);
+        Assert.Equal("{\"Name\":\"Old\",\"Xp\":5000,", File.ReadAllText(record));
+        File.Delete(record);
+        lock (TestServer.Log) Assert.True(TestServer.Log.RemoveAll(line => line.StartsWith("Error: Could not read " + record)) > 0);
     }
 
     [Fact]
