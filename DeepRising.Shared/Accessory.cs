@@ -139,9 +139,9 @@ namespace DeepRising.Shared
                     break;
                 case AccessoryEffect.MoreJunk:
                     // The junk chance scaled up, never past certain junk.
-                    result.BaseFishChance = 1f - Math.Min(
+                    result.BaseFishChance = Certain - Math.Min(
                         Certain,
-                        (1f - result.BaseFishChance) * MagnetJunkFactor);
+                        (Certain - result.BaseFishChance) * MagnetJunkFactor);
                     break;
             }
 

@@ -135,11 +135,9 @@ namespace DeepRising.Shared
                     errors.Add($"{where}: bite time multipliers must be at least " +
                                $"{0.1f}");
                 if (bait.RarityShift < 0f || bait.RarityShift > 1f)
-                    errors.Add($"{where}: rarityShift must be between 0 and " +
-                               $"{1f}");
+                    errors.Add($"{where}: rarityShift must be between 0 and 1");
                 if (bait.AttractMultiplier < 1f)
-                    errors.Add($"{where}: attractMultiplier must be at least " +
-                               $"{1f}");
+                    errors.Add($"{where}: attractMultiplier must be at least 1");
                 if (bait.MonsterChanceMultiplier < 0f ||
                     bait.MonsterLootMultiplier < 0f)
                     errors.Add(where + ": monsterChanceMultiplier and " +

@@ -24,7 +24,7 @@ namespace DeepRising.Shared
         public const float LegendaryFishBonus = 5f;
 
         /// <summary>A legendary catch may reach the game's own top quality.</summary>
-        public const float LegendaryFishCap = 100f;
+        public const float LegendaryFishCap = MaxQuality;
 
         /// <summary>Where the quality stages start.</summary>
         public static readonly float[] TierThresholds = { 1f, 30f, 60f, 90f, 100f };

@@ -36,8 +36,8 @@ namespace DeepRising.Shared
                 // exists.
                 var rod = RodCatalog.Find(fish.MinRodTier)?.NameIn(language)
                           ?? (polish ? $"wędka poziomu {fish.MinRodTier}" : $"a rod of tier {fish.MinRodTier}");
-                var betterEnsures = fish.MinRodTier >= CatchabilityAudit.BestRodTier;
-                clauses.Add(betterEnsures ? rod : rod + (polish ? " lub lepsza" : " or better"));
+                var isBestRod = fish.MinRodTier >= CatchabilityAudit.BestRodTier;
+                clauses.Add(isBestRod ? rod : rod + (polish ? " lub lepsza" : " or better"));
             }
 
             if (fish.Rarity == FishRarity.Legendary)

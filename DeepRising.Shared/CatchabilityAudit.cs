@@ -34,23 +34,23 @@ namespace DeepRising.Shared
                 foreach (var entry in biome.Fish ?? new List<LootEntry>())
                 {
                     var where = entry.Id + " in " + biome.Biome;
-                    var caught = false;
+                    var flagged = false;
                     if (waters.Count == 0)
                     {
                         issues.Add($"{where}: the region has no fishing spots at all");
-                        caught = true;
+                        flagged = true;
                     }
                     else if (!HasWaterFor(waters, entry.Water))
                     {
                         issues.Add($"{where}: needs {entry.Water} water, and the " +
                                    "region has none");
-                        caught = true;
+                        flagged = true;
                     }
                     if (entry.MinRodTier > BestRodTier)
                     {
                         issues.Add($"{where}: needs a rod of tier {entry.MinRodTier}, " +
                                    $"and the best there is has tier {BestRodTier}");
-                        caught = true;
+                        flagged = true;
                     }
                     if (entry.Rarity != FishRarity.Legendary)
                     {
@@ -60,7 +60,7 @@ namespace DeepRising.Shared
                         if (entry.Weight <= 0)
                         {
                             issues.Add($"{where}: its weight is 0");
-                            caught = true;
+                            flagged = true;
                         }
                         if (biome.RarityChances == null ||
                             !biome.RarityChances.TryGetValue(entry.Rarity, out var odds) ||
@@ -68,9 +68,9 @@ namespace DeepRising.Shared
                         {
                             issues.Add($"{where}: the region gives {entry.Rarity} " +
                                        "fish no chance");
-                            caught = true;
+                            flagged = true;
                         }
-                        if (!caught) reachable.Add(entry.Item);
+                        if (!flagged) reachable.Add(entry.Item);
                     }
                 }
             }

@@ -236,9 +236,9 @@ namespace DeepRising.Shared
             if (haul.SlackSeconds <= 0f) errors.Add($"{label}: slackSeconds of the haul must be above 0");
             if (haul.Zone <= 0f || haul.Zone >= 1f) errors.Add($"{label}: zone of the haul must be above 0 and under 1");
             if (haul.FishSpeed < 0f) errors.Add($"{label}: fishSpeed of the haul must be 0 or more");
-            if (haul.TimeLimit <= 0f || haul.TimeLimit > 120f) errors.Add($"{label}: timeLimit of the haul must be above 0 and at most {(int)120}");
+            if (haul.TimeLimit <= 0f || haul.TimeLimit > 120f) errors.Add($"{label}: timeLimit of the haul must be above 0 and at most 120");
             if (haul.SunFactor <= 0f || haul.SunFactor > 1f) errors.Add($"{label}: sunFactor of the haul must be above 0 and at most 1");
-            if (haul.MinHealthPercent < 0 || haul.MinHealthPercent > 99) errors.Add($"{label}: minHealthPercent of the haul must be between 0 and {(int)99}");
+            if (haul.MinHealthPercent < 0 || haul.MinHealthPercent > 99) errors.Add($"{label}: minHealthPercent of the haul must be between 0 and 99");
             if (haul.Reach <= 0f) errors.Add($"{label}: reach of the haul must be above 0");
         }
 
@@ -310,18 +310,18 @@ namespace DeepRising.Shared
                 if (group.Weight < 0f) errors.Add($"{label}: negative weight");
                 if (group.Seconds <= 0f) errors.Add($"{label}: seconds must be above 0");
                 if (group.Monsters == null || group.Monsters.Count == 0) errors.Add($"{label}: needs monsters");
-                foreach (FightMonster fight in group.Monsters ?? new List<FightMonster>())
+                foreach (FightMonster monster in group.Monsters ?? new List<FightMonster>())
                 {
-                    if (fight.Count < 1) errors.Add($"{label}: count of '{fight.Prefab}' must be at least 1");
-                    if (string.IsNullOrWhiteSpace(fight.Prefab) || (prefabExists != null && !prefabExists(fight.Prefab)))
-                        errors.Add($"{label}: unknown monster prefab '{fight.Prefab}'");
+                    if (monster.Count < 1) errors.Add($"{label}: count of '{monster.Prefab}' must be at least 1");
+                    if (string.IsNullOrWhiteSpace(monster.Prefab) || (prefabExists != null && !prefabExists(monster.Prefab)))
+                        errors.Add($"{label}: unknown monster prefab '{monster.Prefab}'");
                 }
-                foreach (MonsterLoot take in group.Loot ?? new List<MonsterLoot>())
+                foreach (MonsterLoot loot in group.Loot ?? new List<MonsterLoot>())
                 {
-                    if (string.IsNullOrWhiteSpace(take.Item) || (prefabExists != null && !prefabExists(take.Item)))
-                        errors.Add($"{label}: unknown loot item prefab '{take.Item}'");
-                    if (take.Min < 1 || take.Max < take.Min) errors.Add($"{label}: loot '{take.Item}' needs 1 <= min <= max");
-                    if (take.Chance <= 0f || take.Chance > 1f) errors.Add($"{label}: chance of loot '{take.Item}' must be above 0 and at most 1");
+                    if (string.IsNullOrWhiteSpace(loot.Item) || (prefabExists != null && !prefabExists(loot.Item)))
+                        errors.Add($"{label}: unknown loot item prefab '{loot.Item}'");
+                    if (loot.Min < 1 || loot.Max < loot.Min) errors.Add($"{label}: loot '{loot.Item}' needs 1 <= min <= max");
+                    if (loot.Chance <= 0f || loot.Chance > 1f) errors.Add($"{label}: chance of loot '{loot.Item}' must be above 0 and at most 1");
                 }
             }
         }
@@ -365,21 +365,21 @@ namespace DeepRising.Shared
                         int wave = 0;
                         foreach (FightWave one in entry.Fight.Waves ?? new List<FightWave>())
                         {
-                            string where2 = $"{label} wave {++wave}";
-                            if (one.Seconds <= 0f) errors.Add($"{where2}: seconds must be above 0");
-                            if (one.Monsters == null || one.Monsters.Count == 0) errors.Add($"{where2}: needs monsters");
+                            string waveLabel = $"{label} wave {++wave}";
+                            if (one.Seconds <= 0f) errors.Add($"{waveLabel}: seconds must be above 0");
+                            if (one.Monsters == null || one.Monsters.Count == 0) errors.Add($"{waveLabel}: needs monsters");
                             List<FightMonster> all = new List<FightMonster>(one.Monsters ?? new List<FightMonster>());
                             all.AddRange(one.Hazards ?? new List<FightMonster>());
                             foreach (FightMonster monster in all)
                             {
-                                if (monster.Count < 1) errors.Add($"{where2}: count of '{monster.Prefab}' must be at least 1");
+                                if (monster.Count < 1) errors.Add($"{waveLabel}: count of '{monster.Prefab}' must be at least 1");
                                 if (string.IsNullOrWhiteSpace(monster.Prefab) || (itemExists != null && !itemExists(monster.Prefab)))
-                                    errors.Add($"{where2}: unknown monster prefab '{monster.Prefab}'");
+                                    errors.Add($"{waveLabel}: unknown monster prefab '{monster.Prefab}'");
                             }
                             foreach (string prefab in one.Effects ?? new List<string>())
                             {
                                 if (itemExists != null && !itemExists(prefab))
-                                    errors.Add($"{where2}: unknown effect prefab '{prefab}'");
+                                    errors.Add($"{waveLabel}: unknown effect prefab '{prefab}'");
                             }
                         }
                     }

@@ -31,9 +31,9 @@ namespace DeepRising.Shared
                     continue;
                 }
                 List<(DropEntry Entry, double Share)> opened = new List<(DropEntry, double)>();
-                bool stated = false;
-                if (!TryLayOpen(entry.Prefab, 1, groupOf, allowed, opened, ref stated,
-                    new HashSet<string>(StringComparer.OrdinalIgnoreCase)) || !stated)
+                bool taken = false;
+                if (!TryLayOpen(entry.Prefab, 1, groupOf, allowed, opened, ref taken,
+                    new HashSet<string>(StringComparer.OrdinalIgnoreCase)) || !taken)
                 {
                     Add(granted, entry.Prefab, entry.Quantity, entry.Weight * WeightScale, DropKind.Group);
                     continue;
@@ -55,12 +55,12 @@ namespace DeepRising.Shared
         private static bool TryLayOpen(string group, double share, Func<string, IReadOnlyList<DropEntry>> groupOf,
             Func<string, bool> allowed, List<(DropEntry Entry, double Share)> into, ref bool taken, HashSet<string> open)
         {
-            IReadOnlyList<DropEntry> kinds = groupOf(group);
-            if (kinds == null || !open.Add(group)) return false;
+            IReadOnlyList<DropEntry> entries = groupOf(group);
+            if (entries == null || !open.Add(group)) return false;
             long sum = 0;
-            foreach (DropEntry one in kinds) sum += Math.Max(0, one.Weight);
+            foreach (DropEntry one in entries) sum += Math.Max(0, one.Weight);
             if (sum <= 0) return false;
-            foreach (DropEntry one in kinds)
+            foreach (DropEntry one in entries)
             {
                 double portion = share * Math.Max(0, one.Weight) / sum;
                 if (one.Kind == DropKind.Group)

@@ -23,7 +23,7 @@ namespace DeepRising.Shared
 
         public static int Compute(QualityInputs inputs, FishingBalance balance)
         {
-            float accuracy = System.Math.Clamp(inputs.HookAccuracy, 0f, 1f);
+            float accuracy = System.Math.Clamp(inputs.HookAccuracy, 0f, FullAccuracy);
             int raw = (int)System.Math.Round(accuracy * balance.HookAccuracyMaxPoints)
                 + inputs.RodPoints
                 + inputs.BaitPoints

@@ -99,7 +99,7 @@ namespace DeepRising.Shared
                 string where = "tier " + upgrade.Tier;
                 if (upgrade.Tier != expected) problems.Add(where + ": tiers must be listed in order without gaps, expected tier " + expected);
                 expected = upgrade.Tier + 1;
-                if (upgrade.RequiredLevel < 1) problems.Add(where + ": requiredLevel must be at least " + 1);
+                if (upgrade.RequiredLevel < 1) problems.Add(where + ": requiredLevel must be at least 1");
                 if (upgrade.QualityPoints < 0) problems.Add(where + ": negative qualityPoints");
                 foreach (var line in upgrade.Cost ?? new List<ItemCost>())
                 {
