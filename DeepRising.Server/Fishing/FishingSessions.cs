@@ -83,7 +83,7 @@ internal static class FishingSessions
 
         PutBaitOnTheHook(session);
         session.BiteDueTime = now + CatchRoller.RollBiteDelay(session.Balance, Random, session.Bait, Core.IsNight());
-        SetTriggerChance(buff, 0f);
+        SetTriggerChance(buff, VanillaFishing.NeverTriggerChance);
         ByCharacter[key] = session;
 
         Debug(session, $"cast in region {region}, table {session.Table.Biome}, angler level " +
@@ -140,7 +140,7 @@ internal static class FishingSessions
         session.State = SessionState.Bitten;
         session.BiteTime = now;
 
-        if (Core.EntityManager.Exists(session.TargetBuff)) SetTriggerChance(session.TargetBuff, 0f);
+        if (Core.EntityManager.Exists(session.TargetBuff)) SetTriggerChance(session.TargetBuff, VanillaFishing.NeverTriggerChance);
 
         Debug(session, $"bite after {now - session.CastTime:F2}s ({now - session.BiteDueTime:F2}s after it was due), " +
                        $"hook within {session.Balance.MaxReactionSeconds:F2}s");
@@ -255,7 +255,7 @@ internal static class FishingSessions
                     }
                     else if (now >= session.BiteDueTime)
                     {
-                        SetTriggerChance(session.TargetBuff, 1f);
+                        SetTriggerChance(session.TargetBuff, VanillaFishing.AlwaysTriggerChance);
                         session.State = SessionState.BiteTriggered;
                     }
                     break;

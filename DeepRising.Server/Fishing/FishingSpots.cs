@@ -128,7 +128,7 @@ internal static class FishingSpots
         int left = CatchesLeft.TryGetValue(spot, out int count) ? count : Settings.SpotCatches;
         CatchesLeft.Remove(spot);
 
-        bool unlimited = endless || Settings.SpotCatches == 0;
+        bool unlimited = endless || Settings.SpotCatches == UnlimitedCatches;
         if (!unlimited) left--;
         if (!unlimited && left <= 0) return;
 

@@ -89,7 +89,7 @@ internal static class Hauls
 		// An equipped accessory with the reel effect changes the game's
 		// gear factor.
 		var gearFactor = session.Accessory != null && session.Accessory.Effect == AccessoryEffect.FasterBites
-			? AccessoryRules.ReelHaulFactor : 1f;
+			? AccessoryRules.ReelHaulFactor : NoChange;
 
 		// The seed covers the whole unsigned 32-bit range.
 		var seed = (uint)(Random.NextDouble() * 4294967295.0);
@@ -104,27 +104,25 @@ internal static class Hauls
 
 		// The rules are read back from the message just built, so the
 		// server plays exactly the game the angler receives.
-		HaulGameRules resulted;
-		string _1, _2, _3, _4;
-		Protocol.TryParseHaulStart(start, out resulted, out _1, out _2, out _3, out _4);
+		Protocol.TryParseHaulStart(start, out var sentRules, out _, out _, out _, out _);
 
 		var hauling = new HaulSession
 		{
 			Angler = session,
 			Haul = haul,
-			Rules = resulted,
+			Rules = sentRules,
 			Site = site,
 			StartedAt = now,
-			Deadline = now + resulted.TimeLimit + AnswerGraceSeconds
+			Deadline = now + sentRules.TimeLimit + AnswerGraceSeconds
 		};
 		ByAngler[session.PlatformId] = hauling;
 		if (site != null) site.Haul = hauling;
 
 		if (Settings.LogFishingEvents)
-			Plugin.Logger.LogInfo($"[haul] started for {Messages.NameOf(fish)}{(site != null ? " at the legendary spot of " + site.Table.Biome : string.Empty)}: {resulted.Seconds:F1} s on the fish, angler in the sun: {inSun}, gear factor {gearFactor:F2}");
+			Plugin.Logger.LogInfo($"[haul] started for {Messages.NameOf(fish)}{(site != null ? " at the legendary spot of " + site.Table.Biome : string.Empty)}: {sentRules.Seconds:F1} s on the fish, angler in the sun: {inSun}, gear factor {gearFactor:F2}");
 
 		// The chat line first, then the start message for the client.
-		Notify(session, text => LegendMessages.HaulStarted(fish, shorterInSun, text), banner: false);
+		Notify(session, language => LegendMessages.HaulStarted(fish, shorterInSun, language), banner: false);
 		Notify(session, _ => start);
 	}
 
@@ -184,8 +182,8 @@ internal static class Hauls
 			return;
 
 		// The answer may hold at most one pull per tick left of the game.
-		var time = (int)(haul.Rules.TimeLimit * 20f);
-		if (!HaulInput.TryParse(input, time - haul.Pulls.Count, out var pulled))
+		var stepLimit = (int)(haul.Rules.TimeLimit * HaulGame.StepsPerSecond);
+		if (!HaulInput.TryParse(input, stepLimit - haul.Pulls.Count, out var pulled))
 		{
 			Plugin.Logger.LogWarning($"[haul] an answer that cannot be read, of {input?.Length ?? 0} characters after {haul.Pulls.Count} steps");
 			Lose(haul, HaulLoss.LetGo);
@@ -198,7 +196,7 @@ internal static class Hauls
 		// The pulls are replayed from the haul's rules. An answer that came
 		// back sooner than the game can be played is not landed.
 		var outcome = HaulGame.Replay(haul.Rules, haul.Pulls, out var used);
-		var played = used * (double)0.05f;
+		var played = used * (double)HaulGame.StepSeconds;
 		var waited = now - haul.StartedAt;
 
 		if (Settings.LogFishingEvents)
@@ -230,7 +228,7 @@ internal static class Hauls
 	{
 		var angler = haul.Angler;
 		var fish = angler.Result.Entry;
-		var conditionNth = haul.Haul.MinHealthPercent;
+		var minHealthPercent = haul.Haul.MinHealthPercent;
 		ByAngler.Remove(angler.PlatformId);
 
 		if (Settings.LogFishingEvents)
@@ -238,8 +236,8 @@ internal static class Hauls
 
 		// The client is told the haul is off, then the reason goes out in
 		// the angler's language - as a banner too at a legendary site.
-		Notify(angler, _ => "[DeepRising:haul-off]");
-		Notify(angler, text => LegendMessages.HaulLost(fish, loss, conditionNth, text), haul.Site != null);
+		Notify(angler, _ => Protocol.HaulCalledOff);
+		Notify(angler, language => LegendMessages.HaulLost(fish, loss, minHealthPercent, language), haul.Site != null);
 		FishingSessions.OnHaulLost(angler);
 
 		if (haul.Site != null)

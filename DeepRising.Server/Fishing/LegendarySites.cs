@@ -220,7 +220,7 @@ internal static class LegendarySites
         if (Active.TryGetValue(table.Biome, out var site))
         {
             return CommandMessages.LegendarySpotActive((site.ExpiresAt - now) / SecondsPerMinute,
-                Settings.SpotCatches - site.Catches, Settings.SpotCatches != 0, language);
+                Settings.SpotCatches - site.Catches, Settings.SpotCatches != FishingSpots.UnlimitedCatches, language);
         }
         if (LegendOf(table).BloodMoon) return CommandMessages.LegendarySpotWithBloodMoon(language);
         if (KnownSpots.CountIn(table.Biome) == 0) return CommandMessages.LegendarySpotNoPlaces(language);
@@ -249,7 +249,7 @@ internal static class LegendarySites
         }
 
         site.Catches++;
-        if (Settings.SpotCatches != 0 && site.Catches >= Settings.SpotCatches)
+        if (Settings.SpotCatches != FishingSpots.UnlimitedCatches && site.Catches >= Settings.SpotCatches)
         {
             End(site);
             Broadcast(language => LegendMessages.Gone(site.Table, language), spotNews: true);
@@ -381,9 +381,9 @@ internal static class LegendarySites
 
     private static void Apply(Entity spot, PrefabGUID buff, NearbyPlayer source)
     {
-        var normal = new FromCharacter { User = source.UserEntity, Character = spot };
-        var debug = new ApplyBuffDebugEvent { BuffPrefabGUID = buff, Who = spot.Read<NetworkId>() };
-        Core.Server.GetExistingSystemManaged<DebugEventsSystem>().ApplyBuff(normal, debug);
+        var fromCharacter = new FromCharacter { User = source.UserEntity, Character = spot };
+        var debugEvent = new ApplyBuffDebugEvent { BuffPrefabGUID = buff, Who = spot.Read<NetworkId>() };
+        Core.Server.GetExistingSystemManaged<DebugEventsSystem>().ApplyBuff(fromCharacter, debugEvent);
     }
 
     private static List<NearbyPlayer> PlayerPositions()

@@ -77,9 +77,9 @@ internal static class ServantFish
 
                 wrote++;
                 var shown = new List<string>();
-                foreach (var caught in pair.Key.ReadAll<ItemDataDropGroupBuffer>())
+                foreach (var element in pair.Key.ReadAll<ItemDataDropGroupBuffer>())
                 {
-                    shown.Add($"{Core.PrefabName(caught.DropItemPrefab)} x{caught.Quantity} w{caught.Weight}");
+                    shown.Add($"{Core.PrefabName(element.DropItemPrefab)} x{element.Quantity} w{element.Weight}");
                 }
                 if (Settings.LogFishingEvents)
                 {
@@ -125,7 +125,7 @@ internal static class ServantFish
     /// <summary>The entries of the drop group with the given prefab name, or null when there is no such group.</summary>
     private static IReadOnlyList<DropEntry> GroupOf(string name)
     {
-        if (!Core.TryFindPrefab(name, out var dock) || !Core.PrefabCollection._PrefabGuidToEntityMap.TryGetValue(dock, out var entity) || !entity.Has<ItemDataDropGroupBuffer>())
+        if (!Core.TryFindPrefab(name, out var prefab) || !Core.PrefabCollection._PrefabGuidToEntityMap.TryGetValue(prefab, out var entity) || !entity.Has<ItemDataDropGroupBuffer>())
         {
             return null;
         }

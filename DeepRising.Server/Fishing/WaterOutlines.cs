@@ -122,7 +122,7 @@ internal static class WaterOutlines
 
         var lines = new List<string>();
         var regions = new HashSet<(int, WaterType)>();
-        var region = 0;
+        var waterIndex = 0;
         var written = 0;
         foreach (var water in waters)
         {
@@ -140,9 +140,9 @@ internal static class WaterOutlines
                 zs.Add(place.z);
             }
 
-            for (var from = 0; from < xs.Count; from += 36)
+            for (var from = 0; from < xs.Count; from += Protocol.WaterPlacesPerLine)
             {
-                lines.Add(Protocol.BuildWaterPlaces(region, slot, water.Type, xs, zs, from, 36, false));
+                lines.Add(Protocol.BuildWaterPlaces(waterIndex, slot, water.Type, xs, zs, from, Protocol.WaterPlacesPerLine, false));
             }
 
             // Places of plain water bordering this one, sent flagged so the outline can leave them out.
@@ -171,37 +171,37 @@ internal static class WaterOutlines
                 }
             }
 
-            for (var from = 0; from < beyond.Count; from += 36)
+            for (var from = 0; from < beyond.Count; from += Protocol.WaterPlacesPerLine)
             {
-                lines.Add(Protocol.BuildWaterPlaces(region, slot, water.Type, beyond, beyondZ, from, 36, true));
+                lines.Add(Protocol.BuildWaterPlaces(waterIndex, slot, water.Type, beyond, beyondZ, from, Protocol.WaterPlacesPerLine, true));
             }
 
             written += beyond.Count;
 
-            region++;
+            waterIndex++;
             regions.Add((slot, water.Type));
         }
 
         // The fish to be caught in each kind of water of a region, written once per region and kind rather
         // than once per water.
-        foreach (var place in regions)
+        foreach (var kind in regions)
         {
             var catchable = new List<string>();
-            foreach (var fish in LootTables.Current.Biomes[place.Item1].Fish)
+            foreach (var fish in LootTables.Current.Biomes[kind.Item1].Fish)
             {
-                if (fish.Rarity != FishRarity.Legendary && fish.Water != WaterNeed.Any && WaterRules.Satisfies(place.Item2, fish.Water))
+                if (fish.Rarity != FishRarity.Legendary && fish.Water != WaterNeed.Any && WaterRules.Satisfies(kind.Item2, fish.Water))
                 {
                     catchable.Add(fish.Item);
                 }
             }
 
-            lines.Add(Protocol.BuildWaterFish(place.Item1, place.Item2, catchable));
+            lines.Add(Protocol.BuildWaterFish(kind.Item1, kind.Item2, catchable));
         }
 
-        lines.Add("[DeepRising:waters-end]");
+        lines.Add(Protocol.WaterOutlinesEnd);
         _lines = lines;
         _linesFor = signature;
-        Plugin.Logger.LogInfo($"[water outlines] {region} waters named for the map in {lines.Count} lines, of {regions.Count} kinds of water in their regions; {written} places of shallow waters near them are told too, for the outlines to leave out");
+        Plugin.Logger.LogInfo($"[water outlines] {waterIndex} waters named for the map in {lines.Count} lines, of {regions.Count} kinds of water in their regions; {written} places of shallow waters near them are told too, for the outlines to leave out");
         return lines;
     }
 }

@@ -142,8 +142,7 @@ internal static class PrisonerEffects
         List<CellEffect> drawnOut = new();
         foreach (CellEffect slot in affected.Effects)
         {
-            CellEffect count = slot;
-            if (--count.DrawsLeft <= 0)
+            if (--slot.DrawsLeft <= 0)
                 drawnOut.Add(slot);
         }
 
@@ -279,14 +278,13 @@ internal static class PrisonerEffects
                     };
                 }
 
-                Torture torture;
                 Watched.Add(new Watch
                 {
                     Cell = cell,
                     Prisoner = prisoner,
                     Effects = effects,
                     Health = prisoner.Read<Health>().Value,
-                    Misery = prisoner.TryRead<Torture>(out torture) ? torture.TortureModifier : 0f,
+                    Misery = prisoner.TryRead(out Torture torture) ? torture.TortureModifier : 0f,
                     Feeding = feeding,
                     FeedingFish = feedingFish,
                     FeedingRecipe = feeding == null ? 0 : queuedCraft.RecipeGuid.GuidHash,
@@ -344,8 +342,7 @@ internal static class PrisonerEffects
             return;
 
         // Misery the game has raised in this update is put back where an effect freezes it.
-        Torture torture;
-        if (watch.Effects != null && FreezesMisery(watch.Effects) && watch.Prisoner.TryRead<Torture>(out torture) &&
+        if (watch.Effects != null && FreezesMisery(watch.Effects) && watch.Prisoner.TryRead(out Torture torture) &&
             torture.TortureModifier > watch.Misery + Epsilon)
         {
             if (Settings.LogFishingEvents)
@@ -548,12 +545,12 @@ internal static class PrisonerHealthLoss
                         affected.Effects.Count == 0)
                         continue;
 
-                    float dealtOut = PrisonerEffects.DrainHealthFactorOf(affected.Effects);
-                    if (dealtOut < 1f)
+                    float drainFactor = PrisonerEffects.DrainHealthFactorOf(affected.Effects);
+                    if (drainFactor < 1f)
                     {
                         float gameLoss = evt.Change;
-                        evt.Change *= dealtOut;
-                        evt.OriginalChange *= dealtOut;
+                        evt.Change *= drainFactor;
+                        evt.OriginalChange *= drainFactor;
                         eventEntity.Write(evt);
 
                         if (Settings.LogFishingEvents)
