@@ -99,7 +99,7 @@ namespace DeepRising.CustomItems
 
             if (progress.Failed) return;
 
-            var client = !IsClient || ServerHasMod.Contains(world.SequenceNumber);
+            var mayExtendTable = !IsClient || ServerHasMod.Contains(world.SequenceNumber);
             try
             {
                 var stopwatch = FrameTimings.Start();
@@ -127,7 +127,7 @@ namespace DeepRising.CustomItems
 
                 PumpBrews(world, progress);
 
-                if (client == false) return;
+                if (mayExtendTable == false) return;
                 if (progress.RecipesRegistered == false)
                 {
                     if (CustomRecipeRegistry.TryRegisterPrefabs(world, Trace) == false) return;
@@ -403,7 +403,7 @@ namespace DeepRising.CustomItems
 
             var alreadyIn = 0;
             foreach (var item in CustomItemCatalog.All)
-                if (NativeItemTable.IndexInList(table, item.Guid) != -1) alreadyIn++;
+                if (NativeItemTable.IndexInList(table, item.Guid) != NativeItemTable.NotFound) alreadyIn++;
             var missing = CustomItemCatalog.All.Length - alreadyIn;
             if (missing == 0 && NativeItemTable.IsSorted(table)) return null;
 
@@ -419,7 +419,7 @@ namespace DeepRising.CustomItems
                 throw new InvalidOperationException($"item table has no room for {missing} more items");
 
             foreach (var item in CustomItemCatalog.All)
-                if (NativeItemTable.IndexInList(table, item.Guid) == -1)
+                if (NativeItemTable.IndexInList(table, item.Guid) == NativeItemTable.NotFound)
                     NativeItemTable.Append(table, item.Guid);
             NativeItemTable.Sort(table);
 
@@ -613,7 +613,7 @@ namespace DeepRising.CustomItems
         {
             if (effect.Lasts == false) return string.Empty;
             var polish = IsPolish();
-            var count = $"{HighlightOpen}{8}{HighlightClose}";
+            var count = $"{HighlightOpen}{PrisonerEffectRules.Drawings}{HighlightClose}";
             var stacks = polish ? " Efekty różnych ryb działają razem." : " The effects of different fish hold side by side.";
             if (effect.FreezesMisery)
                 return (polish ? "\nPrzez " + count + " pobrań krwi cierpienie więźnia nie rośnie." : "\nFor " + count + " drawings of blood the prisoner's misery does not rise.") + stacks;
@@ -654,7 +654,7 @@ namespace DeepRising.CustomItems
         {
             if (effect.BloodQualityBonus <= 0f) return string.Empty;
             var bonus = $"{HighlightOpen}{effect.BloodQualityBonus:0}%{HighlightClose}";
-            var tierCap = $"{HighlightOpen}{94f:0}%{HighlightClose}";
+            var tierCap = $"{HighlightOpen}{BloodQualityRules.RareFishCap:0}%{HighlightClose}";
             var cap = $"{HighlightOpen}{PercentPerUnit:0}%{HighlightClose}";
             if (IsPolish())
             {
@@ -773,9 +773,9 @@ namespace DeepRising.CustomItems
                         problems.Add("the prefab's own ItemData component names another entity than it should");
                 }
 
-                var onTable = hasTable ? NativeItemTable.IndexInList(table, item.Guid) : -1;
-                var inMap = hasTable ? NativeItemTable.IndexInMap(table, item.Guid) : -1;
-                if (onTable == -1) problems.Add("not in the network item table");
+                var onTable = hasTable ? NativeItemTable.IndexInList(table, item.Guid) : NativeItemTable.NotFound;
+                var inMap = hasTable ? NativeItemTable.IndexInMap(table, item.Guid) : NativeItemTable.NotFound;
+                if (onTable == NativeItemTable.NotFound) problems.Add("not in the network item table");
                 else if (inMap != onTable) problems.Add("table list says " + onTable + ", table map says " + inMap);
                 indices.Add(onTable.ToString());
 

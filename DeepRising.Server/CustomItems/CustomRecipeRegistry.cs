@@ -87,9 +87,9 @@ internal static class CustomRecipeRegistry
             // Without inputs of its own, the recipe keeps its source's, with the first slot's item replaced.
             if (recipe.Inputs == null)
             {
-                var amount = ReadElement<RecipeRequirementBuffer>(entityManager, clone, 0);
-                amount.Guid = input;
-                WriteElement(entityManager, clone, 0, amount);
+                var requirement = ReadElement<RecipeRequirementBuffer>(entityManager, clone, 0);
+                requirement.Guid = input;
+                WriteElement(entityManager, clone, 0, requirement);
             }
             else
             {
@@ -324,7 +324,7 @@ internal static class CustomRecipeRegistry
     public static List<string> RegisterTechNames(World world, bool polish)
     {
         var report = new List<string>();
-        var prefabs = world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
+        var prefabLookup = world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
         var registry = world.GetExistingSystemManaged<GameDataSystem>().ManagedDataRegistry;
         var lookup = registry._DataLookupMap;
 
@@ -337,7 +337,7 @@ internal static class CustomRecipeRegistry
                 continue;
             }
             var sourceGuid = default(PrefabGUID);
-            if (!prefabs.TryGetPrefabGuidWithName(tech.SourceTechName, ref sourceGuid))
+            if (!prefabLookup.TryGetPrefabGuidWithName(tech.SourceTechName, ref sourceGuid))
             {
                 continue;
             }
@@ -367,7 +367,7 @@ internal static class CustomRecipeRegistry
             // The source tech's sprite, unless the icon item has one of its own.
             var icon = sourceData.Icon;
             var iconItem = default(PrefabGUID);
-            if (prefabs.TryGetPrefabGuidWithName(tech.IconItem, ref iconItem))
+            if (prefabLookup.TryGetPrefabGuidWithName(tech.IconItem, ref iconItem))
             {
                 var iconData = registry.GetOrDefaultWithoutLogging<ManagedItemData>(iconItem);
                 icon = iconData?.Icon ?? icon;
@@ -538,8 +538,8 @@ internal static class CustomRecipeRegistry
             }
             return false;
         }
-        var stations = BufferLength<RefinementstationRecipesBuffer>(entityManager, station);
-        for (var i = 0; i < stations; i++)
+        var refineLength = BufferLength<RefinementstationRecipesBuffer>(entityManager, station);
+        for (var i = 0; i < refineLength; i++)
         {
             var entry = ReadElement<RefinementstationRecipesBuffer>(entityManager, station, i);
             if (entry.RecipeGuid.GuidHash == recipe.Guid.GuidHash)

@@ -88,7 +88,7 @@ internal static class CustomTechCatalog
             });
         }
 
-        AddGear(1, AccessoryCatalog.Teacher, "Rod Accessories", "Akcesoria do wędki",
+        AddGear(AccessoriesGearTech, AccessoryCatalog.Teacher, "Rod Accessories", "Akcesoria do wędki",
             "Unlocks the ability to make rod accessories at the Woodworking Bench.",
             "Odblokowuje umiejętność wykonywania akcesoriów do wędki na stole do pracy z drewnem.",
             AccessoryCatalog.All[0].Item);

@@ -49,7 +49,7 @@ internal static class SealCatalog
     public static BrewStat[] SetStats()
     {
         // The extra part of the multiplier, applied to the four seals' stats.
-        float extra = System.Math.Max(0f, SetMultiplier - 1f);
+        float extra = System.Math.Max(0f, SetMultiplier - NoBonusMultiplier);
         var stats = new List<BrewStat>();
         foreach (SealDefinition seal in All)
         {

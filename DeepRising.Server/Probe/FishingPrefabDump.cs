@@ -57,7 +57,7 @@ namespace DeepRising.Server.Probe
         /// </summary>
         public static void WriteAllNames(string path)
         {
-            var unknown = new SortedSet<string>(StringComparer.Ordinal);
+            var names = new SortedSet<string>(StringComparer.Ordinal);
             PrefabLookupMap lookup = Core.PrefabCollection._PrefabLookupMap;
             NativeArray<PrefabGUID> guids = Core.PrefabCollection._PrefabDataLookup.GetKeyArray(Allocator.Temp);
             try
@@ -66,7 +66,7 @@ namespace DeepRising.Server.Probe
                 {
                     if (lookup.TryGetName(guid, out string name))
                     {
-                        unknown.Add($"{name} [{guid.GuidHash}]");
+                        names.Add($"{name} [{guid.GuidHash}]");
                     }
                 }
             }
@@ -75,7 +75,7 @@ namespace DeepRising.Server.Probe
                 guids.Dispose();
             }
 
-            File.WriteAllLines(path, unknown);
+            File.WriteAllLines(path, names);
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace DeepRising.Server.Probe
                 var names = new List<string>();
                 foreach (ComponentType type in types)
                 {
-                    names.Add(((Il2CppSystem.Type)type.GetManagedType())?.Name ?? type.TypeIndex.ToString());
+                    names.Add(type.GetManagedType()?.Name ?? type.TypeIndex.ToString());
                 }
 
                 names.Sort(StringComparer.Ordinal);

@@ -39,7 +39,7 @@ namespace DeepRising.Server.Probe
                 Core.Server.GetExistingSystemManaged<GameDataSystem>().ItemHashLookupMap;
 
             var usage = new Dictionary<int, Usage>();
-            var uncovered = new List<PrefabGUID>();
+            var itemGuids = new List<PrefabGUID>();
             int inPrefabs = 0;
             int scanned = 0;
 
@@ -51,7 +51,7 @@ namespace DeepRising.Server.Probe
                     scanned++;
                     if (items.ContainsKey(guid))
                     {
-                        uncovered.Add(guid);
+                        itemGuids.Add(guid);
                     }
 
                     if (!lookup.TryGetValueWithoutLogging(guid, out Entity prefab))
@@ -92,7 +92,7 @@ namespace DeepRising.Server.Probe
             }
 
             var lines = new List<(bool Obtainable, string Line)>();
-            foreach (PrefabGUID guid in uncovered)
+            foreach (PrefabGUID guid in itemGuids)
             {
                 items.TryGetValue(guid, out ItemData data);
                 Usage count = UsageOf(usage, guid);
@@ -103,7 +103,7 @@ namespace DeepRising.Server.Probe
             }
 
             var output = new StringBuilder();
-            output.AppendLine($"# {uncovered.Count} items; references counted over {inPrefabs} of {scanned} prefabs (the rest are not converted yet)");
+            output.AppendLine($"# {itemGuids.Count} items; references counted over {inPrefabs} of {scanned} prefabs (the rest are not converted yet)");
             output.AppendLine($"# NOT OBTAINABLE through drops, recipes or traders: {lines.Count(line => !line.Obtainable)}");
             foreach ((bool obtainable, string line) in lines.Where(line => !line.Obtainable).OrderBy(line => line.Line, StringComparer.Ordinal))
             {
@@ -117,7 +117,7 @@ namespace DeepRising.Server.Probe
             }
 
             File.WriteAllText(path, output.ToString());
-            Plugin.Logger.LogInfo($"Item candidate dump: {uncovered.Count} items -> {path}");
+            Plugin.Logger.LogInfo($"Item candidate dump: {itemGuids.Count} items -> {path}");
         }
 
         private static Usage UsageOf(Dictionary<int, Usage> usage, PrefabGUID guid)

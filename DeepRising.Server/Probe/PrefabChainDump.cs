@@ -347,8 +347,8 @@ internal static class PrefabChainDump
 
         if (!type.IsBuffer)
         {
-            var value = manager.GetComponentDataRawRO(prefab, type.TypeIndex);
-            output.AppendLine($"  {name}: {Format(Marshal.PtrToStructure(new IntPtr(value), managed), 0, referenced)}");
+            var address = manager.GetComponentDataRawRO(prefab, type.TypeIndex);
+            output.AppendLine($"  {name}: {Format(Marshal.PtrToStructure(new IntPtr(address), managed), 0, referenced)}");
         }
         else
         {
@@ -361,11 +361,11 @@ internal static class PrefabChainDump
                 return;
             }
 
-            var element = Marshal.SizeOf(managed);
+            var elementSize = Marshal.SizeOf(managed);
             var buffer = (byte*)manager.GetBufferRawRO(prefab, type.TypeIndex);
 
             for (var i = 0; i < count && i < MaxBufferElements; i++)
-                output.AppendLine($"  {name}[{i}]: {Format(Marshal.PtrToStructure(new IntPtr(buffer + i * element), managed), 0, referenced)}");
+                output.AppendLine($"  {name}[{i}]: {Format(Marshal.PtrToStructure(new IntPtr(buffer + i * elementSize), managed), 0, referenced)}");
 
             if (count > MaxBufferElements) output.AppendLine($"  {name}: {count - MaxBufferElements} more");
         }
@@ -403,11 +403,11 @@ internal static class PrefabChainDump
         {
             case null:
                 return "null";
-            case PrefabGUID nested:
-                if (nested.GuidHash == 0) return "-";
+            case PrefabGUID guid:
+                if (guid.GuidHash == 0) return "-";
 
-                referenced.Add(nested);
-                return Core.PrefabName(nested);
+                referenced.Add(guid);
+                return Core.PrefabName(guid);
             case Entity entity:
                 return $"Entity({entity.Index})";
         }
