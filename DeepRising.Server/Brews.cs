@@ -20,8 +20,7 @@ internal static class Brews
         }
         foreach (var existing in buff.Target.ReadAll<BuffBuffer>())
         {
-            var instance = existing.Entity;
-            if (instance.Equals(started) ||
+            if (existing.Entity.Equals(started) ||
                 !BrewCatalog.IsBrewBuff(existing.PrefabGuid) ||
                 !Core.EntityManager.Exists(existing.Entity) ||
                 existing.PrefabGuid.GuidHash == started.Read<PrefabGUID>().GuidHash)

@@ -104,9 +104,9 @@ internal static class BuffRefresh
             return;
         }
         var prefabs = Core.Server.GetExistingSystemManaged<PrefabCollectionSystem>();
-        Core.TryFindPrefab("AB_Consumable_PhysicalPowerPotion_T01_Buff", out var brew);
-        var existing = prefabs._PrefabGuidToEntityMap;
-        existing.TryGetValue(brew, out var brewSource);
+        Core.TryFindPrefab(BrewCatalog.SourceBuff, out var brew);
+        var prefabEntities = prefabs._PrefabGuidToEntityMap;
+        prefabEntities.TryGetValue(brew, out var brewSource);
         Plugin.Logger.LogInfo($"[buff report] source {Describe(brewSource)}");
 
         foreach (var buff in character.ReadAll<BuffBuffer>())
@@ -121,12 +121,12 @@ internal static class BuffRefresh
             {
                 continue;
             }
-            existing.TryGetValue(buff.PrefabGuid, out var source);
-            prefabs._PrefabDataLookup.TryGetValue(buff.PrefabGuid, out var copiedFrom);
-            prefabs._PrefabDataLookup.TryGetValue(brew, out var brewsOwnCopy);
+            prefabEntities.TryGetValue(buff.PrefabGuid, out var source);
+            prefabs._PrefabDataLookup.TryGetValue(buff.PrefabGuid, out var buffData);
+            prefabs._PrefabDataLookup.TryGetValue(brew, out var potionData);
             Plugin.Logger.LogInfo(
                 $"[buff report] listed as {Core.PrefabName(buff.PrefabGuid)}: buff {Describe(buff.Entity)}; prefab {Describe(source)}; " +
-                $"asset of its own {!copiedFrom.AssetGuid.Equals(brewsOwnCopy.AssetGuid)}, state {prefabs._PrefabLookupMap.GetConversionState(buff.PrefabGuid)}");
+                $"asset of its own {!buffData.AssetGuid.Equals(potionData.AssetGuid)}, state {prefabs._PrefabLookupMap.GetConversionState(buff.PrefabGuid)}");
         }
     }
 
@@ -188,7 +188,7 @@ internal static class BuffRefresh
     /// the prefabs of the potion and of the first seal. Run once per start.</summary>
     private static void ReportWorld()
     {
-        Core.TryFindPrefab("AB_Consumable_PhysicalPowerPotion_T01_Buff", out var brew);
+        Core.TryFindPrefab(BrewCatalog.SourceBuff, out var brew);
         var query = Core.EntityManager.CreateEntityQuery(
             ComponentType.ReadOnly(Il2CppType.Of<Buff>()),
             ComponentType.ReadOnly(Il2CppType.Of<PrefabGUID>()));

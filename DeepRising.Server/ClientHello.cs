@@ -26,8 +26,7 @@ internal static class ClientHello
             {
                 return;
             }
-            var approvedList = __instance._ApprovedUsersLookup;
-            var userEntity = approvedList[userIndex].UserEntity;
+            var userEntity = __instance._ApprovedUsersLookup[userIndex].UserEntity;
             if (userEntity.TryRead<User>(out var user))
             {
                 BuffRefresh.OnUserConnected(user.PlatformId);

@@ -91,12 +91,12 @@ internal static class Core
         {
             return false;
         }
-        var wasDay = clock.NextBloodMoonDay;
+        var previousBloodMoonDay = clock.NextBloodMoonDay;
         var today = clock.TotalDays();
         clock.NextBloodMoonDay = today;
         holder.Write(clock);
         var now = clock.IsBloodMoonDay();
-        report = $"day {today}, next Blood Moon day {wasDay} -> {today}, Blood Moon now: {now}";
+        report = $"day {today}, next Blood Moon day {previousBloodMoonDay} -> {today}, Blood Moon now: {now}";
         return now;
     }
 

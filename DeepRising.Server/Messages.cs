@@ -359,8 +359,8 @@ namespace DeepRising.Server
         {
             string part = PrisonerEffectText(effect.DrainHealthFactor, effect.FreezesMisery, language);
             return IsPolish(language)
-                ? $"Więzień nakarmiony ({fish}): {part} przez 8 pobrań krwi."
-                : $"The prisoner is fed ({fish}): {part} for 8 drawings of blood.";
+                ? $"Więzień nakarmiony ({fish}): {part} przez {PrisonerEffectRules.Drawings} pobrań krwi."
+                : $"The prisoner is fed ({fish}): {part} for {PrisonerEffectRules.Drawings} drawings of blood.";
         }
 
         /// <summary>The players who drew blood hear how the recorded effects stand after the drawing.</summary>

@@ -95,7 +95,7 @@ internal static class Pages
         Row(rows, page, polish ? "Za wędkę" : "From the rod",
             Points(RodCatalog.QualityPointsOf(rodTier)),
             Rods.NameOf(rodTier, language),
-            RodCatalog.Find(rodTier)?.Item ?? "Item_Weapon_FishingPole_T01");
+            RodCatalog.Find(rodTier)?.Item ?? RodCatalog.BaseItem);
 
         int streak = FishingSessions.StreakOf(platformId);
         Row(rows, page, polish ? "Za serię" : "From the streak",
@@ -140,14 +140,14 @@ internal static class Pages
         }
 
         // The roaming school is the same for everyone at once.
-        if (Schools.TryGet(UnityEngine.Time.timeAsDouble, out FishingWater water2, out int leftMinutes))
+        if (Schools.TryGet(UnityEngine.Time.timeAsDouble, out FishingWater schoolWater, out int leftMinutes))
         {
             SchoolBalance balance = SchoolBalance.Current;
             bool seen = SchoolRules.ShowsOnMap(balance, level);
             Heading(rows, page, polish ? "Wędrująca ławica" : "The roaming school of fish");
-            if (water2 != null)
+            if (schoolWater != null)
             {
-                Row(rows, page, Messages.RegionName(water2.Table, language), polish ? $"zostanie jeszcze {leftMinutes} min" : $"stays for {leftMinutes} more min",
+                Row(rows, page, Messages.RegionName(schoolWater.Table, language), polish ? $"zostanie jeszcze {leftMinutes} min" : $"stays for {leftMinutes} more min",
                     seen
                         ? (polish ? "widać ją na mapie" : "it shows on the map")
                         : (polish ? $"na mapie od poziomu {balance.MapLevel}" : $"on the map from level {balance.MapLevel}"));
@@ -235,7 +235,7 @@ internal static class Pages
         Row(rows, page, Rods.NameOf(1, language),
             polish ? "+0 do jakości połowu" : "+0 catch quality",
             carried.Contains(1) ? (best == 1 ? fishing : kept) : bench,
-            "Item_Weapon_FishingPole_T01");
+            RodCatalog.BaseItem);
         foreach (RodItem rod in RodCatalog.All)
         {
             Row(rows, page, rod.NameIn(language),

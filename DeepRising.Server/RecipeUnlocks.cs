@@ -276,7 +276,7 @@ internal static class RecipeUnlocks
         var map = new Dictionary<int, List<PrefabGUID>>();
         foreach (var tech in CustomTechCatalog.All)
         {
-            if (!Core.TryFindPrefab(tech.PrefabName, out var prefab)) continue;
+            if (!Core.TryFindPrefab(tech.PrefabName, out _)) continue;
             if (!Core.TryFindPrefab(tech.VBloodTech, out var vblood)) continue;
             if (!map.TryGetValue(vblood.GuidHash, out var list)) map[vblood.GuidHash] = list = new List<PrefabGUID>();
             list.Add(tech.Guid);

@@ -23,7 +23,7 @@ internal static class Rods
     {
         Dictionary<int, int> byGuid = new();
 
-        if (Core.TryFindPrefab("Item_Weapon_FishingPole_T01", out PrefabGUID defaultRod))
+        if (Core.TryFindPrefab(RodCatalog.BaseItem, out PrefabGUID defaultRod))
         {
             byGuid[defaultRod.GuidHash] = 1;
         }

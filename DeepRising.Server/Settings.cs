@@ -266,7 +266,7 @@ internal static class Settings
             BrewBloodDrainReduction = Tiers(BrewsSection, "BloodDrainReduction", "0.1, 0.2, 0.3", 3, "Brew of Blood: by how much blood drains slower, as a fraction (0.1 is -10%)."),
             BrewSunResistance = Tiers(BrewsSection, "ShadowSunResistance", "25, 50, 75", 3, "Brew of Shadow: sun resistance, in points."),
             BrewHolyResistance = Tiers(BrewsSection, "ShadowHolyResistance", "25, 50, 100", 3, "Brew of Shadow: holy resistance, in points."),
-            BrewGarlicResistance = Tiers(BrewsSection, "ShadowGarlicResistance", "25, 50, 1000", 3, $"Brew of Shadow: garlic resistance, in points; {1000f:0} or more reads as immunity."),
+            BrewGarlicResistance = Tiers(BrewsSection, "ShadowGarlicResistance", "25, 50, 1000", 3, "Brew of Shadow: garlic resistance, in points; 1000 or more reads as immunity."),
             BrewPowerBonus = Tiers(BrewsSection, "SlaughterPowerBonus", "0.05, 0.1, 0.15", 3, "Brew of Slaughter: physical and spell power, as a fraction (0.05 is +5%)."),
             SealYieldBonus = One(SealsSection, "HuntYieldBonus", 0.05f, "Seal of the Hunt: resource yield, as a fraction (0.05 is +5%)."),
             SealBloodDrainReduction = One(SealsSection, "BloodDrainReduction", 0.05f, "Seal of Blood: by how much blood drains slower, as a fraction."),

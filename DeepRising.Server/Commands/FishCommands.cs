@@ -279,8 +279,8 @@ public static class FishCommands
         WaterOutlines.TellOnce(user, UnityEngine.Time.timeAsDouble);
         var active = Baits.Find(PlayerProgressStore.Get(user.PlatformId).Bait);
         Core.SendMessage(user, Protocol.BuildBaitOnHook(active == null ? null : ListEntry(character, active, language)));
-        var sight = Accessories.ActiveOf(user.PlatformId, character);
-        Core.SendMessage(user, Protocol.BuildGearOnRod(sight == null ? null : GearEntry(character, sight, language)));
+        var activeAccessory = Accessories.ActiveOf(user.PlatformId, character);
+        Core.SendMessage(user, Protocol.BuildGearOnRod(activeAccessory == null ? null : GearEntry(character, activeAccessory, language)));
         if (character.Has<Translation>())
         {
             WaterOutlines.TellNear(user, character.Read<Translation>().Value, UnityEngine.Time.timeAsDouble);
@@ -301,7 +301,7 @@ public static class FishCommands
             Core.SendMessage(user, Protocol.BuildGearLine(GearEntry(character, accessory, language)));
         }
 
-        Core.SendMessage(user, "[DeepRising:baits-end]");
+        Core.SendMessage(user, Protocol.BaitListEnd);
     }
 
     private static BaitListEntry GearEntry(Entity character, Accessory accessory, string language)
@@ -379,7 +379,7 @@ public static class FishCommands
             Core.SendMessage(user, Protocol.BuildPageRow(row));
         }
 
-        Core.SendMessage(user, "[DeepRising:pg-end]");
+        Core.SendMessage(user, Protocol.PageEnd);
     }
 
     [Command("codexdata", usage: "[en|pl]", description: "For the client module's codex page: sends your codex in a form it reads.")]
@@ -429,7 +429,7 @@ public static class FishCommands
             }
         }
 
-        Core.SendMessage(user, "[DeepRising:cx-end]");
+        Core.SendMessage(user, Protocol.CodexEnd);
     }
 
     [Command("gear", usage: "[id|off]", description: "Lists the rod accessories, puts one you carry on your rod, or takes it off.")]
@@ -712,8 +712,7 @@ public static class FishCommands
             if (string.Equals(user.CharacterName.ToString(), playerName, StringComparison.OrdinalIgnoreCase))
             {
                 character = user.LocalCharacter.GetEntityOnServer();
-                var entities = Core.EntityManager;
-                return entities.Exists(character);
+                return Core.EntityManager.Exists(character);
             }
         }
 

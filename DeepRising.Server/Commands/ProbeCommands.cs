@@ -98,7 +98,7 @@ public static class ProbeCommands
         var maxLevel = Settings.Leveling.MaxLevel;
         if (level < 1 || level > maxLevel)
         {
-            throw ctx.Error($"The level must be {1}-{maxLevel}.");
+            throw ctx.Error($"The level must be 1-{maxLevel}.");
         }
 
         if (percent < 0 || percent >= WholeLevelPercent)
@@ -243,8 +243,8 @@ public static class ProbeCommands
             }
 
             var from = new FromCharacter { User = ctx.Event.SenderUserEntity, Character = spot };
-            var charming = new ApplyBuffDebugEvent { BuffPrefabGUID = guid, Who = spot.Read<NetworkId>() };
-            Core.Server.GetExistingSystemManaged<DebugEventsSystem>().ApplyBuff(from, charming);
+            var applyBuff = new ApplyBuffDebugEvent { BuffPrefabGUID = guid, Who = spot.Read<NetworkId>() };
+            Core.Server.GetExistingSystemManaged<DebugEventsSystem>().ApplyBuff(from, applyBuff);
             ctx.Reply($"Buff {prefabName} put on the fishing spot {distance:F0} m away.");
         }
         else
@@ -553,18 +553,18 @@ public static class ProbeCommands
     [Command("servanttimers", usage: "<on|off>", description: "off: a servant's mission is over at once (the game's own setting for tests); on: missions take their time again. Lasts until the server stops.", adminOnly: true)]
     public static void ServantTimersCommand(ChatCommandContext ctx, string mode)
     {
-        var off = string.Equals(mode, "on", StringComparison.OrdinalIgnoreCase);
-        if (!off && !string.Equals(mode, "off", StringComparison.OrdinalIgnoreCase))
+        var timersOn = string.Equals(mode, "on", StringComparison.OrdinalIgnoreCase);
+        if (!timersOn && !string.Equals(mode, "off", StringComparison.OrdinalIgnoreCase))
         {
             throw ctx.Error("Use on or off.");
         }
 
-        if (!ServantTimers.TrySet(!off))
+        if (!ServantTimers.TrySet(!timersOn))
         {
             throw ctx.Error("The server has no debug settings to change.");
         }
 
-        ctx.Reply(off ? "Servant missions take their time again." : "Servant missions are over at once; send a servant and collect at the coffin.");
+        ctx.Reply(timersOn ? "Servant missions take their time again." : "Servant missions are over at once; send a servant and collect at the coffin.");
     }
 
     [Command("verify", description: "Writes the state of every custom item and inventory to the server and client logs.", adminOnly: true)]
@@ -586,7 +586,7 @@ public static class ProbeCommands
             Plugin.Logger.LogInfo($"[verify inventory] {line}");
         }
 
-        ctx.Reply("[DeepRising:probe-inventory]");
+        ctx.Reply(Protocol.ProbeInventoryMarker);
     }
 
     static bool TryFindNearestBloodSource(Unity.Entities.Entity character, out Unity.Entities.Entity nearest, out float nearestDistance)
