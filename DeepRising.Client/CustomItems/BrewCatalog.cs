@@ -82,7 +82,7 @@ internal static class BrewCatalog
     private const int TierCount = 3;
     private const float SecondsPerMinute = 60f;
     private const int PersistingTier = 3;
-    private const float GarlicImmunity = 1000f;
+    private const float ImmunityPoints = 1000f;
     private const float PercentPerUnit = 100f;
     private const string HighlightOpen = "<color=#82C9D9>";
     private const string HighlightClose = "</color>";
@@ -100,7 +100,7 @@ internal static class BrewCatalog
     /// The Brew I each teacher's shop sells first. The other two go to live
     /// traders through the register when the mod is installed.
     /// </summary>
-    public static readonly (int TemplateSlot, VBloodTeacher Teacher)[] Teachers =
+    public static readonly (int Tier, VBloodTeacher Teacher)[] Teachers =
     {
         (1, VBloodTeachers.Finn),
         (2, VBloodTeachers.Raziel),
@@ -222,7 +222,7 @@ internal static class BrewCatalog
     /// bucket's damage is consumed outright and never falls to reduction.
     /// </summary>
     private static BrewStat Resistance(UnitStatType stat, float points) =>
-        new(stat, points, points >= GarlicImmunity ? BrewStatUnit.Immunity : BrewStatUnit.Points);
+        new(stat, points, points >= ImmunityPoints ? BrewStatUnit.Immunity : BrewStatUnit.Points);
 
     private static void Fill(BrewDefinition brew, System.Func<int, BrewStat[]> statsOfTier)
     {

@@ -1,3 +1,5 @@
+using DeepRising.Shared;
+
 namespace DeepRising.CustomItems;
 
 /// <summary>
@@ -16,11 +18,11 @@ internal sealed class PrisonerFeedEffect
     public bool BloodQualityStaysInTier;
 
     /// <summary>What the prisoner's health drain is multiplied by while the feed lasts; 1 leaves it.</summary>
-    public float DrainHealthFactor = 1f;
+    public float DrainHealthFactor = PrisonerEffectRules.FullDrainHealthFactor;
     public bool FreezesMisery;
 
     /// <summary>A feed whose power holds over the next drawings of blood.</summary>
-    public bool Lasts => DrainHealthFactor != 1f || FreezesMisery;
+    public bool Lasts => DrainHealthFactor != PrisonerEffectRules.FullDrainHealthFactor || FreezesMisery;
 }
 
 /// <summary>The description a fish takes from a vanilla item, with the rarity word put into its first colored part.</summary>

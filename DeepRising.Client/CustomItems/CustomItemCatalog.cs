@@ -123,13 +123,13 @@ internal static class CustomItemCatalog
     private static readonly PrisonerFeedEffect RareShadowFeed = Feed(0.7f, 1f, 0.5f, 0.6f);
     private static readonly PrisonerFeedEffect UncommonSlaughterFeed = Feed(0.8f, 1f, 0.1f, 0.2f);
     private static readonly PrisonerFeedEffect RareSlaughterFeed = Feed(1f, 1f, 0.25f, 0.35f);
-    private static readonly PrisonerFeedEffect SturgeonFeed = Lasting(RareSlaughterFeed, 0.5f, false);
-    private static readonly PrisonerFeedEffect VoltfangFeed = Lasting(LegendaryFeed, 0f, false);
-    private static readonly PrisonerFeedEffect LeviathanFeed = Lasting(LegendaryFeed, 1f, true);
+    private static readonly PrisonerFeedEffect SturgeonFeed = Lasting(RareSlaughterFeed, PrisonerEffectRules.SturgeonDrainHealthFactor, false);
+    private static readonly PrisonerFeedEffect VoltfangFeed = Lasting(LegendaryFeed, PrisonerEffectRules.VoltfangDrainHealthFactor, false);
+    private static readonly PrisonerFeedEffect LeviathanFeed = Lasting(LegendaryFeed, PrisonerEffectRules.FullDrainHealthFactor, true);
     private static readonly PrisonerFeedEffect RareBloodFeed = Feed(
-        0.7f, 1f, 0.25f, 0.35f, 1f, bloodQualityStaysInTier: true);
+        0.7f, 1f, 0.25f, 0.35f, BloodQualityRules.RareFishBonus, bloodQualityStaysInTier: true);
     private static readonly PrisonerFeedEffect LegendaryBloodFeed = Feed(
-        1f, 1f, 1f, 1f, bloodQualityBonus: 5f);
+        1f, 1f, 1f, 1f, bloodQualityBonus: BloodQualityRules.LegendaryFishBonus);
 
     /// <summary>
     /// Tries to find the custom item definition for a given prefab GUID. The catalogue is computed once and cached
@@ -178,11 +178,11 @@ internal static class CustomItemCatalog
             ("Voltfang", "Voltfang", "Piorunokieł",
                 VoltfangFeed, new IconTint(0.15f, Full + 0.30f)),
         ];
-        for (int rarity = 0; rarity < feedsByRarity.Length; rarity++)
+        for (int index = 0; index < feedsByRarity.Length; index++)
         {
-            (string name, string display, string pl, PrisonerFeedEffect feed, IconTint tint) = feedsByRarity[rarity];
+            (string name, string display, string pl, PrisonerFeedEffect feed, IconTint tint) = feedsByRarity[index];
             Add(FishPrefabPrefix, FishSource, name, display, pl, null, tint, items);
-            items[^1].Description = DescriptionsByRarity[rarity / FishPerRarity];
+            items[^1].Description = DescriptionsByRarity[index / FishPerRarity];
         }
         foreach ((string name, string display, string pl, PrisonerFeedEffect feed, IconTint tint) in feedsByRarity)
         {
@@ -191,7 +191,7 @@ internal static class CustomItemCatalog
 
         foreach (BrewDefinition brew in BrewCatalog.All)
         {
-            Add("Item_Consumable_DeepRising_Brew_", "Item_Consumable_PhysicalPowerPotion_T01",
+            Add(BrewCatalog.ItemPrefabPrefix, BrewCatalog.SourceItem,
                 brew.Name, brew.DisplayName, brew.DisplayNamePl,
                 null, brew.IconTint, items);
             items[^1].IconName = BrewIconPrefix + brew.Name;
@@ -214,7 +214,7 @@ internal static class CustomItemCatalog
 
         foreach (RodItem rod in RodCatalog.All)
         {
-            Add(string.Empty, "Item_Weapon_FishingPole_T01", rod.Item, rod.Name, rod.NamePl,
+            Add(string.Empty, RodCatalog.BaseItem, rod.Item, rod.Name, rod.NamePl,
                 null, RodTints[(rod.Tier - FirstRodTier) % RodTints.Length], items);
             CustomItemDefinition definition = items[^1];
             definition.IconName = RodIconPrefix + rod.Tier;

@@ -396,10 +396,10 @@ internal static class CustomItemRegistry
 
         unsafe
         {
-            IntPtr pointer = new((void*)entityManager.GetComponentDataRawRO(prefab, componentType.TypeIndex));
+            IntPtr pointer = new(entityManager.GetComponentDataRawRO(prefab, componentType.TypeIndex));
             WeaponLevelSource source = Marshal.PtrToStructure<WeaponLevelSource>(pointer);
             source.Level = level;
-            Marshal.StructureToPtr(source, new IntPtr((void*)entityManager.GetComponentDataRawRW(prefab, componentType.TypeIndex)), false);
+            Marshal.StructureToPtr(source, new IntPtr(entityManager.GetComponentDataRawRW(prefab, componentType.TypeIndex)), false);
         }
     }
 
@@ -410,7 +410,7 @@ internal static class CustomItemRegistry
         ComponentType componentType = new(Il2CppType.Of<FeedPrisoner>(), ComponentType.AccessMode.ReadWrite);
         unsafe
         {
-            nint pointer = new IntPtr((void*)entityManager.GetComponentDataRawRW(prefab, componentType.TypeIndex));
+            nint pointer = new IntPtr(entityManager.GetComponentDataRawRW(prefab, componentType.TypeIndex));
             FeedPrisoner feed = Marshal.PtrToStructure<FeedPrisoner>(pointer);
             feed.RecoverHealth_Min = effect.HealthMin;
             feed.RecoverHealth_Max = effect.HealthMax;
@@ -419,7 +419,7 @@ internal static class CustomItemRegistry
 
             if (effect.BloodQualityBonus > 0f)
             {
-                float strength = effect.BloodQualityBonus / 100f;
+                float strength = effect.BloodQualityBonus / PercentPerUnit;
                 feed.AlterBloodQuality_Min = strength;
                 feed.AlterBloodQuality_Max = strength;
 
@@ -431,7 +431,7 @@ internal static class CustomItemRegistry
                     entityManager.HasComponent(buffItem, componentType))
                 {
                     FeedPrisoner standard = Marshal.PtrToStructure<FeedPrisoner>(
-                        new IntPtr((void*)entityManager.GetComponentDataRawRO(buffItem, componentType.TypeIndex)));
+                        new IntPtr(entityManager.GetComponentDataRawRO(buffItem, componentType.TypeIndex)));
                     feed.BuffIncresaeBloodQualitySuccess = standard.BuffIncresaeBloodQualitySuccess;
                     feed.BuffIncresaeBloodQualityFail = standard.BuffIncresaeBloodQualityFail;
                 }
@@ -446,7 +446,7 @@ internal static class CustomItemRegistry
         ComponentType componentType = new(Il2CppType.Of<ItemData>(), ComponentType.AccessMode.ReadWrite);
         unsafe
         {
-            IntPtr pointer = new((void*)entityManager.GetComponentDataRawRO(prefab, componentType.TypeIndex));
+            IntPtr pointer = new(entityManager.GetComponentDataRawRO(prefab, componentType.TypeIndex));
             return Marshal.PtrToStructure<ItemData>(pointer);
         }
     }
@@ -456,7 +456,7 @@ internal static class CustomItemRegistry
         ComponentType componentType = new(Il2CppType.Of<ItemData>(), ComponentType.AccessMode.ReadWrite);
         unsafe
         {
-            IntPtr pointer = new((void*)entityManager.GetComponentDataRawRW(prefab, componentType.TypeIndex));
+            IntPtr pointer = new(entityManager.GetComponentDataRawRW(prefab, componentType.TypeIndex));
             Marshal.StructureToPtr(data, pointer, false);
         }
     }
@@ -474,7 +474,7 @@ internal static class CustomItemRegistry
         int customPresent = 0;
         foreach (CustomItemDefinition item in CustomItemCatalog.All)
         {
-            if (NativeItemTable.IndexInList(table, item.Guid) != -1)
+            if (NativeItemTable.IndexInList(table, item.Guid) != NativeItemTable.NotFound)
             {
                 customPresent++;
             }
@@ -513,7 +513,7 @@ internal static class CustomItemRegistry
 
         foreach (CustomItemDefinition item in CustomItemCatalog.All)
         {
-            if (NativeItemTable.IndexInList(table, item.Guid) == -1)
+            if (NativeItemTable.IndexInList(table, item.Guid) == NativeItemTable.NotFound)
             {
                 NativeItemTable.Append(table, item.Guid);
             }
@@ -764,7 +764,7 @@ internal static class CustomItemRegistry
 
     private static string AsPercent(float fraction)
     {
-        return $"{Math.Round(fraction * 100)}%";
+        return $"{Math.Round(fraction * PercentPerUnit)}%";
     }
 
     // Takes the description of the item's source, with the rarity word written into its first
@@ -831,7 +831,7 @@ internal static class CustomItemRegistry
         bool polish = IsPolish();
 
         // The number of blood draws the effect lasts.
-        string times = $"{HighlightOpen}8{HighlightClose}";
+        string times = $"{HighlightOpen}{PrisonerEffectRules.Drawings}{HighlightClose}";
         string stacks = polish
             ? " Efekty różnych ryb działają razem."
             : " The effects of different fish hold side by side.";
@@ -914,7 +914,7 @@ internal static class CustomItemRegistry
         }
 
         string bonus = $"{HighlightOpen}{effect.BloodQualityBonus:0}%{HighlightClose}";
-        string tierCap = $"{HighlightOpen}94%{HighlightClose}";
+        string tierCap = $"{HighlightOpen}{BloodQualityRules.RareFishCap:0}%{HighlightClose}";
         string fullCap = $"{HighlightOpen}{PercentPerUnit:0}%{HighlightClose}";
 
         if (IsPolish())
@@ -1054,9 +1054,9 @@ internal static class CustomItemRegistry
                 }
             }
 
-            int listIndex = hasTable ? NativeItemTable.IndexInList(table, item.Guid) : -1;
-            int mapIndex = hasTable ? NativeItemTable.IndexInMap(table, item.Guid) : -1;
-            if (listIndex == -1)
+            int listIndex = hasTable ? NativeItemTable.IndexInList(table, item.Guid) : NativeItemTable.NotFound;
+            int mapIndex = hasTable ? NativeItemTable.IndexInMap(table, item.Guid) : NativeItemTable.NotFound;
+            if (listIndex == NativeItemTable.NotFound)
             {
                 problems.Add("not in the network item table");
             }
@@ -1079,7 +1079,7 @@ internal static class CustomItemRegistry
                     unsafe
                     {
                         feed = Marshal.PtrToStructure<FeedPrisoner>(
-                            new IntPtr((void*)entityManager.GetComponentDataRawRO(prefab, componentType.TypeIndex)));
+                            new IntPtr(entityManager.GetComponentDataRawRO(prefab, componentType.TypeIndex)));
                     }
                     if (feed.RecoverHealth_Min != item.Feed.HealthMin ||
                         feed.RecoverHealth_Max != item.Feed.HealthMax ||

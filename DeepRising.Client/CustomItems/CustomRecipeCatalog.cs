@@ -185,7 +185,7 @@ internal static class CustomRecipeCatalog
                 PrefabName = FeedRecipePrefix + fish,
                 SourceRecipeName = FeedSourceRecipe,
                 InputItem = FishPrefabPrefix + fish,
-                Outputs = new[] { new RecipeOutput("FakeItem_FeedPrisoner_DeepRising_" + fish, 1) },
+                Outputs = new[] { new RecipeOutput(CustomItemCatalog.FeedPrefabPrefix + fish, 1) },
                 Stations = PrisonCells,
                 RecipeList = StationRecipeList.Workstation,
             });
@@ -238,7 +238,7 @@ internal static class CustomRecipeCatalog
         }
         foreach (var accessory in AccessoryCatalog.All)
         {
-            Gear(accessory.Item, accessory.Cost, 1);
+            Gear(accessory.Item, accessory.Cost, CustomTechCatalog.AccessoriesGearTech);
         }
         // A rod's recipe is unlocked by its own tier's gear tech.
         foreach (var rod in RodCatalog.All)

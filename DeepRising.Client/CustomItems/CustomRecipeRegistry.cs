@@ -237,7 +237,7 @@ internal static class CustomRecipeRegistry
         {
             using var query = entityManager.CreateEntityQuery(ref builder);
             using var units = query.ToEntityArray(Allocator.Temp);
-            var clones = 0;
+            var given = 0;
             foreach (var entity in units)
             {
                 var unit = *(PrefabGUID*)entityManager.GetComponentDataRawRO(entity, guidType.TypeIndex);
@@ -253,11 +253,11 @@ internal static class CustomRecipeRegistry
                         continue;
                     trace($"[{world.Name}] V Blood entity {entity.Index}: gives tech {tech.GuidHash}");
                     entityManager.GetBuffer<VBloodUnlockTechBuffer>(entity).Add(new VBloodUnlockTechBuffer { Guid = tech });
-                    clones++;
+                    given++;
                 }
             }
 
-            return clones;
+            return given;
         }
         finally
         {

@@ -55,7 +55,7 @@ internal static class NativeItemTable
             }
 
             var raw = (byte*)entityManager.GetComponentDataRawRW(entities[0], lookup.TypeIndex);
-            handle.List = *(byte**)(raw + ItemToIndexOffset - ItemToIndexOffset);
+            handle.List = *(byte**)raw;
             handle.Map = (HashMapHeader*)(*(nint*)(raw + ItemToIndexOffset));
             return handle.List != null && handle.Map != null && handle.Items != null;
         }

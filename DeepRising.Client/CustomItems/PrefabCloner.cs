@@ -31,26 +31,26 @@ internal static class PrefabCloner
         string newName, bool ownAsset = false)
     {
         var entityManager = world.EntityManager;
-        var lookup = world.GetExistingSystemManaged<ProjectM.PrefabCollectionSystem>();
+        var prefabCollectionSystem = world.GetExistingSystemManaged<ProjectM.PrefabCollectionSystem>();
 
         var prefab = entityManager.Instantiate(source);
         entityManager.AddComponent(prefab, new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<Prefab>(), ComponentType.AccessMode.ReadWrite));
         var guidType = new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<PrefabGUID>(), ComponentType.AccessMode.ReadWrite);
         *(PrefabGUID*)entityManager.GetComponentDataRawRW(prefab, guidType.TypeIndex) = newGuid;
-        lookup._PrefabGuidToEntityMap.TryAdd(newGuid, prefab);
+        prefabCollectionSystem._PrefabGuidToEntityMap.TryAdd(newGuid, prefab);
 
-        if (!lookup._PrefabDataLookup.ContainsKey(newGuid))
+        if (!prefabCollectionSystem._PrefabDataLookup.ContainsKey(newGuid))
         {
-            lookup._PrefabDataLookup.TryGetValue(sourceGuid, out var data);
+            prefabCollectionSystem._PrefabDataLookup.TryGetValue(sourceGuid, out var data);
             data.AssetName = new FixedString128Bytes(newName);
             if (ownAsset && !ShareSourceAsset)
             {
                 data.AssetGuid = new AssetGuid(newGuid.GuidHash, newGuid.GuidHash, newGuid.GuidHash, newGuid.GuidHash);
             }
-            lookup._PrefabDataLookup.TryAdd(newGuid, data);
+            prefabCollectionSystem._PrefabDataLookup.TryAdd(newGuid, data);
         }
 
-        var conversions = lookup._PrefabLookupMap._ConversionStateLookup;
+        var conversions = prefabCollectionSystem._PrefabLookupMap._ConversionStateLookup;
         if (!conversions.ContainsKey(newGuid))
         {
             conversions.TryAdd(newGuid, AssetConversionState.PARTIALLY_MODIFIED_USED);

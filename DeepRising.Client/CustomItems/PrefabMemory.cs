@@ -89,17 +89,17 @@ internal static class PrefabMemory
         {
             foreach (var type in components)
             {
-                var bytes = SizeOf(type);
-                if (bytes < sizeof(Entity))
+                var size = SizeOf(type);
+                if (size < sizeof(Entity))
                 {
                     continue;
                 }
 
-                var whole = bytes;
+                var whole = size;
                 byte* elements;
                 if (type.IsBuffer)
                 {
-                    whole = bytes * entityManager.GetBufferLength(entity, type.TypeIndex);
+                    whole = size * entityManager.GetBufferLength(entity, type.TypeIndex);
                     if (whole == 0)
                     {
                         continue;

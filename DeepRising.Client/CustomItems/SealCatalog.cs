@@ -19,9 +19,9 @@ internal sealed class SealDefinition
     public BrewStat[] Stats;
     public PrefabGUID BuffGuid;
 
-    public string BuffPrefabName { get { return "Buff_DeepRising_Seal_" + Name; } }
+    public string BuffPrefabName { get { return SealCatalog.BuffPrefabPrefix + Name; } }
 
-    public string FishItemName { get { return "Item_Ingredient_Fish_DeepRising_" + Fish; } }
+    public string FishItemName { get { return CustomItemCatalog.FishPrefabPrefix + Fish; } }
 
     public AssetGuid NameKey { get { return CustomItemDefinition.NameKeyOf(BuffGuid); } }
 

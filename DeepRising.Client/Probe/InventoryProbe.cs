@@ -59,14 +59,14 @@ internal static class InventoryProbe
         ComponentType inventory = ComponentType.ReadOnly(Il2CppInterop.Runtime.Il2CppType.Of<InventoryBuffer>());
         int size = Marshal.SizeOf<InventoryBuffer>();
 
-        EntityQueryBuilder query = new EntityQueryBuilder(Allocator.Temp)
+        EntityQueryBuilder builder = new EntityQueryBuilder(Allocator.Temp)
             .AddAll(inventory)
             .WithOptions(EntityQueryOptions.IncludeDisabledEntities);
 
-        EntityQuery found = em.CreateEntityQuery(ref query);
-        query.Dispose();
+        EntityQuery query = em.CreateEntityQuery(ref builder);
+        builder.Dispose();
 
-        NativeArray<Entity> inventories = found.ToEntityArray(Allocator.Temp);
+        NativeArray<Entity> inventories = query.ToEntityArray(Allocator.Temp);
         try
         {
             int held = 0, amount = 0;
@@ -101,7 +101,7 @@ internal static class InventoryProbe
         finally
         {
             inventories.Dispose();
-            found.Dispose();
+            query.Dispose();
         }
 
         return lines;

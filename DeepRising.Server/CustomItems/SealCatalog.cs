@@ -17,8 +17,8 @@ internal sealed class SealDefinition
     public BrewStat[] Stats = null!;
     public PrefabGUID BuffGuid;
 
-    public string BuffPrefabName => "Buff_DeepRising_Seal_" + Name;
-    public string FishItemName => "Item_Ingredient_Fish_DeepRising_" + Fish;
+    public string BuffPrefabName => SealCatalog.BuffPrefabPrefix + Name;
+    public string FishItemName => CustomItemCatalog.FishPrefabPrefix + Fish;
     public AssetGuid NameKey => CustomItemDefinition.NameKeyOf(BuffGuid);
     public AssetGuid DescriptionKey => CustomItemDefinition.DescriptionKeyOf(BuffGuid);
 }
