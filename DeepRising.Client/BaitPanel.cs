@@ -240,8 +240,8 @@ internal static class BaitPanel
     {
         if (Rows.Count == 0 || Pad.Held(ClientSettings.PadModifier)) return;
         int was = _focus;
-        if (Pad.Pressed(PadButton.DpadDown)) _focus++;
-        if (Pad.Pressed(PadButton.DpadUp)) _focus--;
+        if (Pad.Pressed(PadMoveDown)) _focus++;
+        if (Pad.Pressed(PadMoveUp)) _focus--;
         _focus = Mathf.Clamp(_focus, 0, Rows.Count - 1);
         if (_focus != was)
         {
@@ -250,8 +250,8 @@ internal static class BaitPanel
             if (topRow < _scroll) _scroll = topRow;
             else if (Rows[_focus].Top + RowHeight > _scroll + _viewHeight) _scroll = Rows[_focus].Top + RowHeight - _viewHeight;
         }
-        if (Pad.Pressed(PadButton.South)) Rows[_focus].Pick();
-        else if (Pad.Pressed(PadButton.East)) onClose();
+        if (Pad.Pressed(PadPick)) Rows[_focus].Pick();
+        else if (Pad.Pressed(PadClose)) onClose();
     }
 
     // One clickable row: a copy of the slot with the number owned, then the name and one line about it.
@@ -285,9 +285,9 @@ internal static class BaitPanel
         var icon = UnityEngine.Object.Instantiate(BaitSlot.Template, row.Root.transform);
         icon.name = "Slot";
         // The slot's own note and pad hints are not wanted on every row.
-        var note = icon.transform.Find("DeepRisingWaterNote");
+        var note = icon.transform.Find(BaitSlot.WaterNoteName);
         if (note != null) UnityEngine.Object.DestroyImmediate(note.gameObject);
-        var keys = icon.transform.Find("DeepRisingPadKeys");
+        var keys = icon.transform.Find(BaitSlot.PadKeysName);
         if (keys != null) UnityEngine.Object.DestroyImmediate(keys.gameObject);
         icon.SetActive(true);
         // The clone would otherwise pick from the slot when clicked, instead of the row.
@@ -365,10 +365,10 @@ internal static class BaitPanel
             // The pad's highlight shows only while the pad is in use.
             bool focused = Pad.InUse && rowIndex == _focus;
             if (row.Focus.activeSelf != focused) row.Focus.SetActive(focused);
-            string onHook = row.IsAccessory ? BaitState.OnRod?.Id : BaitState.OnHook?.Id;
+            string inUse = row.IsAccessory ? BaitState.OnRod?.Id : BaitState.OnHook?.Id;
             DRShared.BaitListEntry? offeredEntry = null;
             if (row.Bait != null) foreach (var entry in (row.IsAccessory ? accessories : offered)) if (entry.Id == row.Bait.Value.Id) offeredEntry = entry;
-            bool selected = row.Bait == null ? onHook == null : string.Equals(row.Bait.Value.Id, onHook, StringComparison.OrdinalIgnoreCase);
+            bool selected = row.Bait == null ? inUse == null : string.Equals(row.Bait.Value.Id, inUse, StringComparison.OrdinalIgnoreCase);
             if (row.Selected != null && row.Selected.activeSelf != selected) row.Selected.SetActive(selected);
 
             var sprite = offeredEntry == null ? null : BaitState.IconOf(offeredEntry.Value);
@@ -397,8 +397,8 @@ internal static class BaitPanel
         if (padHints)
         {
             bool pl = BaitState.IsPolish;
-            _keys.Set(PickHint, Pad.PictureOf(PadButton.South), Pad.LabelOf(PadButton.South), pl ? "wybierz" : "pick");
-            _keys.Set(CloseHint, Pad.PictureOf(PadButton.East), Pad.LabelOf(PadButton.East), pl ? "zamknij" : "close");
+            _keys.Set(PickHint, Pad.PictureOf(PadPick), Pad.LabelOf(PadPick), pl ? "wybierz" : "pick");
+            _keys.Set(CloseHint, Pad.PictureOf(PadClose), Pad.LabelOf(PadClose), pl ? "zamknij" : "close");
             _keys.Layout();
         }
         float appScale = _rect.lossyScale.x;

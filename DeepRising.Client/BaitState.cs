@@ -125,9 +125,9 @@ namespace DeepRising.Client
         public static Sprite IconOfItem(string item)
         {
             if (!IsUsable || string.IsNullOrEmpty(item)) { return null; }
-            if (item.StartsWith("icon:", StringComparison.Ordinal))
+            if (item.StartsWith(Protocol.NamedIconPrefix, StringComparison.Ordinal))
             {
-                return CustomIcons.Find(item.Substring("icon:".Length));
+                return CustomIcons.Find(item.Substring(Protocol.NamedIconPrefix.Length));
             }
             if (!TryFindItem(item, out var guid)) { return null; }
             var data = _world.GetExistingSystemManaged<GameDataSystem>()

@@ -58,38 +58,38 @@ namespace DeepRising.Client
 
         private void LateUpdate()
         {
-            long _t = FrameTimings.Start();
+            long started = FrameTimings.Start();
             ClientItemHooks.PumpClientWorlds();
-            FrameTimings.Stop("items", _t);
+            FrameTimings.Stop("items", started);
 
-            _t = FrameTimings.Start();
+            started = FrameTimings.Start();
             MapAreas.Update();
-            FrameTimings.Stop("map areas", _t);
+            FrameTimings.Stop("map areas", started);
 
-            _t = FrameTimings.Start();
+            started = FrameTimings.Start();
             WaterZones.Update();
-            FrameTimings.Stop("water zones", _t);
+            FrameTimings.Stop("water zones", started);
 
-            _t = FrameTimings.Start();
+            started = FrameTimings.Start();
             BrewBuffBar.Tick();
-            FrameTimings.Stop("buff bar", _t);
+            FrameTimings.Stop("buff bar", started);
 
-            _t = FrameTimings.Start();
+            started = FrameTimings.Start();
             FishingTab.Update();
-            FrameTimings.Stop("fishing tab", _t);
+            FrameTimings.Stop("fishing tab", started);
 
-            _t = FrameTimings.Start();
+            started = FrameTimings.Start();
             PrisonNote.Update();
-            FrameTimings.Stop("prison note", _t);
+            FrameTimings.Stop("prison note", started);
             FrameTimings.EndFrame("client");
         }
 
         private void Update()
         {
-            long _t = FrameTimings.Start();
+            long started = FrameTimings.Start();
             Pad.Update();
-            FrameTimings.Stop("pad", _t);
-            _t = FrameTimings.Start();
+            FrameTimings.Stop("pad", started);
+            started = FrameTimings.Start();
 
             if (!BaitState.IsUsable || HaulBar.IsActive)
             {
@@ -123,26 +123,26 @@ namespace DeepRising.Client
                 }
             }
 
-            FrameTimings.Stop("keys and requests", _t);
-            _t = FrameTimings.Start();
+            FrameTimings.Stop("keys and requests", started);
+            started = FrameTimings.Start();
             BaitSlot.Update(Toggle);
-            FrameTimings.Stop("bait slot", _t);
-            _t = FrameTimings.Start();
+            FrameTimings.Stop("bait slot", started);
+            started = FrameTimings.Start();
             BaitPanel.Update(_open, Pick, PickAccessory, Close);
-            FrameTimings.Stop("bait panel", _t);
-            _t = FrameTimings.Start();
+            FrameTimings.Stop("bait panel", started);
+            started = FrameTimings.Start();
             Banner.Update();
-            FrameTimings.Stop("banner", _t);
-            _t = FrameTimings.Start();
+            FrameTimings.Stop("banner", started);
+            started = FrameTimings.Start();
             HaulBar.Update(IsTyping());
-            FrameTimings.Stop("haul", _t);
+            FrameTimings.Stop("haul", started);
 
-            _t = FrameTimings.Start();
-            var hauling = HaulBar.IsActive || (_open && Pad.InUse) || FishingTab.TakesController;
+            started = FrameTimings.Start();
+            var takesController = HaulBar.IsActive || (_open && Pad.InUse) || FishingTab.TakesController;
             GameplayClickBlock.Set(BaitState.World,
-                BaitState.IsUsable && (BaitSlot.IsUnderMouse || BaitPanel.IsUnderMouse || hauling
+                BaitState.IsUsable && (BaitSlot.IsUnderMouse || BaitPanel.IsUnderMouse || takesController
                                        || Pad.Held(ClientSettings.PadModifier)));
-            FrameTimings.Stop("click block", _t);
+            FrameTimings.Stop("click block", started);
         }
     }
 }

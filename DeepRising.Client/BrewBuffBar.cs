@@ -77,17 +77,16 @@ internal static class BrewBuffBar
     private static unsafe void LogBuffsWhenChanged(World world)
     {
         var entityManager = world.EntityManager;
-        var prefabName = world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
+        var prefabs = world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
 
         PrefabGUID potion = default;
-        if (!prefabName.TryGetPrefabGuidWithName("AB_Consumable_PhysicalPowerPotion_T01_Buff", ref potion, false))
+        if (!prefabs.TryGetPrefabGuidWithName(BrewCatalog.SourceBuff, ref potion, false))
         {
             return;
         }
 
         var known = new HashSet<int> { potion.GuidHash };
-        var impure = SealCatalog.SetBuffGuid;
-        known.Add(impure.GuidHash);
+        known.Add(SealCatalog.SetBuffGuid.GuidHash);
         foreach (var brew in BrewCatalog.All)
         {
             known.Add(brew.BuffGuid.GuidHash);
@@ -97,9 +96,9 @@ internal static class BrewBuffBar
             known.Add(seal.BuffGuid.GuidHash);
         }
 
-        var componentType = new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<PrefabGUID>(), ComponentType.AccessMode.ReadOnly);
+        var guidType = new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<PrefabGUID>(), ComponentType.AccessMode.ReadOnly);
         var buffType = new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<Buff>(), ComponentType.AccessMode.ReadOnly);
-        var builder = new EntityQueryBuilder(Allocator.Temp).AddAll(buffType).AddAll(componentType)
+        var builder = new EntityQueryBuilder(Allocator.Temp).AddAll(buffType).AddAll(guidType)
             .WithOptions(EntityQueryOptions.IncludeDisabledEntities);
         var buffQuery = entityManager.CreateEntityQuery(ref builder);
         var buffEntities = buffQuery.ToEntityArray(Allocator.Temp);
@@ -108,10 +107,10 @@ internal static class BrewBuffBar
         {
             foreach (var buffEntity in buffEntities)
             {
-                var guid = *(PrefabGUID*)entityManager.GetComponentDataRawRO(buffEntity, componentType.TypeIndex);
+                var guid = *(PrefabGUID*)entityManager.GetComponentDataRawRO(buffEntity, guidType.TypeIndex);
                 if (known.Contains(guid.GuidHash))
                 {
-                    prefabName.TryGetName(guid, out var gameName);
+                    prefabs.TryGetName(guid, out var gameName);
                     buffs.Add($"{gameName ?? guid.GuidHash.ToString()}@{buffEntity.Index}");
                 }
             }
@@ -201,11 +200,11 @@ internal static class BrewBuffBar
             }
         }
         var setWritten = false;
-        PrefabGUID orb = default;
-        if (prefabs.TryGetPrefabGuidWithName("Item_Consumable_DeepRising_Brew_Hunt3", ref orb, false))
+        PrefabGUID setItem = default;
+        if (prefabs.TryGetPrefabGuidWithName(SealCatalog.SetIconItem, ref setItem, false))
         {
-            var orbData = registry.GetOrDefaultWithoutLogging<ManagedItemData>(orb, null);
-            if (orbData != null)
+            var setItemData = registry.GetOrDefaultWithoutLogging<ManagedItemData>(setItem, null);
+            if (setItemData != null)
             {
                 Localization.LocalizedStrings[SealCatalog.SetNameKey] = SealCatalog.SetName(polish);
                 Localization.LocalizedStrings[SealCatalog.SetDescriptionKey] = SealCatalog.SetDescription(polish, true);
@@ -216,7 +215,7 @@ internal static class BrewBuffBar
                     ParameterCount = 0,
                 };
                 // the set's icon quartered from the pieces, the item's own where that cannot be made.
-                var icon = CustomIcons.Quartered("SealOfTheDeep", pieces.ToArray()) ?? orbData.Icon;
+                var icon = CustomIcons.Quartered(SealCatalog.SetIconName, pieces.ToArray()) ?? setItemData.Icon;
                 setWritten = WriteEntries(world, SealCatalog.SetBuffGuid, new LocalizationKey(SealCatalog.SetNameKey), description, icon, false);
             }
         }

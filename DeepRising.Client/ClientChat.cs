@@ -64,7 +64,7 @@ internal static class ClientChat
     private unsafe static T Read<T>(EntityManager entityManager, Entity entity) where T : struct
     {
         var type = new ComponentType(Il2CppInterop.Runtime.Il2CppType.Of<T>(), ComponentType.AccessMode.ReadWrite);
-        return Marshal.PtrToStructure<T>(new System.IntPtr(entityManager.GetComponentDataRawRO(entity, type.TypeIndex)))!;
+        return Marshal.PtrToStructure<T>(new System.IntPtr(entityManager.GetComponentDataRawRO(entity, type.TypeIndex)));
     }
 
     private unsafe static void Add<T>(EntityManager entityManager, Entity entity, T value) where T : struct

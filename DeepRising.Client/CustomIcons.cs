@@ -371,17 +371,17 @@ internal static class CustomIcons
         float sector = hue * HueSectors;
         int band = (int)sector;
         float f = sector - band;
-        float chroma = max * (1f - saturation);
-        float rise = max * (1f - saturation * f);
-        float fall = max * (1f - (saturation * (1f - f)));
+        float lowest = max * (1f - saturation);
+        float fall = max * (1f - saturation * f);
+        float rise = max * (1f - (saturation * (1f - f)));
         switch (band)
         {
-            case 0: r = max; g = fall; b = chroma; break;
-            case 1: r = rise; g = max; b = chroma; break;
-            case 2: r = chroma; g = max; b = fall; break;
-            case 3: r = chroma; g = rise; b = max; break;
-            case 4: r = fall; g = chroma; b = max; break;
-            default: r = max; g = chroma; b = rise; break;
+            case 0: r = max; g = rise; b = lowest; break;
+            case 1: r = fall; g = max; b = lowest; break;
+            case 2: r = lowest; g = max; b = rise; break;
+            case 3: r = lowest; g = fall; b = max; break;
+            case 4: r = rise; g = lowest; b = max; break;
+            default: r = max; g = lowest; b = fall; break;
         }
 
         return new Color32(

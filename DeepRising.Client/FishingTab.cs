@@ -334,7 +334,7 @@ internal static class FishingTab
 
         // The track, beside the content and not inside the rows, so that its width does not fall off every row.
         // Drawn before the rest, so that the text and the highlight are not hidden behind it.
-        var scroll = MenuStyle.MakeImage(_content, "ScrollBar", "ScrollBar_Bar", MenuStyle.ScrollBar);
+        var scroll = MenuStyle.MakeImage(_content, "ScrollBar", MenuStyle.ScrollBarPicture, MenuStyle.ScrollBar);
         _scrollBar = scroll.rectTransform;
         _scrollBar.anchorMin = new Vector2(1f, 0f);
         _scrollBar.anchorMax = Vector2.one;
@@ -342,12 +342,12 @@ internal static class FishingTab
         _scrollBar.offsetMin = new Vector2(ScrollBarGap, AnswerHeight);
         _scrollBar.offsetMax = new Vector2(ScrollBarGap + ScrollBarWidth, -BodyTop);
 
-        var handle = MenuStyle.MakeImage(_scrollBar, "Handle", "ScrollBar_Handle", Color.white);
+        var handle = MenuStyle.MakeImage(_scrollBar, "Handle", MenuStyle.ScrollHandlePicture, Color.white);
         _scrollHandle = handle.rectTransform;
         scroll.gameObject.SetActive(false);
 
         // The divider right under the tab bar, as the one every other tab has.
-        var line = MenuStyle.MakeImage(_content, "Line", "Divider_Big_02", Color.white);
+        var line = MenuStyle.MakeImage(_content, "Line", MenuStyle.DividerPicture, Color.white);
         Put(line.rectTransform, 0, PageBarHeight, ContentWidth, PageBarLineHeight);
 
         _textTemplate = textTemplate.gameObject;
@@ -427,8 +427,8 @@ internal static class FishingTab
     {
         var views = _menu == null ? null : _menu.ViewParent;
 
-        bool // the game's own panel is up again, so do not put our copies back under it
-            theirs = false;
+        // the game's own panel is up again, so do not put our copies back under it
+        bool theirs = false;
         if (views != null)
             for (int i = 0; i < views.childCount; i++)
                 if (IsGameView(views.GetChild(i)) && views.GetChild(i).gameObject.activeSelf) theirs = true;
@@ -630,31 +630,31 @@ internal static class FishingTab
         for (int i = 0; i < CodexState.Regions.Count; i++)
             Drawn.Add(MakeRegionRow(CodexState.Regions[i], i, CodexState.Regions[i].Biome == _region));
 
-        var region_ = selected.Value;
+        var shownRegion = selected.Value;
 
         // Which biome, and how it is going: what completing it comes to, as the rows would not say it for themselves.
         const float table = RegionWidth + ColumnGap;
-        string status = region_.Complete
-            ? (polish ? $"komplet: +{region_.BonusPoints} do jakości połowu w tym regionie"
-                      : $"complete: +{region_.BonusPoints} catch quality in this region")
-            : (polish ? $"komplet (bez legendarnej ryby) da +{region_.BonusPoints} do jakości"
-                      : $"completing it (but for the Legendary fish) gives +{region_.BonusPoints} quality");
+        string status = shownRegion.Complete
+            ? (polish ? $"komplet: +{shownRegion.BonusPoints} do jakości połowu w tym regionie"
+                      : $"complete: +{shownRegion.BonusPoints} catch quality in this region")
+            : (polish ? $"komplet (bez legendarnej ryby) da +{shownRegion.BonusPoints} do jakości"
+                      : $"completing it (but for the Legendary fish) gives +{shownRegion.BonusPoints} quality");
 
         var heading = MakeText(_rows, TitleFontSize, HeadingColor, TextAlignmentOptions.MidlineLeft, spacing: 4f);
-        heading.text = $"{region_.Name}  <color=#{ColorUtility.ToHtmlStringRGB(region_.Complete ? TrophyColor : DimColor)}>" +
-                       $"{region_.Known}/{region_.Total}</color>" +
+        heading.text = $"{shownRegion.Name}  <color=#{ColorUtility.ToHtmlStringRGB(shownRegion.Complete ? TrophyColor : DimColor)}>" +
+                       $"{shownRegion.Known}/{shownRegion.Total}</color>" +
                        $"  <size={SmallFontSize}><color=#{ColorUtility.ToHtmlStringRGB(DimColor)}>{status}</color></size>";
         heading.richText = true;
         Put(heading.rectTransform, table + RowPadding, 0, ContentWidth - table - RowPadding, TitleHeight - RowGap);
         Drawn.Add(heading.gameObject);
 
-        var tableRule = MenuStyle.MakeImage(_rows, "Line", "Divider_Big_03", MenuStyle.ThinDivider);
+        var tableRule = MenuStyle.MakeImage(_rows, "Line", MenuStyle.ThinDividerPicture, MenuStyle.ThinDivider);
         Put(tableRule.rectTransform, table, TitleHeight - RowGap, ContentWidth - table, ThinLineHeight);
         Drawn.Add(tableRule.gameObject);
 
         Drawn.Add(MakeHeaderRow(polish));
 
-        var fish = CodexState.FishOf(region_.Biome);
+        var fish = CodexState.FishOf(shownRegion.Biome);
         float rowTop = TitleHeight + HeaderHeight;
         foreach (var entry in fish)
         {
@@ -742,7 +742,7 @@ internal static class FishingTab
         const float columnsHeight = FishRowHeight - RowGap;
         float height = columnsHeight + (hasNeeds ? NeedsLineHeight : 0f);
 
-        var holder = MenuStyle.MakeImage(_rows, "Fish", "AttributeSlot_Default", Color.white); // the slot behind the item's own picture
+        var holder = MenuStyle.MakeImage(_rows, "Fish", MenuStyle.RowPicture, Color.white); // the slot behind the item's own picture
         var row = holder.gameObject;
         Put(row.GetComponent<RectTransform>(), left, top, width, height);
         rowHeight = height + RowGap;
@@ -830,17 +830,17 @@ internal static class FishingTab
     /// </summary>
     private static float MakeLevel(PageRow level, List<PageRow> rows, float top)
     {
-        var area = MenuStyle.MakeImage(_rows, "Level", "Background", MenuStyle.Box); // drawn, so that it is cleared with the rows
+        var area = MenuStyle.MakeImage(_rows, "Level", MenuStyle.BoxPicture, MenuStyle.Box); // drawn, so that it is cleared with the rows
         Put(area.rectTransform, 0, top, ContentWidth, LevelBoxHeight);
         Drawn.Add(area.gameObject);
 
-        if (MenuStyle.Picture("BloodOrb") != null)
+        if (MenuStyle.Picture(MenuStyle.OrbPicture) != null)
         {
             const float orbTop = (LevelBoxHeight - LevelOrbSize) / 2;
-            var orb = MenuStyle.MakeImage(area.transform, "Orb", "BloodOrb", EmptyOrb);
+            var orb = MenuStyle.MakeImage(area.transform, "Orb", MenuStyle.OrbPicture, EmptyOrb);
             Put(orb.rectTransform, LevelOrbLeft, orbTop, LevelOrbSize, LevelOrbSize);
 
-            var filled = MenuStyle.MakeImage(orb.transform, "Filled", "BloodOrb", Color.white);
+            var filled = MenuStyle.MakeImage(orb.transform, "Filled", MenuStyle.OrbPicture, Color.white);
             filled.type = Image.Type.Filled;
             filled.fillMethod = Image.FillMethod.Vertical;
             filled.fillOrigin = 0;
@@ -852,7 +852,7 @@ internal static class FishingTab
         caption.text = level.First;
         Put(caption.rectTransform, LevelLabelLeft, LevelMarksTop, LevelLabelWidth, LevelMarksHeight);
 
-        var number = MakeText(area.transform, 30f, MenuStyle.BrightText, TextAlignmentOptions.TopLeft);
+        var number = MakeText(area.transform, MenuStyle.BigValueFontSize, MenuStyle.BrightText, TextAlignmentOptions.TopLeft);
         number.text = level.Icon;
         Put(number.rectTransform, LevelLabelLeft, LevelMarksTop + LevelMarksHeight, LevelLabelWidth, 68f);
 
@@ -866,7 +866,7 @@ internal static class FishingTab
             bool titular = mark.Style == PageRowStyle.Crown;
             if (!titular && mark.Style != PageRowStyle.Milestone) continue;
 
-            var label = MakeText(area.transform, 22f, titular ? MenuStyle.Gold : MenuStyle.FaintText,
+            var label = MakeText(area.transform, MenuStyle.TierFontSize, titular ? MenuStyle.Gold : MenuStyle.FaintText,
                                  TextAlignmentOptions.Bottom, bold: true);
             label.text = mark.First;
             Put(label.rectTransform, LevelBarLeft + barWidth * ShareOf(mark.Third) - LevelMarkWidth / 2,
@@ -887,7 +887,7 @@ internal static class FishingTab
     {
         bool titular = milestone.Style == PageRowStyle.Crown;
 
-        var button = MenuStyle.MakeImage(_rows, "Milestone", "ListButton_TopGradient", MenuStyle.ListRow); // drawn, so that it is cleared with the rows
+        var button = MenuStyle.MakeImage(_rows, "Milestone", MenuStyle.ListRowPicture, MenuStyle.ListRow); // drawn, so that it is cleared with the rows
         Drawn.Add(button.gameObject);
 
         const float textWidth = ContentWidth - MilestoneTierWidth - RowPadding;
@@ -902,12 +902,12 @@ internal static class FishingTab
         Put(button.rectTransform, 0, top, ContentWidth, height);
         Put(text.rectTransform, MilestoneTierWidth, 0, textWidth, height);
 
-        var tier = MakeText(button.transform, 22f, titular ? MenuStyle.Gold : MenuStyle.FaintText,
+        var tier = MakeText(button.transform, MenuStyle.TierFontSize, titular ? MenuStyle.Gold : MenuStyle.FaintText,
                             TextAlignmentOptions.Midline, bold: true);
         tier.text = milestone.First;
         Put(tier.rectTransform, 0, 0, MilestoneTierWidth, height);
 
-        var rule = MenuStyle.MakeImage(_rows, "Line", "Divider_Big_03", MenuStyle.ThinDivider);
+        var rule = MenuStyle.MakeImage(_rows, "Line", MenuStyle.ThinDividerPicture, MenuStyle.ThinDivider);
         float ruleTop = top + height + 1;
         Put(rule.rectTransform, 0, ruleTop, ContentWidth, ThinLineHeight);
         Drawn.Add(rule.gameObject);
@@ -917,7 +917,7 @@ internal static class FishingTab
 
     private static GameObject MakeServerRow(PageRow row, float top, out float rowHeight)
     {
-        var holder = MenuStyle.MakeImage(_rows, "Row", "AttributeSlot_Default", Color.white); // the slot behind the picture
+        var holder = MenuStyle.MakeImage(_rows, "Row", MenuStyle.RowPicture, Color.white); // the slot behind the picture
         var panel = holder.gameObject;
 
         bool hasButton = !string.IsNullOrEmpty(row.Button);
@@ -979,12 +979,12 @@ internal static class FishingTab
     private static void MakeBar(Transform row, string? share, float left, float width, float top, float height)
     {
         // A fixed colour where there is none from the game either, as it may not have the same sprites.
-        var frame = MenuStyle.MakeImage(row, "Bar", "SimpleProgressBar_Empty_Default",
-                                        MenuStyle.Picture("SimpleProgressBar_Empty_Default") == null ? BarBack : Color.white);
+        var frame = MenuStyle.MakeImage(row, "Bar", MenuStyle.BarEmptyPicture,
+                                        MenuStyle.Picture(MenuStyle.BarEmptyPicture) == null ? BarBack : Color.white);
         Put(frame.rectTransform, left, top, width, height);
 
-        bool theirs = MenuStyle.Picture("SimpleProgressBar_Fill") != null;
-        var fill = MenuStyle.MakeImage(frame.transform, "Fill", "SimpleProgressBar_Fill",
+        bool theirs = MenuStyle.Picture(MenuStyle.BarFillPicture) != null;
+        var fill = MenuStyle.MakeImage(frame.transform, "Fill", MenuStyle.BarFillPicture,
                                        theirs ? Color.white : BarFill);
         float value = ShareOf(share);
 
@@ -1153,7 +1153,7 @@ internal static class FishingTab
     /// </summary>
     private static GameObject MakeRowButton(Transform parent, bool selected, Action onClick)
     {
-        var row = MenuStyle.MakeImage(parent, "Button", "AttributeSlot_Default", Color.white);
+        var row = MenuStyle.MakeImage(parent, "Button", MenuStyle.RowPicture, Color.white);
         row.raycastTarget = true;
         var button = row.gameObject.AddComponent<Button>();
         button.targetGraphic = row;
@@ -1172,7 +1172,7 @@ internal static class FishingTab
 
         if (selected)
         {
-            var frame = MenuStyle.MakeImage(row.transform, "Frame", "AttributeSlot_FocusFrame24px", Color.white);
+            var frame = MenuStyle.MakeImage(row.transform, "Frame", MenuStyle.RowFramePicture, Color.white);
             Stretch(frame.rectTransform);
         }
 
@@ -1187,7 +1187,7 @@ internal static class FishingTab
         Put(section.rectTransform, 0, top, ContentWidth, ServerHeadingHeight - SectionLineHeight);
         Drawn.Add(section.gameObject);
 
-        var rule = MenuStyle.MakeImage(_rows, "Line", "Divider_Big_02", Color.white);
+        var rule = MenuStyle.MakeImage(_rows, "Line", MenuStyle.DividerPicture, Color.white);
         Put(rule.rectTransform, (ContentWidth - SectionLineWidth) / 2, top + ServerHeadingHeight - SectionLineHeight,
             SectionLineWidth, SectionLineHeight);
         Drawn.Add(rule.gameObject);

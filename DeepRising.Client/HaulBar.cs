@@ -35,7 +35,7 @@ internal static class HaulBar
     private const float Width = PanelWidth - 2 * Padding;
     private const float TitleTop = 14f;
     private const float TitleHeight = 30f;
-    private const float DividerTop = TitleTop + 30f;
+    private const float DividerTop = TitleTop + TitleHeight;
     private const float DividerHeight = 4f;
     private const float HintTop = DividerTop + DividerHeight + 6f;
     private const float HintHeight = 24f;
@@ -132,13 +132,13 @@ internal static class HaulBar
             return;
         }
 
-        var bait = !typing && ClientSettings.HaulKey != KeyCode.None && Input.GetKey(ClientSettings.HaulKey);
-        var pulling = bait ? 255 : HaulGame.PullOf(Pad.PressOf(ClientSettings.PadHaul));
+        var keyHeld = !typing && ClientSettings.HaulKey != KeyCode.None && Input.GetKey(ClientSettings.HaulKey);
+        var pulling = keyHeld ? HaulGame.FullPull : HaulGame.PullOf(Pad.PressOf(ClientSettings.PadHaul));
 
         _sinceStep += Time.unscaledDeltaTime;
-        while (_sinceStep >= 0.05f && _game!.Outcome == HaulOutcome.Unfinished)
+        while (_sinceStep >= HaulGame.StepSeconds && _game!.Outcome == HaulOutcome.Unfinished)
         {
-            _sinceStep -= 0.05f;
+            _sinceStep -= HaulGame.StepSeconds;
             Held.Add(pulling);
             _game!.Step(pulling);
         }
@@ -211,7 +211,7 @@ internal static class HaulBar
                 _root.SetActive(true);
             }
 
-            var step = Mathf.Clamp01(_sinceStep / 0.05f);
+            var step = Mathf.Clamp01(_sinceStep / HaulGame.StepSeconds);
             var marker = Mathf.Lerp(_game.PreviousMarker, _game.Marker, step);
             var fish = Mathf.Lerp(_game.PreviousFish, _game.Fish, step);
             var progress = Mathf.Lerp(_game.PreviousProgress, _game.Progress, step);

@@ -46,7 +46,7 @@ internal static class MapAreas
     {
         if (!Areas.TryGetValue(region, out var area)) Areas[region] = area = new Area();
         area.LegendItem = legendItem;
-        area.IsSchool = region.StartsWith("school:", System.StringComparison.Ordinal);
+        area.IsSchool = region.StartsWith(DeepRising.Shared.Protocol.SchoolAreaPrefix, System.StringComparison.Ordinal);
         area.Centre = new float2(x, z);
         area.Radius = radius;
         area.LastHeard = Time.unscaledTime;
@@ -124,8 +124,8 @@ internal static class MapAreas
     {
         // The ring goes under the parent of the player's marker, as its first child: it pans
         // and zooms with the map and is drawn beneath the markers.
-        var content = menu.PlayerMarker.rectTransform;
-        var parent = content.parent;
+        var marker = menu.PlayerMarker.rectTransform;
+        var parent = marker.parent;
         // Nulls are UnityEngine.Object's: a circle kept from a map that has since left the
         // scene is a destroyed object that still reads as set.
         if (area.Circle == null || area.Circle.transform.parent != parent)
@@ -139,8 +139,8 @@ internal static class MapAreas
             image.raycastTarget = false;
 
             var rect = area.Circle.GetComponent<RectTransform>();
-            rect.anchorMin = content.anchorMin;
-            rect.anchorMax = content.anchorMax;
+            rect.anchorMin = marker.anchorMin;
+            rect.anchorMax = marker.anchorMax;
             rect.pivot = Centre;
 
             AddLabel(area);
@@ -162,9 +162,8 @@ internal static class MapAreas
             if (area.Caption != null)
             {
                 // A school reads as a school, any other area as its fish.
-                var name = area.IsSchool ? (BaitState.IsPolish ? "Ławica" : "School of fish")
+                area.Caption.text = area.IsSchool ? (BaitState.IsPolish ? "Ławica" : "School of fish")
                     : BaitState.NameOfItem(area.LegendItem) ?? string.Empty;
-                area.Caption.text = name;
             }
         }
 

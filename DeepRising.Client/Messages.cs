@@ -7,6 +7,6 @@ internal static class Messages
         "DeepRising " + version + " is active on this server.";
 
     public static string VersionMismatch(string serverVersion, string clientVersion) =>
-        $"{"DeepRising"} version mismatch: the server runs {serverVersion}, your client module is {clientVersion}. " +
+        $"DeepRising version mismatch: the server runs {serverVersion}, your client module is {clientVersion}. " +
         "Install the matching version - until then new content may be missing or broken.";
 }

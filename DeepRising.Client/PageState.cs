@@ -81,7 +81,7 @@ internal static class PageState
             Incoming.Add(parsed);
             return true;
         }
-        if (!text.StartsWith("[DeepRising:pg-end]", System.StringComparison.Ordinal)) return false;
+        if (!text.StartsWith(Protocol.PageEnd, System.StringComparison.Ordinal)) return false;
 
         // Has anything changed since the last time? Only a change moves the
         // version on.

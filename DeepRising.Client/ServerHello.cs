@@ -42,11 +42,11 @@ internal static class ServerHello
                     if (data.MessageType != ServerChatMessageType.System) continue;
 
                     string text = data.MessageText.ToString();
-                    if (text.Contains("[DeepRising:probe-inventory]"))
+                    if (text.Contains(Protocol.ProbeInventoryMarker))
                     {
                         LogCustomItemState(__instance.World, "verify");
                     }
-                    else if (TryHandleBaitList(text))
+                    else if (TryHandleProtocolLine(text))
                     {
                         // Protocol replies are consumed, never shown raw as chat.
                         (consumed ??= new()).Add(entity);
@@ -55,7 +55,7 @@ internal static class ServerHello
                     {
                         string verdict = Describe(serverVersion);
 
-                        if (serverVersion == "0.1.0")
+                        if (serverVersion == Plugin.Version)
                         {
                             // The balance in force is the one the server announces.
                             GearBalance announced = GearBalance.FromWire(Protocol.HelloSettings(text));
@@ -105,7 +105,7 @@ internal static class ServerHello
 
     /// <summary>True when the line was one of the server's protocol messages and was handled, so it
     /// is consumed rather than shown.</summary>
-    private static bool TryHandleBaitList(string text)
+    private static bool TryHandleProtocolLine(string text)
     {
         if (Protocol.TryParseBaitOnHook(text, out BaitListEntry? onHook)) { BaitState.OnBaitOnHook(onHook); return true; }
         if (Protocol.TryParseBaitLine(text, out BaitListEntry entry))
@@ -123,30 +123,30 @@ internal static class ServerHello
             BaitState.OnAccessoryEntry(gearEntry);
             return true;
         }
-        if (text.StartsWith("[DeepRising:baits-end]", StringComparison.Ordinal))
+        if (text.StartsWith(Protocol.BaitListEnd, StringComparison.Ordinal))
         {
             BaitState.OnListEnd();
             return true;
         }
-        if (Protocol.TryParseCellInfo(text, out string cellName, out string cellPage))
+        if (Protocol.TryParseCellInfo(text, out string iconItem, out string cellText))
         {
-            PrisonNote.Heard(cellName, cellPage);
+            PrisonNote.Heard(iconItem, cellText);
             return true;
         }
         if (CodexState.TryHandle(text)) return true;
         if (PageState.TryHandle(text)) return true;
-        if (Protocol.TryParseWaterPlaces(text, out int round, out int named, out var water,
-                out float[] nameX, out float[] nameZ, out bool clear))
+        if (Protocol.TryParseWaterPlaces(text, out int water, out int regionSlot, out var kind,
+                out float[] xs, out float[] zs, out bool others))
         {
-            WaterZones.Heard(round, named, water, nameX, nameZ, clear);
+            WaterZones.Heard(water, regionSlot, kind, xs, zs, others);
             return true;
         }
-        if (Protocol.TryParseWaterFish(text, out int fishRound, out WaterType fishWater, out string[] fishLabels))
+        if (Protocol.TryParseWaterFish(text, out int fishRegionSlot, out WaterType fishWater, out string[] fishItems))
         {
-            WaterZones.HeardFish(fishRound, fishWater, fishLabels);
+            WaterZones.HeardFish(fishRegionSlot, fishWater, fishItems);
             return true;
         }
-        if (text.Trim() == "[DeepRising:waters-end]")
+        if (text.Trim() == Protocol.WaterOutlinesEnd)
         {
             WaterZones.HeardEnd();
             return true;
@@ -161,21 +161,21 @@ internal static class ServerHello
             Banner.Show(banner);
             return true;
         }
-        if (Protocol.TryParseHaulStart(text, out HaulGameRules haul, out string caught, out string need,
-                out string spot, out string noun))
+        if (Protocol.TryParseHaulStart(text, out HaulGameRules rules, out string fishItem, out string hint,
+                out string pullLabel, out string letGoLabel))
         {
-            HaulBar.Start(haul, caught, need, spot, noun);
+            HaulBar.Start(rules, fishItem, hint, pullLabel, letGoLabel);
             return true;
         }
-        if (text.Trim() == "[DeepRising:haul-off]")
+        if (text.Trim() == Protocol.HaulCalledOff)
         {
             HaulBar.CallOff();
             return true;
         }
         if (Protocol.TryParseSearchArea(text, out string areaName, out float areaX, out float areaZ,
-                out float areaRadius, out string areaNoun))
+                out float areaRadius, out string areaLegendItem))
         {
-            MapAreas.Heard(areaName, areaX, areaZ, areaRadius, areaNoun);
+            MapAreas.Heard(areaName, areaX, areaZ, areaRadius, areaLegendItem);
             return true;
         }
         return false;
@@ -196,13 +196,13 @@ internal static class ServerHello
 
     private static string Describe(string serverVersion)
     {
-        if (serverVersion == "0.1.0")
+        if (serverVersion == Plugin.Version)
         {
-            Plugin.Logger.LogInfo($"Server runs {"DeepRising"} {serverVersion}; versions match.");
+            Plugin.Logger.LogInfo($"Server runs DeepRising {serverVersion}; versions match.");
             return Messages.VersionsMatch(serverVersion);
         }
 
-        Plugin.Logger.LogWarning($"Version mismatch: server {serverVersion}, client {"0.1.0"}.");
-        return Messages.VersionMismatch(serverVersion, "0.1.0");
+        Plugin.Logger.LogWarning($"Version mismatch: server {serverVersion}, client {Plugin.Version}.");
+        return Messages.VersionMismatch(serverVersion, Plugin.Version);
     }
 }

@@ -47,7 +47,7 @@ internal static class SpawnWire
             PrefabLookupMap lookup = prefabs._PrefabLookupMap;
             PrefabGUID warrior = default;
             lookup.TryGetPrefabGuidWithName("AB_Consumable_PhysicalPowerPotion_T01_Buff", ref warrior, false);
-            ComponentType carriesAnimation = new(Il2CppType.Of<PrefabGUID>(), ComponentType.AccessMode.ReadOnly);
+            ComponentType guidType = new(Il2CppType.Of<PrefabGUID>(), ComponentType.AccessMode.ReadOnly);
 
             for (int i = 0; i < spawns.Length && _written < MaxLines; i++)
             {
@@ -60,7 +60,7 @@ internal static class SpawnWire
                 if (prefabs._PrefabGuidToEntityMap.TryGetValue(guid, out Entity entity)
                     && world.EntityManager.Exists(entity))
                 {
-                    PrefabGUID carried = *(PrefabGUID*)world.EntityManager.GetComponentDataRawRO(entity, carriesAnimation.TypeIndex);
+                    PrefabGUID carried = *(PrefabGUID*)world.EntityManager.GetComponentDataRawRO(entity, guidType.TypeIndex);
                     lookup.TryGetName(carried, out string carriedName);
                     found = $"prefab entity {entity.Index} carrying {carriedName ?? carried.GuidHash.ToString()}";
                 }

@@ -25,7 +25,7 @@ internal static class SpriteProbe
     /// <returns>A list of strings containing a report of the sprites that were saved.</returns>
     public static List<string> Run()
     {
-        List<string> report = new List<string> { };
+        List<string> report = new List<string>();
         string folder = Path.Combine(BepInEx.Paths.BepInExRootPath, FolderName);
         Directory.CreateDirectory(folder);
         Dictionary<nint, Use> sprites = new Dictionary<nint, Use>();

@@ -122,8 +122,8 @@ internal static class WaterZones
         var high = MapUtils.GetAnchoredPositionFromWorldPos2d(m, zone.Max);
 
         // Under the parent of the player's marker, as its first child: drawn beneath the markers.
-        var content = mapper._MapMenu.PlayerMarker.rectTransform;
-        var parent = content.parent;
+        var marker = mapper._MapMenu.PlayerMarker.rectTransform;
+        var parent = marker.parent;
         if (zone.Outline == null || zone.Outline.transform.parent != parent)
         {
             Remove(zone);
@@ -135,8 +135,8 @@ internal static class WaterZones
             image.raycastTarget = false;
 
             var rect = zone.Outline.GetComponent<RectTransform>();
-            rect.anchorMin = content.anchorMin;
-            rect.anchorMax = content.anchorMax;
+            rect.anchorMin = marker.anchorMin;
+            rect.anchorMax = marker.anchorMax;
             rect.pivot = new Vector2(0.5f, 0.5f);
 
             AddLabel(zone);
